@@ -1,0 +1,41 @@
+using System.Diagnostics;
+using System.ServiceProcess;
+
+namespace ALTEVEL.Win.Service
+{
+    static class Program
+    {
+        static void Main(string[] args)
+        {
+            if (args.Length == 3 && args[0] == "/wgservice")
+            {
+                var cts = new CancellationTokenSource();
+                _ = UIProcessWatcher(int.Parse(args[2]), args[1], cts.Token);
+                if (!Tunnel.Service.Run(args[1]))
+                    Environment.Exit(1);
+                cts.Cancel();
+            }
+            else
+            {
+                ServiceBase[] ServicesToRun;
+                ServicesToRun = new ServiceBase[]
+                {
+                new ProcessManagerService(args)
+                };
+                ServiceBase.Run(ServicesToRun);
+            }
+        }
+        private static async Task UIProcessWatcher(int pid, string confFile, CancellationToken ct)
+        {
+            try
+            {
+                await Process.GetProcessById(pid).WaitForExitAsync(ct);
+                Tunnel.Service.Remove(confFile, false);
+            }
+            catch {
+                //Process.GetProcessById() can throw an exception if the process does not exist.
+            }
+
+        }
+    }
+}
