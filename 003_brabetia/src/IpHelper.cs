@@ -43,7 +43,7 @@ namespace brabetia {
                         MIB_IPFORWARD_ROW2[] cells = new MIB_IPFORWARD_ROW2[table.NumEntries];
                         // Row 0 was read as part of the header struct, so only rows 1 and up are
                         // read separately.
-                        cells[0] = table.Table[0];
+                        if (cells.Length > 0) cells[0] = table.Table[0];
                         // SizeOf(table) covers the header plus the embedded first row, so this
                         // moves the pointer to the start of the second row.
                         currentPtr = currentPtr + System.Runtime.InteropServices.Marshal.SizeOf(table);
@@ -91,11 +91,14 @@ namespace brabetia {
                         notificationHandle.callback = Callback;
                         notificationHandle.context = CallerContext;
                         notificationHandle.internalcb = _ipForwardChangeDelegate;
-                        IntPtr context = System.Runtime.InteropServices.GCHandle.ToIntPtr(System.Runtime.InteropServices.GCHandle.Alloc(notificationHandle));
+                        notificationHandle.gcHandle = System.Runtime.InteropServices.GCHandle.Alloc(notificationHandle);
+                        IntPtr context = System.Runtime.InteropServices.GCHandle.ToIntPtr(notificationHandle.gcHandle);
 
                         // A value of 0 is always passed as the initial notification flag, so no
                         // callback fires during registration.
-                        return _NotifyRouteChange2(AddressFamily, notificationHandle.internalcb, context, 0, ref notificationHandle.nativeHandle);
+                        var ret = _NotifyRouteChange2(AddressFamily, notificationHandle.internalcb, context, 0, ref notificationHandle.nativeHandle);
+                        if (ret != 0) notificationHandle.gcHandle.Free();
+                        return ret;
                 }
 
                 /// <summary>
@@ -110,6 +113,7 @@ namespace brabetia {
                         }
                         var ret = _CancelMibChangeNotify2(handle.nativeHandle);
                         handle.nativeHandle = IntPtr.Zero;
+                        handle.gcHandle.Free();
 
                         return ret;
                 }
@@ -143,7 +147,7 @@ namespace brabetia {
                         Table = (MIB_IPNET_TABLE2)System.Runtime.InteropServices.Marshal.PtrToStructure(currentPtr, typeof(MIB_IPNET_TABLE2));
 
                         MIB_IPNET_ROW2[] cells = new MIB_IPNET_ROW2[Table.NumEntries];
-                        cells[0] = Table.Table[0];
+                        if (cells.Length > 0) cells[0] = Table.Table[0];
                         currentPtr = currentPtr + System.Runtime.InteropServices.Marshal.SizeOf(Table);
                         for (uint i = 1; i < Table.NumEntries; i++)
                         {
