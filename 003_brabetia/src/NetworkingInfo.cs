@@ -67,10 +67,9 @@ namespace brabetia
 
         public void DetectNetworkInterfaces()
         {
-            Dictionary<string, NIC> now = _detect();
             lock (this)
             {
-                interfaces = now;
+                interfaces = _detect();
             }
         }
 
@@ -116,7 +115,6 @@ namespace brabetia
             NetworkChangeCallback? cb;
             object? ctx;
             Dictionary<NicChange, List<NIC>> diff;
-            Dictionary<string, NIC> now = _detect();
             lock (this)
             {
                 cb = callback;
@@ -125,6 +123,7 @@ namespace brabetia
                 {
                     return;
                 }
+                Dictionary<string, NIC> now = _detect();
                 diff = _diff(interfaces, now);
                 interfaces = now;
             }
