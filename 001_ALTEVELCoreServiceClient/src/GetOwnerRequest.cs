@@ -35,7 +35,7 @@ public class GetOwnerRequest : ActionRequest
                 {
                     if (pobjs.Count <= 0) throw new WMIException(pcls.ClassPath.ClassName, $"Failed to execute Win32 process via WMI.");
                     string? owner = pobjs.Cast<ManagementObject>()
-                        .First(m => m["ProcessId"] as uint? == (uint)Pid).InvokeMethod("GetOwner", null)?["User"] as string;
+                        .First(m => m["ProcessId"] as uint? == (uint)Pid).InvokeMethod("GetOwner", null, null)?["User"] as string;
                     if (string.IsNullOrEmpty(owner)) throw new NotFoundException("Property \"User\" not found in the process");
                     result.ResultCode = 0;
                     result.Owner = owner;

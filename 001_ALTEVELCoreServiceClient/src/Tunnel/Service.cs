@@ -14,7 +14,7 @@ namespace Tunnel;
 /// Remove needs the Windows service control manager APIs and stack-allocated spans.
 /// </summary>
 [SupportedOSPlatform("windows10.0.17763")]
-public static class Service
+public static partial class Service
 {
     private static readonly string LongName = "WireGuardTunnelService";
     private static readonly string Description = "WireGuard tunnel created by Verona Client";

@@ -1,0 +1,61 @@
+using System.Diagnostics;
+using System.ServiceProcess;
+using NLog;
+
+namespace ALTEVEL.Core.Service.Client
+{
+    /// <summary>
+    /// dnscrypt-proxy の Windows サービスを、dnscrypt-proxy 自身の -service コマンドで操作する。
+    /// 各メソッドはコマンドの終了コードを返す (0 が成功)。
+    /// </summary>
+    public static class DNSCryptProxyController
+    {
+        private const string ServiceName = "dnscrypt-proxy";
+
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+        public static bool IsServiceActive()
+        {
+            try
+            {
+                using var sc = new ServiceController(ServiceName);
+                return sc.Status == ServiceControllerStatus.Running;
+            }
+            catch (InvalidOperationException)
+            {
+                // サービスが登録されていない
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// tomlPath の設定でサービスを登録して起動する。
+        /// </summary>
+        public static async Task<int> StartService(string exePath, string tomlPath)
+        {
+            var exitCode = await RunAsync(exePath, "-config", tomlPath, "-service", "install").ConfigureAwait(false);
+            if (exitCode != 0) return exitCode;
+            return await RunAsync(exePath, "-service", "start").ConfigureAwait(false);
+        }
+
+        public static Task<int> StopService(string exePath) => RunAsync(exePath, "-service", "stop");
+
+        public static Task<int> RestartService(string exePath) => RunAsync(exePath, "-service", "restart");
+
+        public static Task<int> UninstallService(string exePath) => RunAsync(exePath, "-service", "uninstall");
+
+        private static async Task<int> RunAsync(string exePath, params string[] args)
+        {
+            var startInfo = new ProcessStartInfo(exePath, args)
+            {
+                CreateNoWindow = true,
+                UseShellExecute = false,
+                WorkingDirectory = Path.GetDirectoryName(exePath) ?? string.Empty,
+            };
+            using var process = Process.Start(startInfo) ?? throw new InvalidOperationException($"Failed to start {exePath}");
+            await process.WaitForExitAsync().ConfigureAwait(false);
+            logger.Info("dnscrypt-proxy {0} exit code:{1}", string.Join(' ', args), process.ExitCode);
+            return process.ExitCode;
+        }
+    }
+}
