@@ -165,6 +165,7 @@ public class CommandRequest : ActionRequest
                 else
                     await process.WaitForExitAsync();
 
+                if (!exit) process.Kill(true);
                 await process.WaitForExitAsync();
                 result.ExitCode = process.ExitCode;
                 logger.Info($"CommandProcess exit. {exit} exitcode : {result.ExitCode} , timeout = {Timeout}");
