@@ -29,10 +29,10 @@ namespace ALTEVEL.Core.Service.Client
             using var cts = new CancellationTokenSource(timeoutMs);
             try
             {
-                await using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+                using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 await pipe.ConnectAsync(cts.Token).ConfigureAwait(false);
 
-                await using (var sw = new StreamWriter(pipe, leaveOpen: true))
+                using (var sw = new StreamWriter(pipe, leaveOpen: true))
                 {
                     await sw.WriteLineAsync(json.AsMemory(), cts.Token).ConfigureAwait(false);
                     await sw.FlushAsync(cts.Token).ConfigureAwait(false);

@@ -1,0 +1,86 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using ALTEVEL.Core.Service.Client;
+
+namespace ALTEVEL.Tests.Part001
+{
+    public class RequestExecTests
+    {
+        [Fact]
+        public async Task CommandReturnsStdoutStderrAndExitCode()
+        {
+            var result = Assert.IsType<CommandResult>(await new CommandRequest("sh", "-c", "echo hello; echo oops >&2; exit 3").Exec());
+
+            Assert.Equal(0, result.ResultCode);
+            Assert.Equal("hello", result.Stdout!.Trim());
+            Assert.Equal("oops", result.Stderr!.Trim());
+            Assert.Equal(3, result.ExitCode);
+        }
+
+        [Fact]
+        public async Task CommandTimeoutEndsTheWait()
+        {
+            var watch = Stopwatch.StartNew();
+
+            var result = Assert.IsType<CommandResult>(await new CommandRequest("sleep", "30") { Timeout = 300 }.Exec());
+
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), $"took {watch.Elapsed}");
+            Assert.NotEqual(0, result.ExitCode);
+            Assert.Throws<ArgumentException>(() => Process.GetProcessById(result.Pid));
+        }
+
+        [Fact]
+        public async Task KillEndsTheGivenProcess()
+        {
+            using var sleeper = Process.Start("sleep", "30");
+
+            var result = await new KillRequest(sleeper.Id).Exec();
+
+            Assert.Equal("success", result.Message);
+            Assert.True(sleeper.WaitForExit(5000));
+            Assert.Equal("no_process", (await new KillRequest(sleeper.Id).Exec()).Message);
+        }
+
+        [Fact]
+        public async Task Pkcs12IsWrittenWhereOpenVpnReadsItAndRemoved()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var path = Path.Combine(dir, "keys", "100.p12");
+            try
+            {
+                Assert.Equal(0, (await new AddPkcs12Request(path, [1, 2, 3]).Exec()).ResultCode);
+                Assert.Equal([1, 2, 3], File.ReadAllBytes(path));
+
+                Assert.Equal(0, (await new RemovePkcs12Request(path).Exec()).ResultCode);
+                Assert.False(File.Exists(path));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void CAThumbprintIsReadFromPkcs12()
+        {
+            var now = DateTimeOffset.UtcNow;
+            using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256);
+            caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            using var ca = caRequest.CreateSelfSigned(now.AddDays(-1), now.AddDays(1));
+
+            using var leafKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var leafRequest = new CertificateRequest("CN=100", leafKey, HashAlgorithmName.SHA256);
+            leafRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
+            using var leafPublic = leafRequest.Create(ca, now.AddDays(-1), now.AddDays(1), [1, 2, 3, 4]);
+            using var leaf = leafPublic.CopyWithPrivateKey(leafKey);
+
+            // The client certificate comes first, as in a key's PKCS#12.
+            var pkcs12 = new X509Certificate2Collection { leaf, ca }.Export(X509ContentType.Pkcs12)!;
+
+            Assert.Equal(ca.Thumbprint, KeyStore.GetCAThumbprint(pkcs12));
+            Assert.ThrowsAny<CryptographicException>(() => KeyStore.GetCAThumbprint([1, 2, 3]));
+        }
+    }
+}
