@@ -74,7 +74,7 @@ public class DoHClientStartRequest : ActionRequest
             }
             catch (System.Security.SecurityException ex)
             {
-                _logger.Error("Failed to set registry key for Wi-Fi stability.", ex);
+                _logger.Error(ex, "Failed to set registry key for Wi-Fi stability.");
             }
         }
 

@@ -38,7 +38,7 @@ public static partial class Service
         }
         catch (Win32Exception win32Exception)
         {
-            _logger.Debug("Failed to create adapter.", win32Exception);
+            _logger.Debug(win32Exception, "Failed to create adapter.");
             throw new InvalidOperationException("Failed to create adapter.", win32Exception);
         }
     }
