@@ -14,7 +14,7 @@ namespace Tunnel;
 /// Remove needs the Windows service control manager APIs and stack-allocated spans.
 /// </summary>
 [SupportedOSPlatform("windows10.0.17763")]
-public static class Service
+public static partial class Service
 {
     private static readonly string LongName = "WireGuardTunnelService";
     private static readonly string Description = "WireGuard tunnel created by Verona Client";
@@ -38,7 +38,7 @@ public static class Service
         }
         catch (Win32Exception win32Exception)
         {
-            _logger.Debug("Failed to create adapter.", win32Exception);
+            _logger.Debug(win32Exception, "Failed to create adapter.");
             throw new InvalidOperationException("Failed to create adapter.", win32Exception);
         }
     }
