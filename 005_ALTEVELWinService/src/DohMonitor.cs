@@ -23,12 +23,12 @@ namespace ALTEVEL.Win.Service
 {
     public static class DohMonitor
     {
-        private static readonly Logger _logger;
-        private static readonly Logger _dohlogger;
+        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger _dohlogger = LogManager.GetLogger("dnsfilteringLogger");
         private static CancellationTokenSource _tokenSource = null;
-        private static readonly LookupClientOptions _options;
-        private static readonly LookupClient _client;
-        private static readonly string _serviceName;
+        private static readonly LookupClientOptions _options = new(IPAddress.Loopback);
+        private static readonly LookupClient _client = new(_options);
+        private static readonly string _serviceName = "dnscrypt-proxy";
         /// <summary>
         /// Status is written by both the polling loop and AddressChangedCallback.
         /// </summary>
@@ -118,7 +118,7 @@ namespace ALTEVEL.Win.Service
                 _dohlogger.Info("NIC monitor stopped.");
                 updateCounter = 0;
             }
-            finally { _tokenSource.Dispose(); }
+            finally { _tokenSource.Dispose(); _tokenSource = null; }
         }
 
         private static async Task CheckIsUnderAgAndSwitchDoh()

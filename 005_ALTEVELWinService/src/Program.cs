@@ -15,6 +15,10 @@ namespace ALTEVEL.Win.Service
                     Environment.Exit(1);
                 cts.Cancel();
             }
+            else if (Environment.UserInteractive)
+            {
+                new ProcessManagerService(args).TestStartupAndStop(args);
+            }
             else
             {
                 ServiceBase[] ServicesToRun;

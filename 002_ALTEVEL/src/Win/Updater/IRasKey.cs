@@ -47,7 +47,7 @@ public interface IRasKey
 
     byte[]? Pkcs12 { get; set; } 
 
-    string Thumbprint_servercert { get; }
+    string? Thumbprint_servercert { get; }
 
     /// <summary>
     /// Aoc ドメインの設定
@@ -76,16 +76,16 @@ public interface IRasKey
     /// <summary>
     /// VPN 接続の成功した日付(NOC ファイル dl を skip する場合はそもそも接続しない.)
     /// </summary>
-    IReactiveProperty<string?> PrevConnDate { get; }
+    IReactiveProperty<string> PrevConnDate { get; }
 
     /// <summary>
     /// The folder that holds this contract's files.
     /// </summary>
     DirectoryInfo Directory { get; set; }
 
-    Keypair Keypair { get; set; }
+    Keypair? Keypair { get; set; }
 
-    LboSetting LboSetting { get; set; }
+    LboSetting? LboSetting { get; set; }
 
     /// <summary>
     /// レジストリの設定を EncryptedFileProvder に登録

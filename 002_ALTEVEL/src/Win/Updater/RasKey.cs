@@ -100,7 +100,7 @@ namespace ALTEVEL.Win.Updater
         /// Setting this also recomputes Thumbprint_servercert. A certificate that cannot be read
         /// only logs a warning and leaves the previous thumbprint in place.
         /// </summary>
-        public byte[] Pkcs12 { get => _pkcs12; set
+        public byte[]? Pkcs12 { get => _pkcs12; set
             {
                 _pkcs12 = value;
                 try
@@ -318,6 +318,7 @@ namespace ALTEVEL.Win.Updater
             var (id, desc, _, type, uuid) = nvraskey.RasProperty;
             var key = new RasKey()
             {
+                Directory = new DirectoryInfo(Path.Combine(dataPath.KeyDir.FullName, id)),
                 RasSeq = new(id),
                 RasDesc = desc,
                 ras_type = type,
