@@ -17,7 +17,15 @@ namespace ALTEVEL.Win.Service
             }
             else if (Environment.UserInteractive)
             {
-                new ProcessManagerService(args).TestStartupAndStop(args);
+                try
+                {
+                    new ProcessManagerService(args).TestStartupAndStop(args);
+                }
+                catch (Exception e)
+                {
+                    // ServiceBase itself is Windows only (PlatformNotSupportedException elsewhere).
+                    NLog.LogManager.GetCurrentClassLogger().Error(e, "Debug mode could not start.");
+                }
             }
             else
             {
