@@ -1,11 +1,11 @@
-using ALTEVEL.Core.Models.Entity;
 using ALTEVEL.Win.Updater;
 
 namespace ALTEVEL.Core.Models.Domain.Entity
 {
     /// <summary>
     /// A ".dohkey" file (DNS フィルタの鍵): a key zip like a RAS key, whose config holds tenant_name,
-    /// doh_id, doh_uuid, system-noc and, when issued for a contract, owner_seq.
+    /// doh_id, doh_uuid, system_noc_address, system_noc_p_port and, when issued for a contract,
+    /// owner_seq.
     /// </summary>
     public class DohKey
     {
@@ -19,16 +19,14 @@ namespace ALTEVEL.Core.Models.Domain.Entity
         public static DohKey LoadFromZipFile(string path)
         {
             var dict = RasConfig.ParseKConfigText(RasKey.ReadZipConfigText(new FileInfo(path)));
-            var systemNoc = new SystemNocSetting();
-            systemNoc.Parse(dict["system-noc"]);
             return new DohKey()
             {
                 TenantName = dict["tenant_name"],
                 DohId = int.Parse(dict["doh_id"]),
                 DohUuid = dict["doh_uuid"],
                 OwnerSeq = dict.GetValueOrDefault("owner_seq"),
-                SystemNocAddress = systemNoc.Address,
-                SystemNocPrimaryPort = systemNoc.PrimaryPort,
+                SystemNocAddress = dict["system_noc_address"],
+                SystemNocPrimaryPort = int.Parse(dict["system_noc_p_port"]),
             };
         }
     }
