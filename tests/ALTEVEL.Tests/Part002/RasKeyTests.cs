@@ -49,6 +49,7 @@ namespace ALTEVEL.Tests.Part002
             Assert.Equal(9443, loaded.GetNoclist(true)!.Port);
             Assert.Equal("user", loaded.ClientNocVerUser);
             Assert.Equal(key.Thumbprint_servercert, loaded.Thumbprint_servercert);
+            Assert.Equal(key.Keypair!.Public, loaded.Keypair?.Public);
 
             Assert.True(setting.Remove(1001));
             Assert.Empty(setting.RasKeys);

@@ -327,6 +327,7 @@ namespace ALTEVEL.Win.Updater
 
                 noc_ver = nvraskey.Noc.Ver,
                 NocName = nvraskey.Noc.Name,
+                Keypair = Keypair.Generate(),
             };
             (key.ClientNocVerPath, key.ClientNocVerUser, key.ClientNocVerPass) = nvraskey.ClientNocVer;
 

@@ -12,9 +12,5 @@ namespace ALTEVEL.Core.Models.Entity
             var uri = new Uri(str.Contains("://") ? str : "https://" + str);
             return new NocListUri(uri.Host, uri.Port, uri.AbsolutePath);
         }
-
-        public Uri Uri => new UriBuilder(Uri.UriSchemeHttps, Host, Port, Path).Uri;
-
-        public override string ToString() => $"{Host}:{Port}{Path}";
     }
 }
