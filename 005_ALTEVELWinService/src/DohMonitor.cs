@@ -38,7 +38,7 @@ namespace ALTEVEL.Win.Service
         /// This remembers whether a listed VPN adapter was up at the last address-change event.
         /// </summary>
         private static bool _hasVpnStatusChanged = false;
-        private static string _productUuid = string.Empty;
+        private static string _productUuid = Utils.GetProductUuid();
 
         public static async Task CheckDohStatusAsync()
         {
