@@ -1,0 +1,14 @@
+namespace ALTEVEL.Core.Enums
+{
+    /// <summary>
+    /// 接続に使うトンネルの種類。Auto は WireGuard, IKEv2, OpenVpn, OpenVpnTun の順に試す。
+    /// </summary>
+    public enum VpnType
+    {
+        Auto,
+        WireGuard,
+        IKEv2,
+        OpenVpn,
+        OpenVpnTun,
+    }
+}
