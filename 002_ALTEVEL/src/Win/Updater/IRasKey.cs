@@ -23,6 +23,7 @@ public interface IRasKey
     RasSequence RasSeq { get; }
 
     string RasDesc { get; }
+    RasKeyCore KeyCore { get; }
     string NocName { get; }
 
     string ClientNocVerPass { get; }

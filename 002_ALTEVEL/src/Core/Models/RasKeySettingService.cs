@@ -1,0 +1,195 @@
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using ALTEVEL.Core.Enums;
+using ALTEVEL.Core.Models.Domain;
+using ALTEVEL.Core.Models.Entity;
+using ALTEVEL.Core.Models.Infrastructure;
+using ALTEVEL.Core.Properties;
+using ALTEVEL.Core.Service.Client;
+using ALTEVEL.Win.Updater;
+using NLog;
+using Reactive.Bindings;
+
+namespace ALTEVEL.Core.Models
+{
+    /// <summary>
+    /// The key settings screen: adding a key from a ".nvraskey" file and its secret, and removing
+    /// keys. RasKeyViewInfoList follows RasKeySetting.RasKeys.
+    /// </summary>
+    public class RasKeySettingService
+    {
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private readonly RasKeySetting rasKeySetting;
+        private readonly IDataPath dataPath;
+        private readonly NotifyService notify;
+        private readonly VpnConnection vpn;
+        private readonly ReactivePropertySlim<RasKeyCore?> preInitKey = new();
+        private readonly ReactivePropertySlim<bool> isInitKeySuccess = new(false);
+        private NvRasKey? preInitNvRasKey;
+        private FileInfo? preInitKeyFile;
+
+        public ObservableCollection<RasKeyViewInfo> RasKeyViewInfoList { get; } = new();
+
+        /// <summary>
+        /// The key read by LoadRasKeyFile, waiting for its secret.
+        /// </summary>
+        public ReadOnlyReactivePropertySlim<RasKeyCore?> PreInitKey { get; }
+        public ReadOnlyReactivePropertySlim<bool> IsInitKeySuccess { get; }
+        public IObservable<ProcRecievedEventArgs?> LocalProc { get; }
+
+        public RasKeySettingService(RasKeySetting rasKeySetting, IDataPath dataPath, NotifyService notify, VpnConnection vpn, LocalProcServer localProcServer)
+        {
+            this.rasKeySetting = rasKeySetting;
+            this.dataPath = dataPath;
+            this.notify = notify;
+            this.vpn = vpn;
+            PreInitKey = preInitKey.ToReadOnlyReactivePropertySlim();
+            IsInitKeySuccess = isInitKeySuccess.ToReadOnlyReactivePropertySlim();
+            LocalProc = localProcServer.Received;
+
+            foreach (var key in rasKeySetting.RasKeys)
+            {
+                RasKeyViewInfoList.Add(ToViewInfo(key));
+            }
+            rasKeySetting.RasKeys.CollectionChanged += OnRasKeysChanged;
+        }
+
+        private static RasKeyViewInfo ToViewInfo(IRasKey key) => new(key.RasSeq, key.RasDesc);
+
+        private void OnRasKeysChanged(object? sender, NotifyCollectionChangedEventArgs e)
+        {
+            switch (e.Action)
+            {
+                case NotifyCollectionChangedAction.Add:
+                    RasKeyViewInfoList.Insert(e.NewStartingIndex, ToViewInfo((IRasKey)e.NewItems![0]!));
+                    break;
+                case NotifyCollectionChangedAction.Remove:
+                    RasKeyViewInfoList.RemoveAt(e.OldStartingIndex);
+                    break;
+                case NotifyCollectionChangedAction.Replace:
+                    RasKeyViewInfoList[e.NewStartingIndex] = ToViewInfo((IRasKey)e.NewItems![0]!);
+                    break;
+                default:
+                    RasKeyViewInfoList.Clear();
+                    foreach (var key in rasKeySetting.RasKeys)
+                    {
+                        RasKeyViewInfoList.Add(ToViewInfo(key));
+                    }
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Reads a ".nvraskey" file into PreInitKey. A file that is no key is refused with a notice.
+        /// </summary>
+        public bool LoadRasKeyFile(FileInfo file)
+        {
+            try
+            {
+                var nvRasKey = NvRasKey.ReadFile(file);
+                var (id, desc, ownerId, _, uuid) = nvRasKey.RasProperty;
+                var (path, user, pass) = nvRasKey.ClientNocVer;
+                var nocs = nvRasKey.SwitchNoc.Nocs.Select(x => new NocListUri(x.Host, x.Port, x.Path)).ToArray();
+                preInitNvRasKey = nvRasKey;
+                preInitKeyFile = file;
+                preInitKey.Value = new RasKeyCore(new RasSequence(id), desc, uuid, ownerId, path, user, pass, nocs);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "LoadRasKeyFile failed. file:{0}", file.FullName);
+                preInitKey.Value = null;
+                notify.NotifyError(Resources.err_invalid_raskey_file);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Sends the init request of PreInitKey with the secret to its system NOC (primary port,
+        /// then secondary) and installs the key from the reply. IsInitKeySuccess tells the outcome;
+        /// a failure is told to the user.
+        /// </summary>
+        public async Task InitRasKeyAsync(string secret)
+        {
+            isInitKeySuccess.Value = false;
+            var core = preInitKey.Value;
+            var nvRasKey = preInitNvRasKey;
+            if (core is null || nvRasKey is null)
+            {
+                return;
+            }
+            var (host, port, secondaryPort) = nvRasKey.SystemNoc;
+            var body = $"proc=init,ras_seq={core.RasSequence},ras_uuid={core.RasUuid},secret={Uri.EscapeDataString(secret)}";
+            var ports = secondaryPort == -1 ? new[] { port } : new[] { port, secondaryPort };
+            Exception? lastError = null;
+            for (var i = 0; i < ports.Length; i++)
+            {
+                try
+                {
+                    var reply = await NocRequest.PostAsync(host, ports[i], body).ConfigureAwait(false);
+                    if (reply.HasError)
+                    {
+                        await notify.NotifyErrorAsync(reply.NocMessage.Length > 0 ? reply.NocMessage : Resources.err_raskey_init_failed);
+                        return;
+                    }
+                    InstallInitReply(reply, secret, i == 1);
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn(ex, "RasKey init request failed. host:{0} port:{1}", host, ports[i]);
+                    lastError = ex;
+                }
+            }
+            await notify.NotifyErrorAsync(Resources.err_raskey_init_failed + Environment.NewLine + lastError?.Message);
+        }
+
+        /// <summary>
+        /// Builds the key of PreInitKey from a successful init reply ("con_hash", "cert_key"),
+        /// writes it to its key folder and adds it to RasKeySetting. secondary tells which system NOC
+        /// port answered.
+        /// </summary>
+        public void InstallInitReply(NocResponse reply, string secret, bool secondary)
+        {
+            var core = preInitKey.Value ?? throw new InvalidOperationException("No key file is loaded.");
+            var (host, port, secondaryPort) = preInitNvRasKey!.SystemNoc;
+            var directory = new DirectoryInfo(Path.Combine(dataPath.KeyDir.FullName, core.RasSequence.ToString()));
+            var key = RasKey.FromRasKeyCore(core, new SystemNocInfo(host, port, secondaryPort), secret, reply.Data, directory);
+            key.SystemNoc.Success(secondary);
+            rasKeySetting.Add(key, preInitKeyFile!);
+            isInitKeySuccess.Value = true;
+        }
+
+        /// <summary>
+        /// Removes an installed key: disconnects first when it is the connected one, asks the
+        /// service to remove its certificates and PKCS#12, then deletes its folder and list entry.
+        /// </summary>
+        public async Task RemoveRasKey(RasSequence seq)
+        {
+            if (vpn.Status.Value.ConnectingOrConnected() && vpn.ConnectedRasSeq == seq)
+            {
+                await vpn.DisconnectAsync();
+            }
+            await Task.WhenAll(
+                RequestQuietlyAsync(new RemovePrivateCertsRequest(seq.ToString())),
+                RequestQuietlyAsync(new RemovePkcs12Request(vpn.GetPkcs12Path(seq))));
+            rasKeySetting.Remove(seq);
+        }
+
+        private static async Task RequestQuietlyAsync(ActionRequest request)
+        {
+            try
+            {
+                var result = await request.RequestAsync<ActionResult>().ConfigureAwait(false);
+                if (result.ResultCode != 0)
+                {
+                    logger.Warn("Request failed. request:{0} message:{1}", request.Action, result.Message);
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "Request failed. request:{0}", request.Action);
+            }
+        }
+    }
+}
