@@ -1,0 +1,7 @@
+namespace ALTEVEL.Core.Models
+{
+    /// <summary>
+    /// The result of one diagnostic check: passed or not, and a text for the user.
+    /// </summary>
+    public record DiagResult(bool IsSuccess, string Message);
+}
