@@ -1,11 +1,13 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Domain;
 using ALTEVEL.Core.Models.Domain.Entity;
 using ALTEVEL.Core.Models.Entity;
 using ALTEVEL.Core.Models.Entity.Response;
 using ALTEVEL.Core.Models.Infrastructure;
+using ALTEVEL.Tests.Part002;
 using ALTEVEL.Win.Updater;
 
 namespace ALTEVEL.Tests.Portal
@@ -13,7 +15,7 @@ namespace ALTEVEL.Tests.Portal
     public class ClientPolicyTests : IDisposable
     {
         private readonly PortalServer portal = new();
-        private readonly TestDataPath dataPath = new();
+        private readonly TempDataPath dataPath = new();
         private readonly AocUserHttpClient client;
 
         public ClientPolicyTests()
@@ -21,9 +23,13 @@ namespace ALTEVEL.Tests.Portal
             client = new AocUserHttpClient(portal.Setting(dataPath));
         }
 
-        public void Dispose() => portal.Dispose();
+        public void Dispose()
+        {
+            portal.Dispose();
+            dataPath.Dispose();
+        }
 
-        internal static IRasKey MakeKey(TestDataPath dataPath, string seq) => RasKey.FromRasKeyCore(
+        internal static IRasKey MakeKey(IDataPath dataPath, string seq) => RasKey.FromRasKeyCore(
             new RasKeyCore(new RasSequence(seq), "desc", Guid.NewGuid().ToString(), "owner", "path", "user", "pass", Array.Empty<NocListUri>()),
             new SystemNocInfo("127.0.0.1", 443, -1), "secret",
             new Dictionary<string, string> { ["con_hash"] = "hash", ["cert_key"] = Convert.ToBase64String(new byte[] { 1, 2, 3 }) },

@@ -29,9 +29,9 @@ namespace ALTEVEL.Tests.Portal
             _ = Task.Run(LoopAsync);
         }
 
-        public AocSetting Setting(TestDataPath dataPath)
+        public AocSetting Setting(IDataPath dataPath)
         {
-            var path = Path.Combine(dataPath.Root, AocSetting.FileName);
+            var path = Path.Combine(dataPath.UserDataDir.FullName, AocSetting.FileName);
             File.WriteAllText(path, $"{{\"base_address\": \"{BaseAddress}\"}}");
             return AocSetting.Load(path);
         }
@@ -64,19 +64,5 @@ namespace ALTEVEL.Tests.Portal
             listener.Stop();
             listener.Close();
         }
-    }
-
-    /// <summary>
-    /// The client's folders under a fresh temporary folder.
-    /// </summary>
-    public sealed class TestDataPath : IDataPath
-    {
-        public string Root { get; } = Directory.CreateTempSubdirectory("altevel").FullName;
-        public string LogDirPath => Path.Combine(Root, "user", "logs");
-        public DirectoryInfo UserDataDir => new(Path.Combine(Root, "user"));
-        public DirectoryInfo AppDataDir => new(Path.Combine(Root, "app"));
-        public string TempPath => Path.Combine(Root, "tmp");
-        public string DbPath => Path.Combine(Root, "user", "history.db");
-        public DirectoryInfo KeyDir => new(Path.Combine(Root, "user", "keys"));
     }
 }

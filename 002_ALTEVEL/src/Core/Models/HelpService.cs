@@ -19,12 +19,12 @@ namespace ALTEVEL.Core.Models
 
         public ReactivePropertySlim<bool> ShouldReconnectWithLogin { get; }
 
-        public HelpService(UserSetting setting, LogArchiver archiver, VpnConnection vpn)
+        public HelpService(UserSetting setting, LogArchiver archiver)
         {
             this.archiver = archiver;
             ContainsSystemLogs = setting.ContainsSystemLogs;
             ContainsSystemInfo = setting.ContainsSystemInfo;
-            ShouldReconnectWithLogin = vpn.ShouldReconnectWithLogin;
+            ShouldReconnectWithLogin = new(false);
         }
 
         public async Task SaveLogsAsync(string folder)
