@@ -170,9 +170,8 @@ namespace ALTEVEL.Core.Models
             {
                 await vpn.DisconnectAsync();
             }
-            await Task.WhenAll(
-                RequestQuietlyAsync(new RemovePrivateCertsRequest(seq.ToString())),
-                RequestQuietlyAsync(new RemovePkcs12Request(vpn.GetPkcs12Path(seq))));
+            await RequestQuietlyAsync(new RemovePrivateCertsRequest(seq.ToString()));
+            await RequestQuietlyAsync(new RemovePkcs12Request(vpn.GetPkcs12Path(seq)));
             rasKeySetting.Remove(seq);
         }
 
