@@ -38,6 +38,10 @@ namespace ALTEVEL.Core.Models.Domain
         private IRasKey? connectedKey;
         private VpnType? tunnelType;
         private int ovpnPid = -1;
+        /// <summary>
+        /// Counts disconnects, so that a connect running meanwhile gives up.
+        /// </summary>
+        private int attempt;
 
         public ReadOnlyReactivePropertySlim<ConnectionStatus> Status { get; }
         public ReadOnlyReactivePropertySlim<NocErrorCode> NocErrorCode { get; }
@@ -96,6 +100,7 @@ namespace ALTEVEL.Core.Models.Domain
 
         private async Task<bool> ConnectCoreAsync(IRasKey key, bool reconnect)
         {
+            var myAttempt = attempt;
             if (!reconnect)
             {
                 status.Value = ConnectionStatus.Checking;
@@ -109,10 +114,13 @@ namespace ALTEVEL.Core.Models.Domain
             catch (Exception ex)
             {
                 logger.Warn(ex, "NOC request failed.");
-                Fail(key, Resources.err_noc_unreachable, ex.Message);
+                if (myAttempt == attempt)
+                {
+                    Fail(key, Resources.err_noc_unreachable, ex.Message);
+                }
                 return false;
             }
-            if (!ApplyNocReply(key, reply))
+            if (myAttempt != attempt || !ApplyNocReply(key, reply))
             {
                 return false;
             }
@@ -120,7 +128,7 @@ namespace ALTEVEL.Core.Models.Domain
             var lastError = string.Empty;
             foreach (var type in TunnelOrder(setting.VpnType.Value))
             {
-                if (isDisconnecting.Value)
+                if (myAttempt != attempt)
                 {
                     return false;
                 }
@@ -131,6 +139,11 @@ namespace ALTEVEL.Core.Models.Domain
                 try
                 {
                     await OpenTunnelAsync(type, key, reply).ConfigureAwait(false);
+                    if (myAttempt != attempt)
+                    {
+                        await CloseTunnelAsync(type, key).ConfigureAwait(false);
+                        return false;
+                    }
                     connectedKey = key;
                     tunnelType = type;
                     status.Value = ConnectionStatus.Connected;
@@ -144,7 +157,10 @@ namespace ALTEVEL.Core.Models.Domain
                     await CloseTunnelAsync(type, key).ConfigureAwait(false);
                 }
             }
-            Fail(key, Resources.err_connect_failed, lastError);
+            if (myAttempt == attempt)
+            {
+                Fail(key, Resources.err_connect_failed, lastError);
+            }
             return false;
         }
 
@@ -507,7 +523,12 @@ namespace ALTEVEL.Core.Models.Domain
         /// </summary>
         public async Task DisconnectAsync(bool manual = true)
         {
+            if (!status.Value.ConnectingOrConnected() && tunnelType is null)
+            {
+                return;
+            }
             var key = connectedKey ?? rasKeySetting.SelectedRasKey.Value;
+            Interlocked.Increment(ref attempt);
             isDisconnecting.Value = true;
             isManualDisconnecting.Value = manual && !IsOptionApplying;
             try
