@@ -1,4 +1,6 @@
+using System.Reactive.Linq;
 using ALTEVEL.Core.Enums;
+using ALTEVEL.Core.Models.Domain;
 using ALTEVEL.Core.Service.Client;
 using NLog;
 using Reactive.Bindings;
@@ -17,14 +19,19 @@ namespace ALTEVEL.Core.Models
 
         public ReactivePropertySlim<bool> ContainsSystemInfo { get; }
 
+        /// <summary>
+        /// Set when a connect is refused for want of a login; the help screen resets it.
+        /// </summary>
         public ReactivePropertySlim<bool> ShouldReconnectWithLogin { get; }
 
-        public HelpService(UserSetting setting, LogArchiver archiver)
+        public HelpService(UserSetting setting, LogArchiver archiver, VpnConnection vpn)
         {
             this.archiver = archiver;
             ContainsSystemLogs = setting.ContainsSystemLogs;
             ContainsSystemInfo = setting.ContainsSystemInfo;
             ShouldReconnectWithLogin = new(false);
+            // A connect refused by the NOC for want of a login.
+            vpn.NocErrorCode.Where(x => x == NocErrorCode.Auth).Subscribe(_ => ShouldReconnectWithLogin.Value = true);
         }
 
         public async Task SaveLogsAsync(string folder)

@@ -1,6 +1,8 @@
 using System.Collections.ObjectModel;
+using System.Reactive.Linq;
 using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models.Domain;
+using ALTEVEL.Core.Models.Domain.Entity;
 using ALTEVEL.Core.Models.Entity;
 using Reactive.Bindings;
 
@@ -15,8 +17,13 @@ namespace ALTEVEL.Core.Models
         private readonly UserSetting setting;
         private readonly PasswordSettingService passwordSetting;
         private readonly RasKeySettingService rasKeySettingService;
+        private readonly DnsFilterSettingService dnsFilter;
 
-        public ReadOnlyReactivePropertySlim<ConnectionStatus> Status => vpn.Status;
+        /// <summary>
+        /// The connection's status; under the AG, while not connecting or connected,
+        /// AgFilteringReady.
+        /// </summary>
+        public ReadOnlyReactivePropertySlim<ConnectionStatus> Status { get; }
         public ReactivePropertySlim<RasSequence> SelectedRasSeq { get; }
         public ObservableCollection<RasKeyViewInfo> RasKeys => rasKeySettingService.RasKeyViewInfoList;
         public IObservable<bool> IsDisconnecting => vpn.IsDisconnecting;
@@ -25,14 +32,25 @@ namespace ALTEVEL.Core.Models
         public ReadOnlyReactivePropertySlim<bool> UsePassword => setting.UsePassword;
         public ReadOnlyReactivePropertySlim<bool> IsPasswordValid => passwordSetting.IsPasswordValid;
         public ReadOnlyReactivePropertySlim<NocErrorCode> NocErrorCode => vpn.NocErrorCode;
+        public ReadOnlyReactivePropertySlim<DohStatus> DnsFilteringStatus => dnsFilter.DnsFilteringStatus;
+        public ReadOnlyReactivePropertySlim<bool> IsUnderAg => dnsFilter.IsUnderAg;
+        public ReadOnlyReactivePropertySlim<bool> IsUnderAgFromDnsFilter => dnsFilter.IsUnderAg;
+        public IObservable<string> DohErrorMessage => dnsFilter.DohErrorMessage;
+        public IObservable<string> AgIp => dnsFilter.AgIp;
+        public IObservable<bool> IsExcludedGlobalIpFromForcedVpn { get; }
 
-        public HomeService(VpnConnection vpn, RasKeySetting rasKeySetting, UserSetting setting, PasswordSettingService passwordSetting, RasKeySettingService rasKeySettingService)
+        public HomeService(VpnConnection vpn, RasKeySetting rasKeySetting, UserSetting setting, PasswordSettingService passwordSetting, RasKeySettingService rasKeySettingService, DnsFilterSettingService dnsFilter, ObservablePolicyStatus policyStatus)
         {
             this.vpn = vpn;
             this.setting = setting;
             this.passwordSetting = passwordSetting;
             this.rasKeySettingService = rasKeySettingService;
+            this.dnsFilter = dnsFilter;
             SelectedRasSeq = rasKeySetting.SelectedRasSeq;
+            Status = vpn.Status
+                .CombineLatest(dnsFilter.IsUnderAg, (status, underAg) => underAg && !status.ConnectingOrConnected() ? ConnectionStatus.AgFilteringReady : status)
+                .ToReadOnlyReactivePropertySlim(vpn.Status.Value);
+            IsExcludedGlobalIpFromForcedVpn = policyStatus.IsExcludedGlobalIpFromForcedVpn;
         }
 
         /// <summary>
@@ -61,6 +79,11 @@ namespace ALTEVEL.Core.Models
         public Task SaveOptionSetting()
         {
             return setting.SaveOptionSetting();
+        }
+
+        public Task FixDnsFilteringErrorAsync(DohStatus status)
+        {
+            return dnsFilter.FixDnsFilteringErrorAsync(status);
         }
 
         public Task ValidatePasswordAsync(string? password)

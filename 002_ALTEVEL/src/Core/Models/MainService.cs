@@ -1,6 +1,7 @@
 using System.Reactive.Linq;
 using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models.Domain;
+using ALTEVEL.Core.Models.Domain.Entity;
 using ALTEVEL.Win.Updater;
 using Reactive.Bindings;
 
@@ -33,8 +34,14 @@ namespace ALTEVEL.Core.Models
         /// The last command-line word handed to this client.
         /// </summary>
         public ReadOnlyReactivePropertySlim<ProcRecievedEventArgs?> CLIProc { get; }
+        public ReadOnlyReactivePropertySlim<DohStatus> DnsFilteringStatus { get; }
+        public ReadOnlyReactivePropertySlim<bool> IsAppliedDnsFiltering { get; }
+        public IObservable<bool> HasAnyDnsFilteringData { get; }
+        public ReadOnlyReactivePropertySlim<bool> IsUnderAg { get; }
+        public ReadOnlyReactivePropertySlim<bool> UseForceVpn { get; }
+        public IObservable<bool> IsExcludedGlobalIpFromForcedVpn { get; }
 
-        public MainService(VpnConnection vpn, RasKeySetting rasKeySetting, UserSetting setting, PasswordSettingService passwordSetting, LocalProcServer localProcServer)
+        public MainService(VpnConnection vpn, RasKeySetting rasKeySetting, UserSetting setting, PasswordSettingService passwordSetting, LocalProcServer localProcServer, DnsFilterSettingService dnsFilter, ObservablePolicyStatus policyStatus)
         {
             this.vpn = vpn;
             SelectedRasKey = rasKeySetting.SelectedRasKey;
@@ -44,6 +51,14 @@ namespace ALTEVEL.Core.Models
             IsAutoConnect = setting.IsAutoConnect;
             IsVisibleOnTaskbar = setting.IsVisibleOnTaskbar;
             CLIProc = localProcServer.Received.Select(x => (ProcRecievedEventArgs?)x).ToReadOnlyReactivePropertySlim();
+            DnsFilteringStatus = dnsFilter.DnsFilteringStatus;
+            IsAppliedDnsFiltering = dnsFilter.IsAppliedDnsFiltering;
+            HasAnyDnsFilteringData = dnsFilter.HasAnyDnsFilteringData;
+            IsUnderAg = dnsFilter.IsUnderAg;
+            UseForceVpn = policyStatus.UseForceVpn;
+            IsExcludedGlobalIpFromForcedVpn = policyStatus.IsExcludedGlobalIpFromForcedVpn;
+            // The DNS filter status is watched from the start of the client.
+            _ = dnsFilter.StartDohStatusMonitoringAsync();
         }
 
         public Task ConnectAsync()

@@ -1,8 +1,10 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.Net;
 using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models.Domain;
 using ALTEVEL.Core.Models.Entity;
+using ALTEVEL.Core.Models.Entity.Response;
 using ALTEVEL.Core.Models.Infrastructure;
 using ALTEVEL.Core.Properties;
 using ALTEVEL.Core.Service.Client;
@@ -23,6 +25,10 @@ namespace ALTEVEL.Core.Models
         private readonly IDataPath dataPath;
         private readonly NotifyService notify;
         private readonly VpnConnection vpn;
+        private readonly AocUserHttpClient client;
+        private readonly ReactivePropertySlim<RaskeyApplicationStatus> applicationStatus = new(RaskeyApplicationStatus.None);
+        private readonly ReactivePropertySlim<string> statusMessage = new(string.Empty);
+        private List<RasKeyResponse> aocKeys = new();
         private readonly ReactivePropertySlim<RasKeyCore?> preInitKey = new();
         private readonly ReactivePropertySlim<bool> isInitKeySuccess = new(false);
         private NvRasKey? preInitNvRasKey;
@@ -37,12 +43,21 @@ namespace ALTEVEL.Core.Models
         public ReadOnlyReactivePropertySlim<bool> IsInitKeySuccess { get; }
         public IObservable<ProcRecievedEventArgs?> LocalProc { get; }
 
-        public RasKeySettingService(RasKeySetting rasKeySetting, IDataPath dataPath, NotifyService notify, VpnConnection vpn, LocalProcServer localProcServer)
+        /// <summary>
+        /// The state of the user's keys at the portal, as the last check or install found it.
+        /// </summary>
+        public ReadOnlyReactivePropertySlim<RaskeyApplicationStatus> ApplicationStatus { get; }
+        public ReadOnlyReactivePropertySlim<string> StatusMessage { get; }
+
+        public RasKeySettingService(RasKeySetting rasKeySetting, IDataPath dataPath, NotifyService notify, VpnConnection vpn, LocalProcServer localProcServer, AocUserHttpClient client)
         {
             this.rasKeySetting = rasKeySetting;
             this.dataPath = dataPath;
             this.notify = notify;
             this.vpn = vpn;
+            this.client = client;
+            ApplicationStatus = applicationStatus.ToReadOnlyReactivePropertySlim();
+            StatusMessage = statusMessage.ToReadOnlyReactivePropertySlim();
             PreInitKey = preInitKey.ToReadOnlyReactivePropertySlim();
             IsInitKeySuccess = isInitKeySuccess.ToReadOnlyReactivePropertySlim();
             LocalProc = localProcServer.Received;
@@ -174,6 +189,91 @@ namespace ALTEVEL.Core.Models
                 RequestQuietlyAsync(new RemovePrivateCertsRequest(seq.ToString())),
                 RequestQuietlyAsync(new RemovePkcs12Request(vpn.GetPkcs12Path(seq))));
             rasKeySetting.Remove(seq);
+        }
+
+        /// <summary>
+        /// A key the portal offered at the last check is installed here.
+        /// </summary>
+        public bool IsInstalledRaskeyFromAocExists()
+        {
+            return aocKeys.Any(x => rasKeySetting.RasKeys.Any(k => k.RasSeq.ToString() == x.RasSeq));
+        }
+
+        /// <summary>
+        /// Asks the portal for the user's keys. With reload they are only checked: NotApplied when
+        /// there are none, else Applied with NotInstalled or Installed. Otherwise each is installed
+        /// like a key file with its secret, Complete when all were. A 401 is reported as AuthError
+        /// and reaches the caller.
+        /// </summary>
+        public async Task InstallRasykeFromAocAsync(bool reload)
+        {
+            try
+            {
+                aocKeys = await client.GetRasKeysAsync();
+            }
+            catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
+            {
+                SetStatus(RaskeyApplicationStatus.AuthError, ex.Message);
+                throw;
+            }
+            catch (HttpRequestException ex) when (ex.StatusCode is not null)
+            {
+                SetStatus(RaskeyApplicationStatus.ServerError, ex.Message);
+                return;
+            }
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "Portal keys could not be read.");
+                SetStatus(RaskeyApplicationStatus.NetworkError, ex.Message);
+                return;
+            }
+
+            if (aocKeys.Count == 0)
+            {
+                SetStatus(RaskeyApplicationStatus.NotApplied, string.Empty);
+                return;
+            }
+            if (reload)
+            {
+                var missing = aocKeys.Count(x => !rasKeySetting.RasKeys.Any(k => k.RasSeq.ToString() == x.RasSeq));
+                SetStatus(RaskeyApplicationStatus.Applied | (missing > 0 ? RaskeyApplicationStatus.NotInstalled : RaskeyApplicationStatus.Installed), string.Empty);
+                return;
+            }
+
+            Directory.CreateDirectory(dataPath.TempPath);
+            foreach (var aocKey in aocKeys)
+            {
+                var file = new FileInfo(Path.Combine(dataPath.TempPath, aocKey.RasSeq + ".nvraskey"));
+                try
+                {
+                    await File.WriteAllBytesAsync(file.FullName, Convert.FromBase64String(aocKey.Key));
+                    if (LoadRasKeyFile(file))
+                    {
+                        await InitRasKeyAsync(aocKey.Secret);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn(ex, "Portal key could not be installed. seq:{0}", aocKey.RasSeq);
+                }
+                finally
+                {
+                    file.Delete();
+                }
+                if (!isInitKeySuccess.Value)
+                {
+                    SetStatus(RaskeyApplicationStatus.Applied | RaskeyApplicationStatus.NotInstalled | RaskeyApplicationStatus.ServerError, aocKey.RasSeq);
+                    return;
+                }
+            }
+            SetStatus(RaskeyApplicationStatus.Complete, string.Join(", ", aocKeys.Select(x => x.RasSeq)));
+        }
+
+        private void SetStatus(RaskeyApplicationStatus status, string message)
+        {
+            logger.Info("Portal key status:{0} {1}", status, message);
+            statusMessage.Value = message;
+            applicationStatus.Value = status;
         }
 
         private static async Task RequestQuietlyAsync(ActionRequest request)
