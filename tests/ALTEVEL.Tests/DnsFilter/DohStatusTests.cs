@@ -106,7 +106,11 @@ namespace ALTEVEL.Tests.DnsFilter
         public string PlatformName => "Test";
         public string OsName => "Test";
         public string OsVersion => "1";
-        public Task<string?> OpenUrlByEmbeddedBrowserAsync(string startUrl, string endUrl) => Task.FromResult<string?>(null);
+        /// <summary>
+        /// Stands for the embedded browser: the end address it reaches, given the start and end.
+        /// </summary>
+        public Func<string, string, string?> Browser { get; set; } = (_, _) => null;
+        public Task<string?> OpenUrlByEmbeddedBrowserAsync(string startUrl, string endUrl) => Task.FromResult(Browser(startUrl, endUrl));
         public string? GetBrowserWarning() => null;
     }
 }
