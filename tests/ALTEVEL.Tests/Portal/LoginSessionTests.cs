@@ -17,7 +17,7 @@ namespace ALTEVEL.Tests.Portal
             var platform = new TestPlatform();
             portal.Handler = (request, body) => request.Url!.AbsolutePath switch
             {
-                "/api/token" when body.Contains("\"c1\"") || body.Contains("\"r1\"") => (200, "{\"access_token\":\"a1\",\"refresh_token\":\"r1\"}"),
+                "/api/token" when body.Contains("\"c1\"") || body.Contains("\"refresh-token\"") => (200, "{\"access_token\":\"a1\",\"refresh_token\":\"refresh-token\"}"),
                 "/api/user" when request.Headers["Authorization"] == "Bearer a1" => (200, "{\"name\":\"Taro\",\"email\":\"taro@example.com\"}"),
                 _ => (400, ""),
             };
@@ -36,7 +36,7 @@ namespace ALTEVEL.Tests.Portal
             Assert.True(session.IsLogin.Value);
             Assert.Equal("Taro", name);
             // The refresh token is kept encrypted.
-            Assert.DoesNotContain("r1", File.ReadAllText(Path.Combine(data.UserDataDir.FullName, "session.dat")));
+            Assert.DoesNotContain("refresh-token", File.ReadAllText(Path.Combine(data.UserDataDir.FullName, "session.dat")));
 
             platform.Browser = (_, _) => throw new InvalidOperationException("no browser on a new start");
             var next = new LoginSession(platform, new AocUserHttpClient(setting), data);
