@@ -58,7 +58,7 @@ namespace ALTEVEL.Win.Client.ViewModels {
             HasValidProxyHost = service.ProxySettings.Select(x => !string.IsNullOrEmpty(x.Host)).ToReactiveProperty(!string.IsNullOrEmpty(service.ProxySettings.Value.Host)).AddTo(Disposable);
             // Proxy options are offered only when a host is configured and policy leaves the proxy
             // toggle unlocked.
-            IsProxySettingAvailable = new[] { HasValidProxyHost, CanChangeUseProxy }.CombineLatestValuesAreAllTrue().ObserveOnUIDispatcher();
+            IsProxySettingAvailable = new IObservable<bool>[] { HasValidProxyHost, CanChangeUseProxy }.CombineLatestValuesAreAllTrue().ObserveOnUIDispatcher();
             VpnTypeWireGuardCommand = new AsyncReactiveCommand<bool?>().AddTo(Disposable);
             VpnTypeWireGuardCommand.Subscribe(async _ => VpnType.Value = ALTEVEL.Core.Enums.VpnType.WireGuard).AddTo(Disposable);
             VpnTypeIkev2Command = new AsyncReactiveCommand<bool?>().AddTo(Disposable);

@@ -76,7 +76,7 @@ namespace ALTEVEL.Win.Client.ViewModels
             IsButtonEnabled = new ReactiveProperty<bool>().AddTo(Disposable);
             ButtonColor = new ReactiveProperty<Brush>().AddTo(Disposable);
             IsButtonEnabled.Value = true;
-            SelectedRasSeq = service.SelectedRasSeq;
+            SelectedRasSeq = service.SelectedRasSeq.ToReadOnlyReactivePropertySlim();
             IsDisconnecting = service.IsDisconnecting.ObserveOnUIDispatcher().ToReadOnlyReactivePropertySlim().AddTo(Disposable);
 
             ButtonColor = ReactiveProperty.ToReactiveProperty(ButtonColor);

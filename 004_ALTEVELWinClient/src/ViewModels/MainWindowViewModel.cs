@@ -20,7 +20,6 @@ using ALTEVEL.Core.Models.Domain;
 using ALTEVEL.Core.Models.Domain.Entity;
 using ALTEVEL.Core.Properties;
 using ALTEVEL.Win.Client.Models.Domain;
-using ALTEVEL.Win.Client.Prism;
 using ALTEVEL.Win.Client.ViewHelper.PubSubEvents;
 
 using Unity;

@@ -9,7 +9,7 @@ using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Entity;
 using ALTEVEL.Core.Models.Infrastructure;
 using ALTEVEL.Core.Properties;
-using ALTEVEL.Win.Client.Views.HomeView;
+using ALTEVEL.Win.Client.Views;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Prism.Commands;

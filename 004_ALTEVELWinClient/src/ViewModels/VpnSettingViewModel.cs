@@ -237,21 +237,21 @@ namespace ALTEVEL.Win.Client.ViewModels
             VpnTypeIkev2Command = new AsyncReactiveCommand<bool?>().AddTo(Disposable);
             VpnTypeIkev2Command.Subscribe(async _ =>
             {
-                service.VpnType.Value = ALTEVEL.Core.Enums.VpnType.Ikev2;
+                service.VpnType.Value = ALTEVEL.Core.Enums.VpnType.IKEv2;
                 await setting.SaveOptionSetting().ConfigureAwait(false);
             }).AddTo(Disposable);
 
             VpnTypeOvpnCommand = new AsyncReactiveCommand<bool?>().AddTo(Disposable);
             VpnTypeOvpnCommand.Subscribe(async _ =>
             {
-                service.VpnType.Value = ALTEVEL.Core.Enums.VpnType.Ovpn;
+                service.VpnType.Value = ALTEVEL.Core.Enums.VpnType.OpenVpn;
                 await setting.SaveOptionSetting().ConfigureAwait(false);
             }).AddTo(Disposable);
 
             VpnTypeOvpnTunCommand = new AsyncReactiveCommand<bool?>().AddTo(Disposable);
             VpnTypeOvpnTunCommand.Subscribe(async _ =>
             {
-                service.VpnType.Value = ALTEVEL.Core.Enums.VpnType.OvpnTun;
+                service.VpnType.Value = ALTEVEL.Core.Enums.VpnType.OpenVpnTun;
                 await setting.SaveOptionSetting().ConfigureAwait(false);
             }).AddTo(Disposable);
 

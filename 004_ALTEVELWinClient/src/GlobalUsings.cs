@@ -1,0 +1,15 @@
+global using Reactive.Bindings;
+global using Reactive.Bindings.Extensions;
+global using System.Reactive.Disposables;
+global using System.Reactive.Linq;
+global using System.Text.RegularExpressions;
+global using Prism.Mvvm;
+global using Prism.Commands;
+global using Prism.Regions;
+global using Prism.Events;
+global using ALTEVEL.Core;
+global using ALTEVEL.Core.Models;
+global using ALTEVEL.Core.Models.Infrastructure;
+global using ALTEVEL.Core.Models.Domain.Entity;
+global using Domain = ALTEVEL.Core.Models.Domain;
+global using Properties = ALTEVEL.Core.Properties;
