@@ -3,7 +3,6 @@ using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Entity.Response;
 using ALTEVEL.Core.Models.Infrastructure;
 using ALTEVEL.Win.Client.Extensions;
-using ALTEVEL.Win.Client.ViewModels.Commons;
 using MahApps.Metro;
 using Microsoft.Win32;
 using Prism.Events;
