@@ -1,5 +1,7 @@
 using System.ComponentModel;
 using MahApps.Metro.Controls;
+using ALTEVEL.Win.Client.ViewModels;
+using Unity;
 
 namespace ALTEVEL.Win.Client.Views
 {
@@ -12,6 +14,7 @@ namespace ALTEVEL.Win.Client.Views
         private HistoryView()
         {
             InitializeComponent();
+            DataContext = App.Container.Resolve<HistoryViewModel>();
         }
 
         private void History_Closing(object sender, CancelEventArgs e)
