@@ -15,6 +15,18 @@ namespace ALTEVEL.Win.Service
                     Environment.Exit(1);
                 cts.Cancel();
             }
+            else if (Environment.UserInteractive)
+            {
+                try
+                {
+                    new ProcessManagerService(args).TestStartupAndStop(args);
+                }
+                catch (Exception e)
+                {
+                    // ServiceBase itself is Windows only (PlatformNotSupportedException elsewhere).
+                    NLog.LogManager.GetCurrentClassLogger().Error(e, "Debug mode could not start.");
+                }
+            }
             else
             {
                 ServiceBase[] ServicesToRun;
