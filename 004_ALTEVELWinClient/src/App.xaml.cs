@@ -59,10 +59,14 @@ namespace ALTEVEL.Win.Client
             logger.Info($"Client starts. args:{string.Join(" ", e.Args)}");
             Container = CreateContainer();
 
+            // The pipe server feeds MainService.CLIProc. This start's own word goes the same way, so
+            // that the main window finds "connect" there when its content is rendered; MainService
+            // is created first so that it hears the word.
             Container.Resolve<LocalProcServer>().Start();
+            Container.Resolve<MainService>();
             if (proc is not null)
             {
-                Container.Resolve<MainService>().SetStartupProc(proc);
+                LocalProcClient.SendProc(proc);
             }
 
             ShowMainWindow();
