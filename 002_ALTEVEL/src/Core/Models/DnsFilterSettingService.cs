@@ -80,7 +80,7 @@ namespace ALTEVEL.Core.Models
             stagingDirectory = Path.Combine(dataPath.TempPath, "dnsfilter");
             DnsFilteringStatus = dnsFilteringStatus.ToReadOnlyReactivePropertySlim();
             IsUnderAg = isUnderAg.ToReadOnlyReactivePropertySlim();
-            AgIp = agIp.ToReadOnlyReactivePropertySlim();
+            AgIp = agIp.ToReadOnlyReactivePropertySlim(string.Empty);
             HasAnyDnsFilteringData = hasAnyDnsFilteringData.ToReadOnlyReactivePropertySlim();
             IsAppliedDnsFiltering = dnsFilteringStatus.Select(x => x is DohStatus.Running or DohStatus.AgDoh).ToReadOnlyReactivePropertySlim();
             DohErrorMessage = dnsFilteringStatus.Select(GetMessage).ToReadOnlyReactivePropertySlim(string.Empty);

@@ -57,7 +57,7 @@ namespace ALTEVEL.Core.Models
             this.vpn = vpn;
             this.client = client;
             ApplicationStatus = applicationStatus.ToReadOnlyReactivePropertySlim();
-            StatusMessage = statusMessage.ToReadOnlyReactivePropertySlim();
+            StatusMessage = statusMessage.ToReadOnlyReactivePropertySlim(string.Empty);
             PreInitKey = preInitKey.ToReadOnlyReactivePropertySlim();
             IsInitKeySuccess = isInitKeySuccess.ToReadOnlyReactivePropertySlim();
             LocalProc = localProcServer.Received;
