@@ -40,7 +40,8 @@ namespace ALTEVEL.Core.Models.Infrastructure
 
         public AocUserHttpClient(AocSetting setting)
         {
-            BaseAddress = new Uri(setting.BaseAddress);
+            // Relative paths resolve under the base only when it ends with '/'.
+            BaseAddress = new Uri(setting.BaseAddress.EndsWith('/') ? setting.BaseAddress : setting.BaseAddress + "/");
             http = new HttpClient { BaseAddress = BaseAddress, Timeout = TimeSpan.FromSeconds(30) };
         }
 
