@@ -1,5 +1,7 @@
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Domain;
+using ALTEVEL.Core.Models.Domain.Entity;
+using ALTEVEL.Core.Models.Infrastructure;
 using ALTEVEL.Tests.Part002;
 
 namespace ALTEVEL.Tests.Core
@@ -24,6 +26,9 @@ namespace ALTEVEL.Tests.Core
         public VpnConnection Vpn { get; }
         public PasswordSettingService Password { get; }
         public RasKeySettingService KeyService { get; }
+        public AocUserHttpClient Portal { get; }
+        public ObservablePolicyStatus Policy { get; }
+        public DnsFilterSettingService DnsFilter { get; }
 
         public CoreClient()
         {
@@ -33,7 +38,11 @@ namespace ALTEVEL.Tests.Core
             History = new HistoryService(Data);
             Vpn = new VpnConnection(Keys, Setting, History, Notify, Data);
             Password = new PasswordSettingService(Setting, Notify);
-            KeyService = new RasKeySettingService(Keys, Data, Notify, Vpn, Proc);
+            // The portal is never reached in these tests.
+            Portal = new AocUserHttpClient(new AocSetting { BaseAddress = "https://localhost/" });
+            Policy = new ObservablePolicyStatus(new ClientPolicyController(Portal, Data));
+            DnsFilter = new DnsFilterSettingService(Data, new TestPlatform());
+            KeyService = new RasKeySettingService(Keys, Data, Notify, Vpn, Proc, Portal);
         }
 
         /// <summary>
@@ -47,9 +56,22 @@ namespace ALTEVEL.Tests.Core
             KeyService.InstallInitReply(Reply($"con_hash=hash1\ncert_key={certKey}"), secret, true);
         }
 
-        public static ALTEVEL.Core.Models.Infrastructure.NocResponse Reply(string kconfig)
+        public MainService Main() => new(Vpn, Keys, Setting, Password, Proc, DnsFilter, Policy);
+        public HomeService Home() => new(Vpn, Keys, Setting, Password, KeyService, DnsFilter, Policy);
+
+        public static NocResponse Reply(string kconfig)
         {
             return new(RasConfig.ParseKConfigText(kconfig));
+        }
+
+        public sealed class TestPlatform : IPlatformInfo
+        {
+            public string ClientVersion => "1.0";
+            public string PlatformName => "test";
+            public string OsName => "test";
+            public string OsVersion => "1";
+            public Task<string?> OpenUrlByEmbeddedBrowserAsync(string startUrl, string endUrl) => Task.FromResult<string?>(null);
+            public string? GetBrowserWarning() => null;
         }
 
         public void Dispose()

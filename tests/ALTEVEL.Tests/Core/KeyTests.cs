@@ -77,7 +77,7 @@ namespace ALTEVEL.Tests.Core
                 }
             });
 
-            var home = new HomeService(client.Vpn, client.Keys, client.Setting, client.Password, client.KeyService);
+            var home = client.Home();
             await home.RemoveRasKey(2002);
             await server;
 

@@ -11,7 +11,7 @@ namespace ALTEVEL.Tests.Core
         public async Task SavedOptionsAreReadBackByANewUserSetting()
         {
             using var client = new CoreClient();
-            var service = new VpnSettingService(client.Setting, client.Keys, new NoBrowser());
+            var service = new VpnSettingService(client.Setting, client.Keys, new CoreClient.TestPlatform());
             service.VpnType.Value = VpnType.OpenVpnTun;
             service.UseBlockLocal.Value = true;
             service.UseProxy.Value = true;
@@ -65,9 +65,8 @@ namespace ALTEVEL.Tests.Core
             using var client = new CoreClient();
             var service = client.Password;
             await service.SetPasswordAsync(true, null, "abc123");
-            var main = new MainService(client.Vpn, client.Keys, client.Setting, service, client.Proc);
             var exceeded = false;
-            main.IsMaxPasswordTrialsExceeded.Subscribe(x => exceeded = x);
+            service.IsMaxPasswordTrialsExceeded.Subscribe(x => exceeded = x);
 
             for (var i = 1; i < PasswordSettingService.MaxPasswordTrials; i++)
             {
@@ -85,14 +84,5 @@ namespace ALTEVEL.Tests.Core
             Assert.True(exceeded);
         }
 
-        private sealed class NoBrowser : IPlatformInfo
-        {
-            public string ClientVersion => "1.0";
-            public string PlatformName => "test";
-            public string OsName => "test";
-            public string OsVersion => "1";
-            public Task<string?> OpenUrlByEmbeddedBrowserAsync(string startUrl, string endUrl) => Task.FromResult<string?>(null);
-            public string? GetBrowserWarning() => null;
-        }
     }
 }
