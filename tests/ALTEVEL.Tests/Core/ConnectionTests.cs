@@ -46,7 +46,7 @@ namespace ALTEVEL.Tests.Core
             client.Setting.UseBlockLocal.Value = true;
             var reply = CoreClient.Reply("wg_address=10.8.0.2/32\nwg_server_pubkey=SERVERKEY\nvpn_port=1194");
 
-            Assert.Equal([VpnType.WireGuard, VpnType.IKEv2, VpnType.OpenVpn, VpnType.OpenVpnTun], VpnConnection.TunnelOrder(VpnType.Auto));
+            Assert.Equal([VpnType.OpenVpn, VpnType.OpenVpnTun, VpnType.WireGuard, VpnType.IKEv2], VpnConnection.TunnelOrder(VpnType.Auto));
             Assert.Equal([VpnType.IKEv2], VpnConnection.TunnelOrder(VpnType.IKEv2));
 
             var wg = Assert.IsType<WgConnectRequest>(Assert.Single(client.Vpn.CreateTunnelRequests(VpnType.WireGuard, key, reply)));

@@ -1,7 +1,7 @@
 namespace ALTEVEL.Core.Enums
 {
     /// <summary>
-    /// 接続に使うトンネルの種類。Auto は WireGuard, IKEv2, OpenVpn, OpenVpnTun の順に試す。
+    /// 接続に使うトンネルの種類。Auto は OpenVpn, OpenVpnTun, WireGuard, IKEv2 の順に試す。
     /// </summary>
     public enum VpnType
     {

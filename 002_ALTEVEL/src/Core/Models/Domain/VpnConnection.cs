@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -254,12 +255,12 @@ namespace ALTEVEL.Core.Models.Domain
         }
 
         /// <summary>
-        /// The tunnels tried for a VPN type: Auto tries WireGuard, IKEv2, OpenVpn and OpenVpnTun.
+        /// The tunnels tried for a VPN type: Auto tries OpenVpn, OpenVpnTun, WireGuard and IKEv2.
         /// </summary>
         public static IReadOnlyList<VpnType> TunnelOrder(VpnType type)
         {
             return type == VpnType.Auto
-                ? [VpnType.WireGuard, VpnType.IKEv2, VpnType.OpenVpn, VpnType.OpenVpnTun]
+                ? [VpnType.OpenVpn, VpnType.OpenVpnTun, VpnType.WireGuard, VpnType.IKEv2]
                 : [type];
         }
 
@@ -436,7 +437,26 @@ namespace ALTEVEL.Core.Models.Domain
                     return NetworkInterface.GetAllNetworkInterfaces()
                         .Any(n => n.Name == entry && n.OperationalStatus == OperationalStatus.Up);
                 default:
-                    return await GetOpenVpnStateAsync().ConfigureAwait(false) == "CONNECTED";
+                    return IsOpenVpnRunning();
+            }
+        }
+
+        private bool IsOpenVpnRunning()
+        {
+            try
+            {
+                using var process = Process.GetProcessById(ovpnPid);
+                return !process.HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+            catch (Exception ex)
+            {
+                // The service's process may deny access; it is still there.
+                logger.Debug(ex, "OpenVPN process check.");
+                return true;
             }
         }
 
