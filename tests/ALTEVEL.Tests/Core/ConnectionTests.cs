@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using ALTEVEL.Core.Const;
 using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Domain;
@@ -32,6 +35,44 @@ namespace ALTEVEL.Tests.Core
             Assert.True(client.Vpn.ApplyNocReply(key, CoreClient.Reply("con_hash=hash2\ntarget_ip=10.0.0.1\nlast_con_date=20240506\nthis_con_address=203.0.113.5")));
             var loaded = Assert.Single(new RasKeySetting(client.Data).RasKeys);
             Assert.Equal(("hash2", "10.0.0.1", "20240506", "203.0.113.5"), (loaded.Noc.ConHash, loaded.Noc.VpnAddress, loaded.Noc.LastConnDate, loaded.Noc.ThisConAddress));
+        }
+
+        [Fact]
+        public async Task ConnectTriesThePrimaryThenTheSecondaryNocPortAndFails()
+        {
+            // Two loopback ports that accept and hang up, so no TLS reply comes from either.
+            var listeners = new[] { new TcpListener(IPAddress.Loopback, 0), new TcpListener(IPAddress.Loopback, 0) };
+            var order = new List<int>();
+            foreach (var (listener, index) in listeners.Select((x, i) => (x, i)))
+            {
+                listener.Start();
+                _ = Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        using var socket = await listener.AcceptSocketAsync();
+                        lock (order) order.Add(index);
+                    }
+                });
+            }
+            try
+            {
+                using var client = new CoreClient();
+                var ports = listeners.Select(x => ((IPEndPoint)x.LocalEndpoint).Port).ToArray();
+                client.InstallKey(systemNoc: $"localhost:{ports[0]},{ports[1]}");
+
+                await client.Vpn.ConnectAsync(true);
+
+                Assert.Equal([0, 1], order.Distinct());
+                Assert.Equal(ConnectionStatus.Failed, client.Vpn.Status.Value);
+                Assert.Equal(HistoryEvents.Failure, Assert.Single(client.History.Histories).Event);
+                Assert.Single(client.Notices);
+                Assert.False(client.Vpn.IsMonitoring.Value);
+            }
+            finally
+            {
+                foreach (var listener in listeners) listener.Stop();
+            }
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace ALTEVEL.Tests.Core
     {
         public const string KeyConfig = "ras_seq=2002\nras_desc=Osaka office\nras_owner_id=owner7\nras_type=ras\n"
             + "ras_uuid=0A1B2C3D-4E5F-4A6B-8C7D-9E0F1A2B3C4D\nnoc-ver=2\nnoc-name=noc1\n"
-            + "client_noc_ver=/ver,user,pass\nsystem-noc=localhost:10443,8443\nswitch-term=3,120\n"
+            + "client_noc_ver=/ver,user,pass\nsystem-noc={0}\nswitch-term=3,120\n"
             + "switch-noc=localhost:8443/list\n";
 
         public TempDataPath Data { get; } = new();
@@ -45,12 +45,14 @@ namespace ALTEVEL.Tests.Core
             KeyService = new RasKeySettingService(Keys, Data, Notify, Vpn, Proc, Portal);
         }
 
+        public static string Config(string systemNoc = "localhost:10443,8443") => string.Format(KeyConfig, systemNoc);
+
         /// <summary>
         /// Installs the key of KeyConfig as an init reply from its NOC installs it.
         /// </summary>
-        public void InstallKey(string secret = "12345")
+        public void InstallKey(string secret = "12345", string systemNoc = "localhost:10443,8443")
         {
-            var file = KeyFiles.WriteKeyZip(Path.Combine(Data.Root.FullName, "osaka.nvraskey"), KeyConfig);
+            var file = KeyFiles.WriteKeyZip(Path.Combine(Data.Root.FullName, "osaka.nvraskey"), Config(systemNoc));
             Assert.True(KeyService.LoadRasKeyFile(file));
             var certKey = Uri.EscapeDataString(Convert.ToBase64String(new byte[] { 1, 2, 3, 250 }));
             KeyService.InstallInitReply(Reply($"con_hash=hash1\ncert_key={certKey}"), secret, true);

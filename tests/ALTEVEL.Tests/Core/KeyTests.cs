@@ -17,7 +17,7 @@ namespace ALTEVEL.Tests.Core
         public void NvRasKeyLoadsIntoPreInitKeyAndAWrongFileIsRefused()
         {
             using var client = new CoreClient();
-            var file = KeyFiles.WriteKeyZip(Path.Combine(client.Data.Root.FullName, "a.nvraskey"), CoreClient.KeyConfig);
+            var file = KeyFiles.WriteKeyZip(Path.Combine(client.Data.Root.FullName, "a.nvraskey"), CoreClient.Config());
 
             Assert.True(client.KeyService.LoadRasKeyFile(file));
             var core = client.KeyService.PreInitKey.Value!;
