@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ALTEVEL.Core.Const;
 using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models;
@@ -40,39 +38,17 @@ namespace ALTEVEL.Tests.Core
         [Fact]
         public async Task ConnectTriesThePrimaryThenTheSecondaryNocPortAndFails()
         {
-            // Two loopback ports that accept and hang up, so no TLS reply comes from either.
-            var listeners = new[] { new TcpListener(IPAddress.Loopback, 0), new TcpListener(IPAddress.Loopback, 0) };
-            var order = new List<int>();
-            foreach (var (listener, index) in listeners.Select((x, i) => (x, i)))
-            {
-                listener.Start();
-                _ = Task.Run(async () =>
-                {
-                    while (true)
-                    {
-                        using var socket = await listener.AcceptSocketAsync();
-                        lock (order) order.Add(index);
-                    }
-                });
-            }
-            try
-            {
-                using var client = new CoreClient();
-                var ports = listeners.Select(x => ((IPEndPoint)x.LocalEndpoint).Port).ToArray();
-                client.InstallKey(systemNoc: $"localhost:{ports[0]},{ports[1]}");
+            using var nocs = new HangUpPorts();
+            using var client = new CoreClient();
+            client.InstallKey(systemNoc: nocs.SystemNoc);
 
-                await client.Vpn.ConnectAsync(true);
+            await client.Vpn.ConnectAsync(true);
 
-                Assert.Equal([0, 1], order.Distinct());
-                Assert.Equal(ConnectionStatus.Failed, client.Vpn.Status.Value);
-                Assert.Equal(HistoryEvents.Failure, Assert.Single(client.History.Histories).Event);
-                Assert.Single(client.Notices);
-                Assert.False(client.Vpn.IsMonitoring.Value);
-            }
-            finally
-            {
-                foreach (var listener in listeners) listener.Stop();
-            }
+            Assert.Equal([0, 1], nocs.Order.Distinct());
+            Assert.Equal(ConnectionStatus.Failed, client.Vpn.Status.Value);
+            Assert.Equal(HistoryEvents.Failure, Assert.Single(client.History.Histories).Event);
+            Assert.Single(client.Notices);
+            Assert.False(client.Vpn.IsMonitoring.Value);
         }
 
         [Fact]

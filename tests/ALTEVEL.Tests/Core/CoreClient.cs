@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Domain;
 using ALTEVEL.Core.Models.Domain.Entity;
@@ -80,6 +82,43 @@ namespace ALTEVEL.Tests.Core
         {
             Proc.Dispose();
             Data.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Two loopback ports standing for a NOC's primary and secondary port: they accept and hang
+    /// up, so no TLS reply comes. Order lists the ports (0, 1) in the order they were reached.
+    /// </summary>
+    internal sealed class HangUpPorts : IDisposable
+    {
+        private readonly TcpListener[] listeners = [new(IPAddress.Loopback, 0), new(IPAddress.Loopback, 0)];
+
+        public List<int> Order { get; } = new();
+        public string SystemNoc { get; }
+
+        public HangUpPorts()
+        {
+            for (var i = 0; i < listeners.Length; i++)
+            {
+                var (listener, index) = (listeners[i], i);
+                listener.Start();
+                _ = Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        using var socket = await listener.AcceptSocketAsync();
+                        lock (Order) Order.Add(index);
+                    }
+                });
+            }
+            SystemNoc = $"localhost:{Port(0)},{Port(1)}";
+        }
+
+        private int Port(int i) => ((IPEndPoint)listeners[i].LocalEndpoint).Port;
+
+        public void Dispose()
+        {
+            foreach (var listener in listeners) listener.Stop();
         }
     }
 }

@@ -32,6 +32,22 @@ namespace ALTEVEL.Tests.Core
         }
 
         [Fact]
+        public async Task InitRequestTriesBothNocPortsAndTellsTheFailure()
+        {
+            using var nocs = new HangUpPorts();
+            using var client = new CoreClient();
+            var file = KeyFiles.WriteKeyZip(Path.Combine(client.Data.Root.FullName, "a.nvraskey"), CoreClient.Config(nocs.SystemNoc));
+            Assert.True(client.KeyService.LoadRasKeyFile(file));
+
+            await client.KeyService.InitRasKeyAsync("12345");
+
+            Assert.Equal([0, 1], nocs.Order.Distinct());
+            Assert.False(client.KeyService.IsInitKeySuccess.Value);
+            Assert.Single(client.Notices);
+            Assert.Empty(client.Keys.RasKeys);
+        }
+
+        [Fact]
         public void KeyInstalledFromAnInitReplyIsLoadedByANewRasKeySetting()
         {
             using var client = new CoreClient();

@@ -144,7 +144,7 @@ namespace ALTEVEL.Core.Models
                     var reply = await NocRequest.PostAsync(host, ports[i], body).ConfigureAwait(false);
                     if (reply.HasError)
                     {
-                        await notify.NotifyErrorAsync(reply.NocMessage.Length > 0 ? reply.NocMessage : Resources.err_raskey_init_failed);
+                        notify.NotifyError(reply.NocMessage.Length > 0 ? reply.NocMessage : Resources.err_raskey_init_failed);
                         return;
                     }
                     InstallInitReply(reply, secret, i == 1);
@@ -156,7 +156,7 @@ namespace ALTEVEL.Core.Models
                     lastError = ex;
                 }
             }
-            await notify.NotifyErrorAsync(Resources.err_raskey_init_failed + Environment.NewLine + lastError?.Message);
+            notify.NotifyError(Resources.err_raskey_init_failed + Environment.NewLine + lastError?.Message);
         }
 
         /// <summary>
