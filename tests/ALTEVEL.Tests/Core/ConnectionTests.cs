@@ -87,7 +87,7 @@ namespace ALTEVEL.Tests.Core
         public async Task WordSentWithLocalProcClientReachesCliProc()
         {
             using var client = new CoreClient();
-            var main = new MainService(client.Vpn, client.Keys, client.Setting, client.Password, client.Proc);
+            var main = new MainService(client.Vpn, client.Keys, client.Setting, client.Password, client.Proc, client.DnsFilter, client.Policy);
             var keyScreen = new List<string>();
             client.KeyService.LocalProc.Subscribe(x => keyScreen.Add(x!.Proc));
             client.Proc.Start();

@@ -1,5 +1,8 @@
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Domain;
+using ALTEVEL.Core.Models.Domain.Entity;
+using ALTEVEL.Core.Models.Infrastructure;
+using ALTEVEL.Tests.DnsFilter;
 using ALTEVEL.Tests.Part002;
 
 namespace ALTEVEL.Tests.Core
@@ -24,6 +27,9 @@ namespace ALTEVEL.Tests.Core
         public VpnConnection Vpn { get; }
         public PasswordSettingService Password { get; }
         public RasKeySettingService KeyService { get; }
+        public AocUserHttpClient Portal { get; } = new(AocSetting.Load());
+        public DnsFilterSettingService DnsFilter { get; }
+        public ObservablePolicyStatus Policy { get; }
 
         public CoreClient()
         {
@@ -33,7 +39,9 @@ namespace ALTEVEL.Tests.Core
             History = new HistoryService(Data);
             Vpn = new VpnConnection(Keys, Setting, History, Notify, Data);
             Password = new PasswordSettingService(Setting, Notify);
-            KeyService = new RasKeySettingService(Keys, Data, Notify, Vpn, Proc);
+            KeyService = new RasKeySettingService(Keys, Data, Notify, Vpn, Proc, Portal);
+            DnsFilter = new DnsFilterSettingService(Data, new TestPlatform());
+            Policy = new ObservablePolicyStatus(new ClientPolicyController(Portal, Data));
         }
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace ALTEVEL.Tests.Core
                 }
             });
 
-            var home = new HomeService(client.Vpn, client.Keys, client.Setting, client.Password, client.KeyService);
+            var home = new HomeService(client.Vpn, client.Keys, client.Setting, client.Password, client.KeyService, client.DnsFilter, client.Policy);
             await home.RemoveRasKey(2002);
             await server;
 

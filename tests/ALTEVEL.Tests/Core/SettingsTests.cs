@@ -65,7 +65,7 @@ namespace ALTEVEL.Tests.Core
             using var client = new CoreClient();
             var service = client.Password;
             await service.SetPasswordAsync(true, null, "abc123");
-            var main = new MainService(client.Vpn, client.Keys, client.Setting, service, client.Proc);
+            var main = new MainService(client.Vpn, client.Keys, client.Setting, service, client.Proc, client.DnsFilter, client.Policy);
             var exceeded = false;
             main.IsMaxPasswordTrialsExceeded.Subscribe(x => exceeded = x);
 
