@@ -41,23 +41,32 @@ namespace ALTEVEL.Tests.DnsFilter
         [Fact]
         public async Task ThePipeGivesTheServiceStatusAndUnderAg()
         {
-            string? request = null;
+            // Pipe names are machine-wide: every connection is answered and its request kept.
+            var requests = new List<string?>();
+            using var cts = new CancellationTokenSource();
             var server = Task.Run(async () =>
             {
-                await using var pipe = new NamedPipeServerStream(DohStatusPipeClient.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                await pipe.WaitForConnectionAsync();
-                using var reader = new StreamReader(pipe, leaveOpen: true);
-                request = await reader.ReadLineAsync();
-                await using var writer = new StreamWriter(pipe, leaveOpen: true);
-                await writer.WriteLineAsync("InvalidNic");
-                await writer.WriteLineAsync("True");
-                await writer.FlushAsync();
+                while (!cts.IsCancellationRequested)
+                {
+                    await using var pipe = new NamedPipeServerStream(DohStatusPipeClient.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    await pipe.WaitForConnectionAsync(cts.Token);
+                    using var reader = new StreamReader(pipe, leaveOpen: true);
+                    lock (requests)
+                    {
+                        requests.Add(reader.ReadLine());
+                    }
+                    await using var writer = new StreamWriter(pipe, leaveOpen: true);
+                    await writer.WriteLineAsync("InvalidNic");
+                    await writer.WriteLineAsync("True");
+                    await writer.FlushAsync();
+                }
             });
 
             var answer = await DohStatusPipeClient.RequestAsync(true, 5000);
-            await server;
+            cts.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => server);
 
-            Assert.Equal("True", request);
+            Assert.Contains("True", requests);
             Assert.Equal(("InvalidNic", true), answer);
             // No service on the pipe: no answer, which the home screen shows as BackendUnavailable.
             Assert.Null(await DohStatusPipeClient.RequestAsync(false, 500));
