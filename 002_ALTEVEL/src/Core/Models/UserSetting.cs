@@ -24,6 +24,7 @@ namespace ALTEVEL.Core.Models
 
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private readonly string path;
+        private readonly object fileLock = new();
         private readonly ReactivePropertySlim<bool> userSettingExists;
         private readonly ReactivePropertySlim<string?> passwordHash;
 
@@ -127,7 +128,7 @@ namespace ALTEVEL.Core.Models
                 ContainsSystemLogs = ContainsSystemLogs.Value,
                 PasswordHash = passwordHash.Value,
             };
-            lock (this)
+            lock (fileLock)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 file.Save(path);
