@@ -217,8 +217,8 @@ namespace Prism.Regions
                 _views[target] = view;
             }
 
-            var previous = _host.Content;
-            if (previous is not null && !ReferenceEquals(previous, view))
+            // As in Prism, the active view hears OnNavigatedFrom even when it is the target again.
+            if (_host.Content is { } previous)
             {
                 AsNavigationAware(previous)?.OnNavigatedFrom(context);
             }
