@@ -46,8 +46,6 @@ namespace Prism.Regions
 
     public interface IRegionNavigationJournal
     {
-        bool CanGoBack { get; }
-
         void GoBack();
     }
 
@@ -255,8 +253,6 @@ namespace Prism.Regions
         {
             _service = service;
         }
-
-        public bool CanGoBack => _back.Count > 0;
 
         internal void Record(JournalEntry entry)
         {
