@@ -46,8 +46,6 @@ namespace Prism.Regions
 
     public interface IRegionNavigationJournal
     {
-        bool CanGoBack { get; }
-
         void GoBack();
     }
 
@@ -217,8 +215,8 @@ namespace Prism.Regions
                 _views[target] = view;
             }
 
-            var previous = _host.Content;
-            if (previous is not null && !ReferenceEquals(previous, view))
+            // As in Prism, the active view hears OnNavigatedFrom even when it is the target again.
+            if (_host.Content is { } previous)
             {
                 AsNavigationAware(previous)?.OnNavigatedFrom(context);
             }
@@ -255,8 +253,6 @@ namespace Prism.Regions
         {
             _service = service;
         }
-
-        public bool CanGoBack => _back.Count > 0;
 
         internal void Record(JournalEntry entry)
         {
