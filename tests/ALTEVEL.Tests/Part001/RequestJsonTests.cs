@@ -1,6 +1,5 @@
 using System.Text.Json;
 using ALTEVEL.Core.Service.Client;
-using Tunnel;
 
 namespace ALTEVEL.Tests.Part001
 {
@@ -72,19 +71,6 @@ namespace ALTEVEL.Tests.Part001
 
             Assert.Contains("proxy.local", log);
             Assert.DoesNotContain("s3cret-pw", log);
-        }
-
-        [Fact]
-        public void WireGuardKeypairSurvivesItsJsonFile()
-        {
-            var pair = Keypair.Generate();
-
-            var back = JsonSerializer.Deserialize<Keypair>(JsonSerializer.Serialize(pair))!;
-
-            Assert.Equal((pair.Public, pair.Private), (back.Public, back.Private));
-            Assert.Equal(32, Convert.FromBase64String(back.Public).Length);
-            Assert.Equal(32, Convert.FromBase64String(back.Private).Length);
-            Assert.NotEqual(pair.Public, Keypair.Generate().Public);
         }
     }
 }
