@@ -171,7 +171,16 @@ namespace ALTEVEL.Win.Client
 
             window.ContentRendered += (s, e) => vm.ContentRenderedCommand.Execute();
             window.Closing += (s, e) => vm.ClosingCommand.Execute(e);
-            window.Activated += (s, e) => vm.ActivatedCommand.Execute();
+            // Activation sends "activated" through the same pipe as this start's own word, and the
+            // window is activated before its content is rendered: it is handed on only after the
+            // first ContentRendered, so that "connect" is still the last word when it is read.
+            EventHandler? handActivation = null;
+            handActivation = (s, e) =>
+            {
+                window.ContentRendered -= handActivation;
+                window.Activated += (s2, e2) => vm.ActivatedCommand.Execute();
+            };
+            window.ContentRendered += handActivation;
 
             MainWindow = window;
             window.Show();
