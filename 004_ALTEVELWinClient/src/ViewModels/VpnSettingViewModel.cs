@@ -139,6 +139,8 @@ namespace ALTEVEL.Win.Client.ViewModels
             UseUserSetting = service.UseUserSetting;
             UserSettingExists = service.UserSettingExists;
             IsVisibleOnTaskbar = service.IsVisibleOnTaskBar.AddTo(Disposable);
+            // The taskbar choice has no command of its own: it is saved whenever the view changes it.
+            IsVisibleOnTaskbar.Skip(1).SubscribeAsync(async _ => await setting.SaveOptionSetting().ConfigureAwait(false)).AddTo(Disposable);
             hasRaskey = Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(
                 handler => service.RasKeys.CollectionChanged += handler,
                 handler => service.RasKeys.CollectionChanged -= handler)
