@@ -1,8 +1,11 @@
 using System.IO.Pipes;
+using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Entity;
+using ALTEVEL.Core.Models.Infrastructure;
 using ALTEVEL.Core.Service.Client;
 using ALTEVEL.Tests.Part002;
+using ALTEVEL.Tests.Portal;
 
 namespace ALTEVEL.Tests.Core
 {
@@ -62,6 +65,26 @@ namespace ALTEVEL.Tests.Core
             // The secondary port answered the init request.
             Assert.Equal(8443, loaded.SystemNoc.SuccessPort);
             Assert.NotNull(loaded.Keypair);
+        }
+
+        [Fact]
+        public async Task APortalKeyThatIsNoKeyFileIsNotReportedInstalledAfterAnInstalledOne()
+        {
+            using var client = new CoreClient();
+            using var portal = new PortalServer();
+            portal.Handler = (request, _) => request.Url!.AbsolutePath == "/api/token"
+                ? (200, "{\"access_token\":\"a1\"}")
+                : (200, $"[{{\"ras_seq\":\"2003\",\"key\":\"{Convert.ToBase64String("no zip"u8.ToArray())}\",\"secret\":\"s\"}}]");
+            var aoc = new AocUserHttpClient(portal.Setting(client.Data));
+            await aoc.SignInAsync("code");
+            var service = new RasKeySettingService(client.Keys, client.Data, client.Notify, client.Vpn, client.Proc, aoc);
+            var file = KeyFiles.WriteKeyZip(Path.Combine(client.Data.Root.FullName, "a.nvraskey"), CoreClient.Config());
+            Assert.True(service.LoadRasKeyFile(file));
+            service.InstallInitReply(CoreClient.Reply("con_hash=h\ncert_key=AQID"), "12345", false);
+
+            await service.InstallRasykeFromAocAsync(false);
+
+            Assert.True(service.ApplicationStatus.Value.IsSystemError());
         }
     }
 

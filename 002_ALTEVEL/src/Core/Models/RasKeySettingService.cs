@@ -243,6 +243,7 @@ namespace ALTEVEL.Core.Models
             foreach (var aocKey in aocKeys)
             {
                 var file = new FileInfo(Path.Combine(dataPath.TempPath, aocKey.RasSeq + ".nvraskey"));
+                isInitKeySuccess.Value = false;
                 try
                 {
                     await File.WriteAllBytesAsync(file.FullName, Convert.FromBase64String(aocKey.Key));
