@@ -23,6 +23,7 @@ namespace ALTEVEL.Core.Models.Domain
     public class VpnConnection
     {
         private const int OpenVpnManagementPort = 7503;
+        private const int PipeTimeoutMs = 3000;
         private static readonly TimeSpan MonitorInterval = TimeSpan.FromSeconds(10);
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
@@ -359,7 +360,8 @@ namespace ALTEVEL.Core.Models.Domain
                         }
                         break;
                     case CommandRequest command:
-                        var result = await command.RequestAsync<CommandResult>().ConfigureAwait(false);
+                        // The pipe waits as long as the service lets the command run (rasdial: 30 s).
+                        var result = await ProcessManagerClient.SendAsync<CommandResult>(command.JsonString, command.Timeout + PipeTimeoutMs).ConfigureAwait(false);
                         Check(result);
                         if (result.ExitCode != 0)
                         {
