@@ -306,8 +306,10 @@ namespace ALTEVEL.Core.Models.Domain
                     [
                         new AddPkcs12Request(pkcs12Path, key.Pkcs12 ?? []),
                         new CommandRequest("certutil", "-f", "-p", "", "-importpfx", pkcs12Path, "NoExport"),
+                        // The entry of an earlier connect is replaced: Add-VpnConnection refuses a name that exists.
                         new CommandRequest("powershell", "-NoProfile", "-Command",
-                            $"Add-VpnConnection -Name '{entry}' -ServerAddress '{address}' -TunnelType Ikev2 -AuthenticationMethod MachineCertificate -AllUserConnection -Force"),
+                            $"Remove-VpnConnection -Name '{entry}' -AllUserConnection -Force -ErrorAction SilentlyContinue; "
+                            + $"Add-VpnConnection -Name '{entry}' -ServerAddress '{address}' -TunnelType Ikev2 -AuthenticationMethod MachineCertificate -AllUserConnection -Force") { Timeout = 30000 },
                         new CommandRequest("rasdial", entry) { Timeout = 30000 },
                     ];
 
