@@ -49,10 +49,11 @@ namespace ALTEVEL.Core.Models
             LatestLoginType = saved.LoginType;
             CustomLoginUrl = saved.CustomLoginUrl;
             client.SetRefreshToken(saved.RefreshToken);
-            // A refreshed token replaces the kept one while the session is live.
+            // A refreshed token replaces the kept one, also when a portal call refreshed it before
+            // this start signed in: a portal that rotates its refresh tokens refuses the old one.
             client.TokenChanged += () =>
             {
-                if (isLogin.Value)
+                if (LatestLoginType != LoginType.NONE)
                 {
                     Save();
                 }
