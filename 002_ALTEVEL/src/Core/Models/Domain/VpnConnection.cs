@@ -23,6 +23,7 @@ namespace ALTEVEL.Core.Models.Domain
     public class VpnConnection
     {
         private const int OpenVpnManagementPort = 7503;
+        private const int PipeTimeoutMs = 3000;
         private static readonly TimeSpan MonitorInterval = TimeSpan.FromSeconds(10);
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
@@ -305,8 +306,10 @@ namespace ALTEVEL.Core.Models.Domain
                     [
                         new AddPkcs12Request(pkcs12Path, key.Pkcs12 ?? []),
                         new CommandRequest("certutil", "-f", "-p", "", "-importpfx", pkcs12Path, "NoExport"),
+                        // The entry of an earlier connect is replaced: Add-VpnConnection refuses a name that exists.
                         new CommandRequest("powershell", "-NoProfile", "-Command",
-                            $"Add-VpnConnection -Name '{entry}' -ServerAddress '{address}' -TunnelType Ikev2 -AuthenticationMethod MachineCertificate -AllUserConnection -Force"),
+                            $"Remove-VpnConnection -Name '{entry}' -AllUserConnection -Force -ErrorAction SilentlyContinue; "
+                            + $"Add-VpnConnection -Name '{entry}' -ServerAddress '{address}' -TunnelType Ikev2 -AuthenticationMethod MachineCertificate -AllUserConnection -Force") { Timeout = 30000 },
                         new CommandRequest("rasdial", entry) { Timeout = 30000 },
                     ];
 
@@ -359,7 +362,8 @@ namespace ALTEVEL.Core.Models.Domain
                         }
                         break;
                     case CommandRequest command:
-                        var result = await command.RequestAsync<CommandResult>().ConfigureAwait(false);
+                        // The pipe waits as long as the service lets the command run (rasdial: 30 s).
+                        var result = await ProcessManagerClient.SendAsync<CommandResult>(command.JsonString, command.Timeout + PipeTimeoutMs).ConfigureAwait(false);
                         Check(result);
                         if (result.ExitCode != 0)
                         {
