@@ -64,7 +64,14 @@ namespace ALTEVEL.Tests.DnsFilter
 
             var answer = await DohStatusPipeClient.RequestAsync(true, 5000);
             cts.Cancel();
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => server);
+            try
+            {
+                await server;
+            }
+            catch (OperationCanceledException)
+            {
+                // The server loop may end at its wait or at its loop test.
+            }
 
             Assert.Contains("True", requests);
             Assert.Equal(("InvalidNic", true), answer);
