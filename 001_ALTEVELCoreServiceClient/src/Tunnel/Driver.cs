@@ -10,6 +10,7 @@ namespace Tunnel
     {
         private const int ERROR_FILE_NOT_FOUND = 2;
         private const int ERROR_MORE_DATA = 234;
+        private const int ERROR_NOT_FOUND = 1168;
 
         [DllImport("wireguard.dll", EntryPoint = "WireGuardOpenAdapter", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr OpenAdapter([MarshalAs(UnmanagedType.LPWStr)] string name);
@@ -57,7 +58,8 @@ namespace Tunnel
             if (handle == IntPtr.Zero)
             {
                 var error = Marshal.GetLastWin32Error();
-                if (error == ERROR_FILE_NOT_FOUND) return;
+                // もうないアダプターは WireGuardOpenAdapter が ERROR_NOT_FOUND で返す。
+                if (error == ERROR_FILE_NOT_FOUND || error == ERROR_NOT_FOUND) return;
                 throw new Win32Exception(error);
             }
             try
