@@ -114,11 +114,16 @@ namespace ALTEVEL.Win.Service
             catch (OperationCanceledException ope)
             {
                 _logger.Info("DoHサービス監視が停止しました。 " + ope.Message);
-                NetworkChange.NetworkAddressChanged -= addressChangedHandler;
                 _dohlogger.Info("NIC monitor stopped.");
                 updateCounter = 0;
             }
-            finally { _tokenSource.Dispose(); _tokenSource = null; }
+            finally
+            {
+                // Also on a failure, so that a later start does not add a second handler.
+                NetworkChange.NetworkAddressChanged -= addressChangedHandler;
+                _tokenSource.Dispose();
+                _tokenSource = null;
+            }
         }
 
         private static async Task CheckIsUnderAgAndSwitchDoh()
