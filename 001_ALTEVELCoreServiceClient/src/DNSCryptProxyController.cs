@@ -29,13 +29,31 @@ namespace ALTEVEL.Core.Service.Client
         }
 
         /// <summary>
-        /// tomlPath の設定でサービスを登録して起動する。
+        /// tomlPath の設定でサービスを登録して起動する。登録済み (止まっているだけ) なら起動だけする:
+        /// -service install は登録済みのサービスには失敗する。
         /// </summary>
         public static async Task<int> StartService(string exePath, string tomlPath)
         {
-            var exitCode = await RunAsync(exePath, "-config", tomlPath, "-service", "install").ConfigureAwait(false);
-            if (exitCode != 0) return exitCode;
+            if (!IsServiceInstalled())
+            {
+                var exitCode = await RunAsync(exePath, "-config", tomlPath, "-service", "install").ConfigureAwait(false);
+                if (exitCode != 0) return exitCode;
+            }
             return await RunAsync(exePath, "-service", "start").ConfigureAwait(false);
+        }
+
+        private static bool IsServiceInstalled()
+        {
+            try
+            {
+                using var sc = new ServiceController(ServiceName);
+                _ = sc.Status;
+                return true;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
         }
 
         public static Task<int> StopService(string exePath) => RunAsync(exePath, "-service", "stop");
