@@ -550,22 +550,22 @@ namespace ALTEVEL.Win.Service
             }
             catch (SocketException ex)
             {
-                _dohlogger.Warn("SocketException caught at GetBestInterface API.", ex);
+                _dohlogger.Warn(ex, "SocketException caught at GetBestInterface API.");
                 return 0;
             }
             catch (ArgumentNullException ex)
             {
-                _dohlogger.Warn("ArgumentNullException caught at GetBestInterface API.", ex);
+                _dohlogger.Warn(ex, "ArgumentNullException caught at GetBestInterface API.");
                 return 0;
             }
             catch (NullReferenceException ex)
             {
-                _dohlogger.Warn("NullReferenceException caught at GetBestInterface API.", ex);
+                _dohlogger.Warn(ex, "NullReferenceException caught at GetBestInterface API.");
                 return 0;
             }
             catch (Win32Exception ex)
             {
-                _dohlogger.Warn("Win32Exception caught at GetBestInterface API.", ex);
+                _dohlogger.Warn(ex, "Win32Exception caught at GetBestInterface API.");
                 return 0;
             }
             catch (Exception ex)
