@@ -114,11 +114,16 @@ namespace ALTEVEL.Win.Service
             catch (OperationCanceledException ope)
             {
                 _logger.Info("DoHサービス監視が停止しました。 " + ope.Message);
-                NetworkChange.NetworkAddressChanged -= addressChangedHandler;
                 _dohlogger.Info("NIC monitor stopped.");
                 updateCounter = 0;
             }
-            finally { _tokenSource.Dispose(); _tokenSource = null; }
+            finally
+            {
+                // Also on a failure, so that a later start does not add a second handler.
+                NetworkChange.NetworkAddressChanged -= addressChangedHandler;
+                _tokenSource.Dispose();
+                _tokenSource = null;
+            }
         }
 
         private static async Task CheckIsUnderAgAndSwitchDoh()
@@ -545,22 +550,22 @@ namespace ALTEVEL.Win.Service
             }
             catch (SocketException ex)
             {
-                _dohlogger.Warn("SocketException caught at GetBestInterface API.", ex);
+                _dohlogger.Warn(ex, "SocketException caught at GetBestInterface API.");
                 return 0;
             }
             catch (ArgumentNullException ex)
             {
-                _dohlogger.Warn("ArgumentNullException caught at GetBestInterface API.", ex);
+                _dohlogger.Warn(ex, "ArgumentNullException caught at GetBestInterface API.");
                 return 0;
             }
             catch (NullReferenceException ex)
             {
-                _dohlogger.Warn("NullReferenceException caught at GetBestInterface API.", ex);
+                _dohlogger.Warn(ex, "NullReferenceException caught at GetBestInterface API.");
                 return 0;
             }
             catch (Win32Exception ex)
             {
-                _dohlogger.Warn("Win32Exception caught at GetBestInterface API.", ex);
+                _dohlogger.Warn(ex, "Win32Exception caught at GetBestInterface API.");
                 return 0;
             }
             catch (Exception ex)
