@@ -59,7 +59,7 @@ namespace ALTEVEL.Tests.Portal
 
             keys.Add(ClientPolicyTests.MakeKey(data, "2001"), keyFile);
             await service.InstallRasykeFromAocAsync(true);
-            Assert.Equal(RaskeyApplicationStatus.Applied | RaskeyApplicationStatus.Installed, service.ApplicationStatus.Value);
+            Assert.Equal(RaskeyApplicationStatus.Applied, service.ApplicationStatus.Value);
             Assert.True(service.IsInstalledRaskeyFromAocExists());
 
             portal.Handler = (_, _) => (500, "");

@@ -5,7 +5,7 @@ namespace ALTEVEL.Core.Enums
 {
     /// <summary>
     /// ポータル（AOC）から配布される RAS キーの申請・導入状態。
-    /// 状態フラグ（NotApplied, Applied, NotInstalled, Installed, Complete）と
+    /// 状態フラグ（NotApplied, Applied, NotInstalled, Complete）と
     /// システムエラーのフラグ（ServerError 以降）を組み合わせて持つ。
     /// </summary>
     [Flags]
@@ -28,11 +28,6 @@ namespace ALTEVEL.Core.Enums
         /// </summary>
         [Display(Name = nameof(Resources.status_raskey_notinstalled), ResourceType = typeof(Resources))]
         NotInstalled = 1 << 2,
-        /// <summary>
-        /// 承認されたキーが導入済み
-        /// </summary>
-        [Display(Name = nameof(Resources.status_raskey_installed), ResourceType = typeof(Resources))]
-        Installed = 1 << 3,
         /// <summary>
         /// 今回の操作で導入が完了した
         /// </summary>

@@ -200,7 +200,8 @@ namespace ALTEVEL.Core.Models
 
         /// <summary>
         /// Asks the portal for the user's keys. With reload they are only checked: NotApplied when
-        /// there are none, else Applied with NotInstalled or Installed. Otherwise each is installed
+        /// there are none, Applied with NotInstalled while one is not installed here, else Applied alone
+        /// (which the key screen's sign-in turns into a reinstall). Otherwise each is installed
         /// like a key file with its secret, Complete when all were. A 401 is reported as AuthError
         /// and reaches the caller.
         /// </summary>
@@ -235,7 +236,7 @@ namespace ALTEVEL.Core.Models
             if (reload)
             {
                 var missing = aocKeys.Count(x => !rasKeySetting.RasKeys.Any(k => k.RasSeq.ToString() == x.RasSeq));
-                SetStatus(RaskeyApplicationStatus.Applied | (missing > 0 ? RaskeyApplicationStatus.NotInstalled : RaskeyApplicationStatus.Installed), string.Empty);
+                SetStatus(missing > 0 ? RaskeyApplicationStatus.Applied | RaskeyApplicationStatus.NotInstalled : RaskeyApplicationStatus.Applied, string.Empty);
                 return;
             }
 
