@@ -26,7 +26,7 @@ namespace Prism.Commands
 
         public DelegateCommand(Action executeMethod)
         {
-            _executeMethod = executeMethod ?? throw new ArgumentNullException(nameof(executeMethod));
+            _executeMethod = executeMethod;
         }
 
         public void Execute()
@@ -46,7 +46,7 @@ namespace Prism.Commands
 
         public DelegateCommand(Action<T> executeMethod)
         {
-            _executeMethod = executeMethod ?? throw new ArgumentNullException(nameof(executeMethod));
+            _executeMethod = executeMethod;
         }
 
         public void Execute(T parameter)

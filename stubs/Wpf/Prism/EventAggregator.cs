@@ -13,15 +13,12 @@ namespace Prism.Events
 
         public TEventType GetEvent<TEventType>() where TEventType : EventBase, new()
         {
-            lock (_events)
+            if (!_events.TryGetValue(typeof(TEventType), out var e))
             {
-                if (!_events.TryGetValue(typeof(TEventType), out var e))
-                {
-                    e = new TEventType();
-                    _events[typeof(TEventType)] = e;
-                }
-                return (TEventType)e;
+                e = new TEventType();
+                _events[typeof(TEventType)] = e;
             }
+            return (TEventType)e;
         }
     }
 
@@ -29,42 +26,18 @@ namespace Prism.Events
     {
     }
 
-    public class SubscriptionToken : IDisposable
-    {
-        private readonly Action _unsubscribe;
-
-        public SubscriptionToken(Action unsubscribe)
-        {
-            _unsubscribe = unsubscribe;
-        }
-
-        public void Dispose()
-        {
-            _unsubscribe();
-        }
-    }
-
     public class PubSubEvent : EventBase
     {
         private readonly List<Action> _subscribers = new();
 
-        public SubscriptionToken Subscribe(Action action)
+        public void Subscribe(Action action)
         {
-            lock (_subscribers)
-            {
-                _subscribers.Add(action);
-            }
-            return new SubscriptionToken(() => { lock (_subscribers) { _subscribers.Remove(action); } });
+            _subscribers.Add(action);
         }
 
         public void Publish()
         {
-            Action[] subscribers;
-            lock (_subscribers)
-            {
-                subscribers = _subscribers.ToArray();
-            }
-            foreach (var s in subscribers)
+            foreach (var s in _subscribers)
             {
                 s();
             }
@@ -75,23 +48,14 @@ namespace Prism.Events
     {
         private readonly List<Action<TPayload>> _subscribers = new();
 
-        public SubscriptionToken Subscribe(Action<TPayload> action)
+        public void Subscribe(Action<TPayload> action)
         {
-            lock (_subscribers)
-            {
-                _subscribers.Add(action);
-            }
-            return new SubscriptionToken(() => { lock (_subscribers) { _subscribers.Remove(action); } });
+            _subscribers.Add(action);
         }
 
         public void Publish(TPayload payload)
         {
-            Action<TPayload>[] subscribers;
-            lock (_subscribers)
-            {
-                subscribers = _subscribers.ToArray();
-            }
-            foreach (var s in subscribers)
+            foreach (var s in _subscribers)
             {
                 s(payload);
             }

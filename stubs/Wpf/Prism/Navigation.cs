@@ -39,14 +39,11 @@ namespace Prism.Regions
 
     public class NavigationContext
     {
-        public NavigationContext(IRegionNavigationService navigationService, Uri uri, NavigationParameters? parameters)
+        public NavigationContext(Uri uri, NavigationParameters parameters)
         {
-            NavigationService = navigationService;
             Uri = uri;
-            Parameters = parameters ?? new NavigationParameters();
+            Parameters = parameters;
         }
-
-        public IRegionNavigationService NavigationService { get; }
 
         public Uri Uri { get; }
 

@@ -85,16 +85,11 @@ namespace Prism.Regions
         public IRegionCollection Regions { get; }
 
         /// <summary>
-        /// Registers a view type under a navigation name (its type name when none is given).
+        /// Registers a view type under its type name, the name navigation finds it by.
         /// </summary>
-        public void RegisterForNavigation(Type viewType, string? name = null)
+        public void RegisterForNavigation<TView>()
         {
-            _views[name ?? viewType.Name] = viewType;
-        }
-
-        public void RegisterForNavigation<TView>(string? name = null)
-        {
-            RegisterForNavigation(typeof(TView), name);
+            _views[typeof(TView).Name] = typeof(TView);
         }
 
         /// <summary>
@@ -202,7 +197,7 @@ namespace Prism.Regions
         /// </summary>
         internal void Navigate(string target, NavigationParameters parameters, bool record)
         {
-            var context = new NavigationContext(this, new Uri(target, UriKind.RelativeOrAbsolute), parameters);
+            var context = new NavigationContext(new Uri(target, UriKind.RelativeOrAbsolute), parameters);
 
             if (!_views.TryGetValue(target, out var view) ||
                 (AsNavigationAware(view) is INavigationAware existing && !existing.IsNavigationTarget(context)))
