@@ -1,33 +1,32 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace ALTEVEL.Core.Service.Client
+namespace ALTEVEL.Core.Service.Client;
+
+/// <summary>
+/// Base class of the requests to the service. The client sends JsonString over the pipe with
+/// Request/RequestAsync; the service runs Exec on the request that ActionFactory restores.
+/// </summary>
+public abstract class ActionRequest
 {
-    /// <summary>
-    /// サービスへの要求の基底クラス。クライアントは Request/RequestAsync で JsonString をパイプに送り、
-    /// サービスは ActionFactory で復元した要求の Exec を実行する。
-    /// </summary>
-    public abstract class ActionRequest
+    public abstract ActionType Action { get; }
+
+    public abstract ValueTask<ActionResult> Exec();
+
+    public virtual ActionResult? Request()
     {
-        public abstract ActionType Action { get; }
-
-        public abstract ValueTask<ActionResult> Exec();
-
-        public virtual ActionResult? Request()
-        {
-            var retstr = ProcessManagerClient.Send(JsonString, 3000);
-            return JsonSerializer.Deserialize<ActionResult>(retstr);
-        }
-
-        public virtual Task<TResult> RequestAsync<TResult>()
-        {
-            return ProcessManagerClient.SendAsync<TResult>(JsonString, 3000);
-        }
-
-        /// <summary>
-        /// 実行時の型で、既定のオプションのまま直列化する ("Action" は数値)。
-        /// </summary>
-        [JsonIgnore]
-        public string JsonString => JsonSerializer.Serialize<object>(this);
+        var retstr = ProcessManagerClient.Send(JsonString, 3000);
+        return JsonSerializer.Deserialize<ActionResult>(retstr);
     }
+
+    public virtual Task<TResult> RequestAsync<TResult>()
+    {
+        return ProcessManagerClient.SendAsync<TResult>(JsonString, 3000);
+    }
+
+    /// <summary>
+    /// Serialized as the runtime type with the default options ("Action" is a number).
+    /// </summary>
+    [JsonIgnore]
+    public string JsonString => JsonSerializer.Serialize<object>(this);
 }

@@ -1,39 +1,38 @@
-namespace ALTEVEL.Core.Service.Client
+namespace ALTEVEL.Core.Service.Client;
+
+/// <summary>
+/// Writes the key's PKCS#12 where the OpenVPN started by the service reads it
+/// (OvpnRequest.Pkcs12Path). RemovePkcs12Request removes it.
+/// </summary>
+public class AddPkcs12Request : ActionRequest
 {
-    /// <summary>
-    /// 鍵の PKCS#12 を、サービスが起動する OpenVPN が読む場所 (OvpnRequest.Pkcs12Path) に書く。
-    /// RemovePkcs12Request が消す。
-    /// </summary>
-    public class AddPkcs12Request : ActionRequest
+    public override ActionType Action => ActionType.AddPkcs12;
+
+    public string Path { get; }
+
+    public byte[] Pkcs12 { get; }
+
+    public AddPkcs12Request(string path, byte[] pkcs12)
     {
-        public override ActionType Action => ActionType.AddPkcs12;
+        Path = path;
+        Pkcs12 = pkcs12;
+    }
 
-        public string Path { get; }
-
-        public byte[] Pkcs12 { get; }
-
-        public AddPkcs12Request(string path, byte[] pkcs12)
+    public override ValueTask<ActionResult> Exec()
+    {
+        try
         {
-            Path = path;
-            Pkcs12 = pkcs12;
+            var dir = System.IO.Path.GetDirectoryName(Path);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path, Pkcs12);
+            return new ValueTask<ActionResult>(new ActionResult { ResultCode = 0 });
         }
-
-        public override ValueTask<ActionResult> Exec()
+        catch (Exception ex)
         {
-            try
+            return new ValueTask<ActionResult>(new ActionResult
             {
-                var dir = System.IO.Path.GetDirectoryName(Path);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllBytes(Path, Pkcs12);
-                return new ValueTask<ActionResult>(new ActionResult { ResultCode = 0 });
-            }
-            catch (Exception ex)
-            {
-                return new ValueTask<ActionResult>(new ActionResult
-                {
-                    ResultCode = 1, Message = ex.Message, Exception = ex.ToString()
-                });
-            }
+                ResultCode = 1, Message = ex.Message, Exception = ex.ToString()
+            });
         }
     }
 }

@@ -1,12 +1,12 @@
-namespace ALTEVEL.Core.Service.Client
+namespace ALTEVEL.Core.Service.Client;
+
+/// <summary>
+/// The value looked for is not there. Not derived from InvalidOperationException, as
+/// GetOwnerRequest catches the two separately.
+/// </summary>
+public class NotFoundException : Exception
 {
-    /// <summary>
-    /// 探した値がない。GetOwnerRequest が InvalidOperationException と別に捕まえるので、その派生にしない。
-    /// </summary>
-    public class NotFoundException : Exception
+    public NotFoundException(string message) : base(message)
     {
-        public NotFoundException(string message) : base(message)
-        {
-        }
     }
 }

@@ -1,14 +1,13 @@
-namespace ALTEVEL.Core.Service.Client
+namespace ALTEVEL.Core.Service.Client;
+
+/// <summary>
+/// HTTP proxy that OpenVPN goes through. NTLM authentication if Domain is set, else Basic.
+/// </summary>
+public class ProxyConfig
 {
-    /// <summary>
-    /// OpenVPN が通す HTTP プロキシ。Domain があれば NTLM、なければ Basic 認証。
-    /// </summary>
-    public class ProxyConfig
-    {
-        public string Host { get; set; } = string.Empty;
-        public int Port { get; set; }
-        public string? User { get; set; }
-        public string? Domain { get; set; }
-        public string PlainPassword { get; set; } = string.Empty;
-    }
+    public string Host { get; set; } = string.Empty;
+    public int Port { get; set; }
+    public string? User { get; set; }
+    public string? Domain { get; set; }
+    public string PlainPassword { get; set; } = string.Empty;
 }

@@ -1,160 +1,160 @@
 using System.Runtime.InteropServices;
 
-namespace Tunnel
+namespace Tunnel;
+
+/// <summary>
+/// Service control manager calls (advapi32.dll).
+/// </summary>
+public static class Win32
 {
-    /// <summary>
-    /// サービス コントロール マネージャー (advapi32.dll) の呼び出し。
-    /// </summary>
-    public static class Win32
+    [Flags]
+    public enum ScmAccessRights : uint
     {
-        [Flags]
-        public enum ScmAccessRights : uint
-        {
-            Connect = 0x0001,
-            CreateService = 0x0002,
-            EnumerateService = 0x0004,
-            Lock = 0x0008,
-            QueryLockStatus = 0x0010,
-            ModifyBootConfig = 0x0020,
-            StandardRightsRequired = 0xF0000,
-            AllAccess = StandardRightsRequired | Connect | CreateService | EnumerateService | Lock | QueryLockStatus | ModifyBootConfig,
-        }
-
-        [Flags]
-        public enum ServiceAccessRights : uint
-        {
-            QueryConfig = 0x0001,
-            ChangeConfig = 0x0002,
-            QueryStatus = 0x0004,
-            EnumerateDependants = 0x0008,
-            Start = 0x0010,
-            Stop = 0x0020,
-            PauseContinue = 0x0040,
-            Interrogate = 0x0080,
-            UserDefinedControl = 0x0100,
-            Delete = 0x10000,
-            StandardRightsRequired = 0xF0000,
-            AllAccess = StandardRightsRequired | QueryConfig | ChangeConfig | QueryStatus | EnumerateDependants
-                | Start | Stop | PauseContinue | Interrogate | UserDefinedControl,
-        }
-
-        public enum ServiceControl : uint
-        {
-            Stop = 0x00000001,
-            Pause = 0x00000002,
-            Continue = 0x00000003,
-            Interrogate = 0x00000004,
-        }
-
-        public enum ServiceState : uint
-        {
-            Unknown = 0x00000000,
-            Stopped = 0x00000001,
-            StartPending = 0x00000002,
-            StopPending = 0x00000003,
-            Running = 0x00000004,
-            ContinuePending = 0x00000005,
-            PausePending = 0x00000006,
-            Paused = 0x00000007,
-        }
-
-        public enum ServiceType : uint
-        {
-            Win32OwnProcess = 0x00000010,
-        }
-
-        public enum ServiceStartType : uint
-        {
-            AutoStart = 0x00000002,
-            DemandStart = 0x00000003,
-        }
-
-        public enum ServiceError : uint
-        {
-            Normal = 0x00000001,
-        }
-
-        public enum ServiceConfigType : uint
-        {
-            Description = 1,
-            SidInfo = 5,
-        }
-
-        public enum ServiceSidType : uint
-        {
-            Unrestricted = 1,
-        }
-
-        /// <summary>
-        /// SERVICE_STATUS。呼び出し後に dwCurrentState を読むので、値渡しでも書き戻されるクラスにする。
-        /// </summary>
-        [StructLayout(LayoutKind.Sequential)]
-        public class ServiceStatus
-        {
-            public uint dwServiceType;
-            public ServiceState dwCurrentState;
-            public uint dwControlsAccepted;
-            public uint dwWin32ExitCode;
-            public uint dwServiceSpecificExitCode;
-            public uint dwCheckPoint;
-            public uint dwWaitHint;
-        }
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public struct ServiceDescription
-        {
-            public string lpDescription;
-        }
-
-        [DllImport("advapi32.dll", EntryPoint = "OpenSCManagerW", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern IntPtr OpenSCManager(string? machineName, string? databaseName, ScmAccessRights dwDesiredAccess);
-
-        [DllImport("advapi32.dll", EntryPoint = "OpenServiceW", ExactSpelling = true, SetLastError = true)]
-        private static extern unsafe IntPtr OpenServiceW(IntPtr hSCManager, char* lpServiceName, ServiceAccessRights dwDesiredAccess);
-
-        /// <summary>
-        /// serviceName は NUL で終わる文字列の先頭。
-        /// </summary>
-        public static unsafe IntPtr OpenService(IntPtr hSCManager, in char serviceName, ServiceAccessRights dwDesiredAccess)
-        {
-            fixed (char* name = &serviceName)
-            {
-                return OpenServiceW(hSCManager, name, dwDesiredAccess);
-            }
-        }
-
-        [DllImport("advapi32.dll", EntryPoint = "CreateServiceW", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern IntPtr CreateService(IntPtr hSCManager, string lpServiceName, string lpDisplayName,
-            ServiceAccessRights dwDesiredAccess, ServiceType dwServiceType, ServiceStartType dwStartType,
-            ServiceError dwErrorControl, string lpBinaryPathName, string? lpLoadOrderGroup, IntPtr lpdwTagId,
-            string? lpDependencies, string? lpServiceStartName, string? lpPassword);
-
-        [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2W", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool ChangeServiceConfig2(IntPtr hService, ServiceConfigType dwInfoLevel, ref ServiceSidType lpInfo);
-
-        [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2W", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool ChangeServiceConfig2(IntPtr hService, ServiceConfigType dwInfoLevel, ref ServiceDescription lpInfo);
-
-        [DllImport("advapi32.dll", EntryPoint = "StartServiceW", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool StartService(IntPtr hService, int dwNumServiceArgs, string[]? lpServiceArgVectors);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool ControlService(IntPtr hService, ServiceControl dwControl, [In, Out] ServiceStatus lpServiceStatus);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool QueryServiceStatus(IntPtr hService, [In, Out] ServiceStatus lpServiceStatus);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool DeleteService(IntPtr hService);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool CloseServiceHandle(IntPtr hSCObject);
+        Connect = 0x0001,
+        CreateService = 0x0002,
+        EnumerateService = 0x0004,
+        Lock = 0x0008,
+        QueryLockStatus = 0x0010,
+        ModifyBootConfig = 0x0020,
+        StandardRightsRequired = 0xF0000,
+        AllAccess = StandardRightsRequired | Connect | CreateService | EnumerateService | Lock | QueryLockStatus | ModifyBootConfig,
     }
+
+    [Flags]
+    public enum ServiceAccessRights : uint
+    {
+        QueryConfig = 0x0001,
+        ChangeConfig = 0x0002,
+        QueryStatus = 0x0004,
+        EnumerateDependants = 0x0008,
+        Start = 0x0010,
+        Stop = 0x0020,
+        PauseContinue = 0x0040,
+        Interrogate = 0x0080,
+        UserDefinedControl = 0x0100,
+        Delete = 0x10000,
+        StandardRightsRequired = 0xF0000,
+        AllAccess = StandardRightsRequired | QueryConfig | ChangeConfig | QueryStatus | EnumerateDependants
+            | Start | Stop | PauseContinue | Interrogate | UserDefinedControl,
+    }
+
+    public enum ServiceControl : uint
+    {
+        Stop = 0x00000001,
+        Pause = 0x00000002,
+        Continue = 0x00000003,
+        Interrogate = 0x00000004,
+    }
+
+    public enum ServiceState : uint
+    {
+        Unknown = 0x00000000,
+        Stopped = 0x00000001,
+        StartPending = 0x00000002,
+        StopPending = 0x00000003,
+        Running = 0x00000004,
+        ContinuePending = 0x00000005,
+        PausePending = 0x00000006,
+        Paused = 0x00000007,
+    }
+
+    public enum ServiceType : uint
+    {
+        Win32OwnProcess = 0x00000010,
+    }
+
+    public enum ServiceStartType : uint
+    {
+        AutoStart = 0x00000002,
+        DemandStart = 0x00000003,
+    }
+
+    public enum ServiceError : uint
+    {
+        Normal = 0x00000001,
+    }
+
+    public enum ServiceConfigType : uint
+    {
+        Description = 1,
+        SidInfo = 5,
+    }
+
+    public enum ServiceSidType : uint
+    {
+        Unrestricted = 1,
+    }
+
+    /// <summary>
+    /// SERVICE_STATUS. A class, so the call writes back into it even when passed by value, as
+    /// dwCurrentState is read after the call.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public class ServiceStatus
+    {
+        public uint dwServiceType;
+        public ServiceState dwCurrentState;
+        public uint dwControlsAccepted;
+        public uint dwWin32ExitCode;
+        public uint dwServiceSpecificExitCode;
+        public uint dwCheckPoint;
+        public uint dwWaitHint;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct ServiceDescription
+    {
+        public string lpDescription;
+    }
+
+    [DllImport("advapi32.dll", EntryPoint = "OpenSCManagerW", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern IntPtr OpenSCManager(string? machineName, string? databaseName, ScmAccessRights dwDesiredAccess);
+
+    [DllImport("advapi32.dll", EntryPoint = "OpenServiceW", ExactSpelling = true, SetLastError = true)]
+    private static extern unsafe IntPtr OpenServiceW(IntPtr hSCManager, char* lpServiceName, ServiceAccessRights dwDesiredAccess);
+
+    /// <summary>
+    /// serviceName is the first char of a NUL-terminated string.
+    /// </summary>
+    public static unsafe IntPtr OpenService(IntPtr hSCManager, in char serviceName, ServiceAccessRights dwDesiredAccess)
+    {
+        fixed (char* name = &serviceName)
+        {
+            return OpenServiceW(hSCManager, name, dwDesiredAccess);
+        }
+    }
+
+    [DllImport("advapi32.dll", EntryPoint = "CreateServiceW", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern IntPtr CreateService(IntPtr hSCManager, string lpServiceName, string lpDisplayName,
+        ServiceAccessRights dwDesiredAccess, ServiceType dwServiceType, ServiceStartType dwStartType,
+        ServiceError dwErrorControl, string lpBinaryPathName, string? lpLoadOrderGroup, IntPtr lpdwTagId,
+        string? lpDependencies, string? lpServiceStartName, string? lpPassword);
+
+    [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2W", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool ChangeServiceConfig2(IntPtr hService, ServiceConfigType dwInfoLevel, ref ServiceSidType lpInfo);
+
+    [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2W", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool ChangeServiceConfig2(IntPtr hService, ServiceConfigType dwInfoLevel, ref ServiceDescription lpInfo);
+
+    [DllImport("advapi32.dll", EntryPoint = "StartServiceW", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool StartService(IntPtr hService, int dwNumServiceArgs, string[]? lpServiceArgVectors);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool ControlService(IntPtr hService, ServiceControl dwControl, [In, Out] ServiceStatus lpServiceStatus);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool QueryServiceStatus(IntPtr hService, [In, Out] ServiceStatus lpServiceStatus);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool DeleteService(IntPtr hService);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool CloseServiceHandle(IntPtr hSCObject);
 }
