@@ -10,52 +10,23 @@ public static class Win32
     [Flags]
     public enum ScmAccessRights : uint
     {
-        Connect = 0x0001,
-        CreateService = 0x0002,
-        EnumerateService = 0x0004,
-        Lock = 0x0008,
-        QueryLockStatus = 0x0010,
-        ModifyBootConfig = 0x0020,
-        StandardRightsRequired = 0xF0000,
-        AllAccess = StandardRightsRequired | Connect | CreateService | EnumerateService | Lock | QueryLockStatus | ModifyBootConfig,
+        AllAccess = 0xF003F, // SC_MANAGER_ALL_ACCESS
     }
 
     [Flags]
     public enum ServiceAccessRights : uint
     {
-        QueryConfig = 0x0001,
-        ChangeConfig = 0x0002,
-        QueryStatus = 0x0004,
-        EnumerateDependants = 0x0008,
-        Start = 0x0010,
-        Stop = 0x0020,
-        PauseContinue = 0x0040,
-        Interrogate = 0x0080,
-        UserDefinedControl = 0x0100,
-        Delete = 0x10000,
-        StandardRightsRequired = 0xF0000,
-        AllAccess = StandardRightsRequired | QueryConfig | ChangeConfig | QueryStatus | EnumerateDependants
-            | Start | Stop | PauseContinue | Interrogate | UserDefinedControl,
+        AllAccess = 0xF01FF, // SERVICE_ALL_ACCESS
     }
 
     public enum ServiceControl : uint
     {
         Stop = 0x00000001,
-        Pause = 0x00000002,
-        Continue = 0x00000003,
-        Interrogate = 0x00000004,
     }
 
     public enum ServiceState : uint
     {
-        Unknown = 0x00000000,
         Stopped = 0x00000001,
-        StartPending = 0x00000002,
-        StopPending = 0x00000003,
-        Running = 0x00000004,
-        ContinuePending = 0x00000005,
-        PausePending = 0x00000006,
-        Paused = 0x00000007,
     }
 
     public enum ServiceType : uint
@@ -65,7 +36,6 @@ public static class Win32
 
     public enum ServiceStartType : uint
     {
-        AutoStart = 0x00000002,
         DemandStart = 0x00000003,
     }
 
