@@ -4,6 +4,7 @@ using System.Text.Json;
 using ALTEVEL.Core.Models.Domain.Entity;
 using ALTEVEL.Core.Models.Entity.Response;
 using ALTEVEL.Core.Models.Infrastructure;
+using ALTEVEL.Core.Service.Client;
 using ALTEVEL.Win.Updater;
 using NLog;
 
@@ -16,15 +17,17 @@ namespace ALTEVEL.Core.Models.Domain
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private readonly AocUserHttpClient client;
+        private readonly UserSetting setting;
         private readonly string policyPath;
 
         public ClientPolicy Policy { get; private set; }
 
         public event Action<PolicyResponse>? OnUpdate;
 
-        public ClientPolicyController(AocUserHttpClient client, IDataPath dataPath)
+        public ClientPolicyController(AocUserHttpClient client, IDataPath dataPath, UserSetting setting)
         {
             this.client = client;
+            this.setting = setting;
             policyPath = Path.Combine(dataPath.UserDataDir.FullName, "policy.json");
             Policy = Load(policyPath);
         }
@@ -75,7 +78,40 @@ namespace ALTEVEL.Core.Models.Domain
             Directory.CreateDirectory(Path.GetDirectoryName(policyPath)!);
             File.WriteAllText(policyPath, JsonSerializer.Serialize(policy));
             logger.Info($"Policy updated. ras_seq:{policy.RasSeq} force_vpn:{policy.PolicyResponse.UseForceVpn}");
+            ApplyToSetting(policy.PolicyResponse);
             OnUpdate?.Invoke(policy.PolicyResponse);
+        }
+
+        /// <summary>
+        /// Each option the policy sets (non-null) goes into the user's settings, which are saved.
+        /// </summary>
+        private void ApplyToSetting(PolicyResponse response)
+        {
+            if (response.UseBlockLocal is bool useBlockLocal)
+            {
+                setting.UseBlockLocal.Value = useBlockLocal;
+            }
+            if (response.UseAdvancedOption is bool useAdvancedOption)
+            {
+                setting.UseUserSetting.Value = useAdvancedOption;
+            }
+            if (response.UseHttpProxy is bool useHttpProxy)
+            {
+                setting.UseProxy.Value = useHttpProxy;
+                if (useHttpProxy && response.HttpProxy is { } proxy)
+                {
+                    var current = setting.ProxySettings.Value;
+                    setting.ProxySettings.Value = new ProxyConfig
+                    {
+                        Host = proxy.Host ?? current.Host,
+                        Port = proxy.Port ?? current.Port,
+                        User = current.User,
+                        Domain = current.Domain,
+                        PlainPassword = current.PlainPassword,
+                    };
+                }
+            }
+            setting.SaveOptionSetting();
         }
 
         /// <summary>
