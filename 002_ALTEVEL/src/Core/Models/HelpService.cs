@@ -12,6 +12,8 @@ namespace ALTEVEL.Core.Models
     /// </summary>
     public class HelpService
     {
+        private const int InstallerTimeoutMs = 300000;
+        private const int PipeTimeoutMs = 3000;
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private readonly LogArchiver archiver;
 
@@ -70,7 +72,13 @@ namespace ALTEVEL.Core.Models
         private static async Task RunInstallerAsync(string driver)
         {
             var installer = Path.Combine(AppContext.BaseDirectory, "drivers", driver, "install.cmd");
-            var result = await CommandRequest.ExecAsAdminAsync("cmd", "/c", installer);
+            var request = new CommandRequest("cmd", "/c", installer) { Timeout = InstallerTimeoutMs };
+            // The pipe waits as long as the service lets the installer run.
+            var result = await ProcessManagerClient.SendAsync<CommandResult>(request.JsonString, request.Timeout + PipeTimeoutMs);
+            if (result.ResultCode != 0)
+            {
+                throw new Exception(result.Message);
+            }
             logger.Info($"Driver installer finished. driver:{driver} exit:{result.ExitCode}");
         }
     }
