@@ -1,8 +1,9 @@
 namespace ALTEVEL.Core.Models
 {
     /// <summary>
-    /// The user's folders: data and logs under the local application data, settings that roam under
-    /// the application data, each in a "V-Client" folder.
+    /// The client's folders: the user's data and logs under the local application data, and the
+    /// program's folder that the service shares (its logs, the DNS-filter files) under the common
+    /// application data, each in a "V-Client" folder.
     /// </summary>
     public class DataPath : IDataPath
     {
@@ -11,7 +12,7 @@ namespace ALTEVEL.Core.Models
         public DataPath()
         {
             UserDataDir = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppName));
-            AppDataDir = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppName));
+            AppDataDir = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), AppName));
         }
 
         public DirectoryInfo UserDataDir { get; }
