@@ -52,23 +52,15 @@ namespace ALTEVEL.Core.Models
         /// </summary>
         public static DohStatus Map(string serviceStatus, bool isUnderAg)
         {
-            if (isUnderAg)
-            {
-                return DohStatus.AgDoh;
-            }
-
-            if (!Enum.TryParse(serviceStatus, out DohStatus status))
-            {
-                return DohStatus.Off;
-            }
-
-            return status switch
+            var status = !Enum.TryParse(serviceStatus, out DohStatus parsed) ? DohStatus.Off : parsed switch
             {
                 DohStatus.Active or DohStatus.Ready => DohStatus.Running,
                 DohStatus.DnsSettingInvalid or DohStatus.InvalidRemoteAddress or DohStatus.InvalidNic => DohStatus.Error,
                 DohStatus.FeatureDisabled or DohStatus.ServiceUnavailable or DohStatus.NotConnected or DohStatus.OutOfService => DohStatus.Query,
                 _ => DohStatus.Off,
             };
+            // Under AG an error or a query stays as it is, so that the home screen shows it.
+            return isUnderAg && status is not (DohStatus.Error or DohStatus.Query) ? DohStatus.AgDoh : status;
         }
     }
 }
