@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Web;
 using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models.Domain.Entity;
+using ALTEVEL.Core.Properties;
 using ALTEVEL.Core.Service.Client;
 using NLog;
 using Reactive.Bindings;
@@ -32,6 +33,7 @@ namespace ALTEVEL.Core.Models
         private static readonly string dnscryptProxyExePath = Path.Combine(AppContext.BaseDirectory, "dnscrypt-proxy", "dnscrypt-proxy.exe");
 
         private readonly IPlatformInfo platform;
+        private readonly NotifyService notify;
         private readonly string stagingDirectory;
         private readonly ReactivePropertySlim<DohStatus> dnsFilteringStatus = new(DohStatus.NotSet);
         private readonly ReactivePropertySlim<bool> isUnderAg = new(false);
@@ -74,9 +76,10 @@ namespace ALTEVEL.Core.Models
         public ReadOnlyReactivePropertySlim<bool> IsLoadDohKeySuccess { get; }
         public ReadOnlyReactivePropertySlim<bool> IsInitDohKeySuccess { get; }
 
-        public DnsFilterSettingService(IDataPath dataPath, IPlatformInfo platform)
+        public DnsFilterSettingService(IDataPath dataPath, IPlatformInfo platform, NotifyService notify)
         {
             this.platform = platform;
+            this.notify = notify;
             stagingDirectory = Path.Combine(dataPath.TempPath, "dnsfilter");
             DnsFilteringStatus = dnsFilteringStatus.ToReadOnlyReactivePropertySlim();
             IsUnderAg = isUnderAg.ToReadOnlyReactivePropertySlim();
@@ -122,6 +125,7 @@ namespace ALTEVEL.Core.Models
                 if (response.HasError)
                 {
                     logger.Warn($"DoH key init refused. code:{response.NocErrCode} message:{response.NocMessage}");
+                    notify.NotifyError(response.NocMessage.Length > 0 ? response.NocMessage : Resources.err_dohkey_init_failed);
                     return;
                 }
 
@@ -149,6 +153,7 @@ namespace ALTEVEL.Core.Models
             catch (Exception ex)
             {
                 logger.Warn(ex, "DoH key init failed.");
+                notify.NotifyError(Resources.err_dohkey_init_failed + Environment.NewLine + ex.Message);
             }
         }
 
