@@ -101,7 +101,7 @@ namespace ALTEVEL.Win.Client.ViewModels
                 {
                     return;
                 }
-                await service.RemoveRasKey(rasSeq.GetValueOrDefault());
+                await service.RemoveRasKey(rasSeq ?? 0);
             }).AddTo(Disposable);
 
             LoginCommand = new DelegateCommand(async () =>
