@@ -292,7 +292,7 @@ namespace ALTEVEL.Core.Models.Domain
                         wgConfig.AppendLine("DNS = " + dns);
                     }
                     wgConfig.AppendLine("[Peer]")
-                        .AppendLine("PublicKey = " + data.GetValueOrDefault("wg_server_pubkey", string.Empty))
+                        .AppendLine("PublicKey = " + Uri.UnescapeDataString(data.GetValueOrDefault("wg_server_pubkey", string.Empty)))
                         .AppendLine("AllowedIPs = " + data.GetValueOrDefault("wg_allowed_ips", "0.0.0.0/0"))
                         .AppendLine("Endpoint = " + address + ":" + data.GetValueOrDefault("wg_port", "51820"))
                         .AppendLine("PersistentKeepalive = 25");
