@@ -135,28 +135,24 @@ namespace ALTEVEL.Core.Models
             }
             var (host, port, secondaryPort) = nvRasKey.SystemNoc;
             var body = $"proc=init,ras_seq={core.RasSequence},ras_uuid={core.RasUuid},secret={Uri.EscapeDataString(secret)}";
-            var ports = secondaryPort == -1 ? new[] { port } : new[] { port, secondaryPort };
-            Exception? lastError = null;
-            for (var i = 0; i < ports.Length; i++)
+            var noc = new SystemNocSetting(host, port, secondaryPort, -1);
+            NocResponse reply;
+            try
             {
-                try
-                {
-                    var reply = await NocRequest.PostAsync(host, ports[i], body).ConfigureAwait(false);
-                    if (reply.HasError)
-                    {
-                        notify.NotifyError(reply.NocMessage.Length > 0 ? reply.NocMessage : Resources.err_raskey_init_failed);
-                        return;
-                    }
-                    InstallInitReply(reply, secret, i == 1);
-                    return;
-                }
-                catch (Exception ex)
-                {
-                    logger.Warn(ex, "RasKey init request failed. host:{0} port:{1}", host, ports[i]);
-                    lastError = ex;
-                }
+                reply = await NocRequest.PostAsync(host, noc, body).ConfigureAwait(false);
             }
-            notify.NotifyError(Resources.err_raskey_init_failed + Environment.NewLine + lastError?.Message);
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "RasKey init request failed. host:{0}", host);
+                notify.NotifyError(Resources.err_raskey_init_failed + Environment.NewLine + ex.Message);
+                return;
+            }
+            if (reply.HasError)
+            {
+                notify.NotifyError(reply.NocMessage.Length > 0 ? reply.NocMessage : Resources.err_raskey_init_failed);
+                return;
+            }
+            InstallInitReply(reply, secret, noc.SuccessPort == secondaryPort);
         }
 
         /// <summary>

@@ -111,7 +111,8 @@ namespace ALTEVEL.Core.Models.Domain
             NocResponse reply;
             try
             {
-                reply = await RequestNocAsync(key).ConfigureAwait(false);
+                // The connect request to the key's system NOC.
+                reply = await NocRequest.PostAsync(key.CurrentSystemNoc, key.SystemNoc, CreateConnectBody(key)).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -164,31 +165,6 @@ namespace ALTEVEL.Core.Models.Domain
                 Fail(key, Resources.err_connect_failed, lastError);
             }
             return false;
-        }
-
-        /// <summary>
-        /// The connect request to the key's system NOC: the primary port, then the secondary one.
-        /// The port that answered is recorded.
-        /// </summary>
-        private async Task<NocResponse> RequestNocAsync(IRasKey key)
-        {
-            var body = CreateConnectBody(key);
-            Exception? lastError = null;
-            foreach (var secondary in key.SystemNoc.HasNocSecondaryPort ? new[] { false, true } : new[] { false })
-            {
-                try
-                {
-                    var reply = await NocRequest.PostAsync(key.CurrentSystemNoc, key.SystemNoc.Port(secondary), body).ConfigureAwait(false);
-                    key.SystemNoc.Success(secondary);
-                    return reply;
-                }
-                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
-                {
-                    logger.Warn(ex, "NOC request failed. host:{0} secondary:{1}", key.CurrentSystemNoc, secondary);
-                    lastError = ex;
-                }
-            }
-            throw lastError!;
         }
 
         private string CreateConnectBody(IRasKey key)

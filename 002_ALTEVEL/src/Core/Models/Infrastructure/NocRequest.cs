@@ -1,5 +1,7 @@
 using System.Text;
 using ALTEVEL.Core.Enums;
+using ALTEVEL.Core.Models.Entity;
+using NLog;
 
 namespace ALTEVEL.Core.Models.Infrastructure
 {
@@ -31,7 +33,33 @@ namespace ALTEVEL.Core.Models.Infrastructure
     /// </summary>
     public static class NocRequest
     {
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private static readonly HttpClient client = new();
+
+        /// <summary>
+        /// Posts to the system NOC at host: the port that answered last first, then the other one.
+        /// The port that answers is recorded in noc; when none answers, the last failure is thrown.
+        /// </summary>
+        public static async Task<NocResponse> PostAsync(string host, SystemNocSetting noc, string body)
+        {
+            var secondaryFirst = noc.HasNocSecondaryPort && noc.SuccessPort == noc.SecondaryPort;
+            Exception? lastError = null;
+            foreach (var secondary in !noc.HasNocSecondaryPort ? new[] { false } : new[] { secondaryFirst, !secondaryFirst })
+            {
+                try
+                {
+                    var reply = await PostAsync(host, noc.Port(secondary), body).ConfigureAwait(false);
+                    noc.Success(secondary);
+                    return reply;
+                }
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+                {
+                    logger.Warn(ex, "NOC request failed. host:{0} port:{1}", host, noc.Port(secondary));
+                    lastError = ex;
+                }
+            }
+            throw lastError!;
+        }
 
         public static Task<NocResponse> PostAsync(string host, int port, string body, CancellationToken cancellationToken = default)
         {
