@@ -59,6 +59,15 @@ namespace ALTEVEL.Win.Client
             logger.Info($"Client starts. args:{string.Join(" ", e.Args)}");
             Container = CreateContainer();
 
+            // A command whose action fails (LoadingService rethrows it) is logged and told as an
+            // error, and the client goes on.
+            DispatcherUnhandledException += (_, args) =>
+            {
+                logger.Error(args.Exception, "Unhandled exception.");
+                Container.Resolve<NotifyService>().NotifyError(Core.Properties.Resources.err_unexpected_error + Environment.NewLine + args.Exception.Message);
+                args.Handled = true;
+            };
+
             // The pipe server feeds MainService.CLIProc. This start's own word goes the same way, so
             // that the main window finds "connect" there when its content is rendered; MainService
             // is created first so that it hears the word.
