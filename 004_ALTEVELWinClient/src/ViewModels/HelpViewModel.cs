@@ -202,9 +202,9 @@ public class HelpViewModel : MainViewViewModel
                             });
                     });
                 }
-
-                IsUpdatingPolicy.Value = false;
             }
+
+            IsUpdatingPolicy.Value = false;
         }).AddTo(Disposable);
 
         PrioritizeIPv4Command = mainService.Status
