@@ -9,7 +9,7 @@ using Reactive.Bindings;
 namespace ALTEVEL.Core.Models
 {
     /// <summary>
-    /// 接続診断。Each check goes into its own result; Total is known once all of them are.
+    /// Connection diagnosis. Each check goes into its own result; Total is known once all of them are.
     /// </summary>
     public class DiagService
     {

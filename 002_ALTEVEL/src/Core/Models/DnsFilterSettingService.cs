@@ -15,7 +15,7 @@ using Reactive.Bindings;
 namespace ALTEVEL.Core.Models
 {
     /// <summary>
-    /// DNS フィルタの設定と状態。The status is the service's DoH status (pipe
+    /// The DNS filter's settings and status. The status is the service's DoH status (pipe
     /// vclt_dnsfilter_ipc) mapped for the home screen; the key's files are written to the folder
     /// the service reads (%ProgramData%\V-Client\dnsfilter).
     /// </summary>

@@ -5,7 +5,7 @@ using NLog;
 namespace ALTEVEL.Core.Models
 {
     /// <summary>
-    /// サービスの DoH 状態パイプ (vclt_dnsfilter_ipc) のクライアント。
+    /// The client of the service's DoH status pipe (vclt_dnsfilter_ipc).
     /// One exchange per connection: the client writes True (check again) or False (last result),
     /// the service answers with its status line and its under-AG line.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace ALTEVEL.Core.Models
 {
     /// <summary>
-    /// ログの収集。The zip is named by date in the chosen folder; how it is filled is the
+    /// Log collection. The zip is named by date in the chosen folder; how it is filled is the
     /// platform's part (LogToZip).
     /// </summary>
     public abstract class LogArchiver

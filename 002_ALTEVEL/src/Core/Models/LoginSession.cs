@@ -9,7 +9,7 @@ using Reactive.Bindings;
 namespace ALTEVEL.Core.Models
 {
     /// <summary>
-    /// 管理ポータルへのログインセッション。
+    /// The sign-in session with the management portal.
     /// Sign-in runs in the embedded browser; the latest login type and refresh token are kept
     /// encrypted in the user data folder so that LoginLatestAsync can sign in again.
     /// </summary>

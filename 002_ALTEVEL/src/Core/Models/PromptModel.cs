@@ -1,7 +1,7 @@
 namespace ALTEVEL.Core.Models
 {
     /// <summary>
-    /// 入力ダイアログ1件分の要求。Type はダイアログの ViewModel の型で、ダイアログは閉じるときに Tcs に結果を入れる。
+    /// 入力ダイアログ1件分の要求。Type はダイアログのビューモデルの型で、ダイアログは閉じるときに Tcs に結果を入れる。
     /// </summary>
     public class PromptModel
     {

@@ -1,7 +1,7 @@
 namespace ALTEVEL.Core.Models.Entity
 {
     /// <summary>
-    /// AOC ドメインの設定。 The member names are the JSON names.
+    /// The AOC domain setting. The member names are the JSON names.
     /// </summary>
     public class AocDomainSetting : BaseSetting
     {

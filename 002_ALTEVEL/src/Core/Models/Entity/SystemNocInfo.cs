@@ -1,7 +1,7 @@
 namespace ALTEVEL.Core.Models.Entity
 {
     /// <summary>
-    /// システム NOC の接続先。 SecondaryPort -1 means none.
+    /// The system NOC to connect to. SecondaryPort -1 means none.
     /// </summary>
     public readonly record struct SystemNocInfo(string Host, int PrimaryPort, int SecondaryPort);
 }

@@ -7,7 +7,7 @@ using NLog;
 namespace ALTEVEL.Core.Models.Infrastructure
 {
     /// <summary>
-    /// 管理ポータル (AOC) のクライアント。サインインしたユーザーのトークンで呼び出す。
+    /// The management portal (AOC) client. Calls carry the signed-in user's token.
     /// A 401 from the portal, or a call without a token, reaches the caller as an
     /// HttpRequestException whose StatusCode is Unauthorized.
     /// </summary>
