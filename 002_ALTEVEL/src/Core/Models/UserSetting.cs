@@ -1,5 +1,6 @@
 using System.Reactive.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Serialization;
 using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models.Entity;
@@ -20,11 +21,9 @@ namespace ALTEVEL.Core.Models
         private const string FileName = "usersetting.json";
         private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private const string RunValueName = "ALTEVEL";
-        private const int HashIterations = 100000;
 
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private readonly string path;
-        private readonly object fileLock = new();
         private readonly ReactivePropertySlim<bool> userSettingExists;
         private readonly ReactivePropertySlim<string?> passwordHash;
 
@@ -128,28 +127,18 @@ namespace ALTEVEL.Core.Models
                 ContainsSystemLogs = ContainsSystemLogs.Value,
                 PasswordHash = passwordHash.Value,
             };
-            lock (fileLock)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                file.Save(path);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            file.Save(path);
             return Task.CompletedTask;
         }
 
         /// <summary>
-        /// Stores a salted hash of the password; null or empty clears it. Not saved until
+        /// Stores the hex SHA-256 of the password; null or empty clears it. Not saved until
         /// SaveOptionSetting.
         /// </summary>
         public void SetPassword(string? password)
         {
-            if (string.IsNullOrEmpty(password))
-            {
-                passwordHash.Value = null;
-                return;
-            }
-            var salt = RandomNumberGenerator.GetBytes(16);
-            var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, HashAlgorithmName.SHA256, 32);
-            passwordHash.Value = Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(hash);
+            passwordHash.Value = string.IsNullOrEmpty(password) ? null : Hash(password);
         }
 
         /// <summary>
@@ -157,21 +146,10 @@ namespace ALTEVEL.Core.Models
         /// </summary>
         public bool VerifyPassword(string? password)
         {
-            var stored = passwordHash.Value;
-            if (string.IsNullOrEmpty(stored) || password is null)
-            {
-                return false;
-            }
-            var parts = stored.Split(':');
-            if (parts.Length != 2)
-            {
-                return false;
-            }
-            var salt = Convert.FromBase64String(parts[0]);
-            var expected = Convert.FromBase64String(parts[1]);
-            var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, HashAlgorithmName.SHA256, expected.Length);
-            return CryptographicOperations.FixedTimeEquals(hash, expected);
+            return password is not null && Hash(password) == passwordHash.Value;
         }
+
+        private static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
 
         /// <summary>
         /// Adds or removes the client in the current user's Run key, started with "connect".
