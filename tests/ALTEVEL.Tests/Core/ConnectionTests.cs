@@ -36,15 +36,16 @@ namespace ALTEVEL.Tests.Core
         }
 
         [Fact]
-        public async Task ConnectTriesThePrimaryThenTheSecondaryNocPortAndFails()
+        public async Task ConnectTriesTheNocPortThatAnsweredLastFirstThenTheOtherAndFails()
         {
             using var nocs = new HangUpPorts();
             using var client = new CoreClient();
+            // The secondary port answered the key's init.
             client.InstallKey(systemNoc: nocs.SystemNoc);
 
             await client.Vpn.ConnectAsync(true);
 
-            Assert.Equal([0, 1], nocs.Order.Distinct());
+            Assert.Equal([1, 0], nocs.Order.Distinct());
             Assert.Equal(ConnectionStatus.Failed, client.Vpn.Status.Value);
             Assert.Equal(HistoryEvents.Failure, Assert.Single(client.History.Histories).Event);
             Assert.Single(client.Notices);
@@ -61,7 +62,7 @@ namespace ALTEVEL.Tests.Core
             client.Setting.UseProxy.Value = true;
             client.Setting.ProxySettings.Value = new ProxyConfig { Host = "proxy.local", Port = 3128 };
             client.Setting.UseBlockLocal.Value = true;
-            var reply = CoreClient.Reply("wg_address=10.8.0.2/32\nwg_server_pubkey=SERVERKEY\nvpn_port=1194");
+            var reply = CoreClient.Reply("wg_address=10.8.0.2/32\nwg_server_pubkey=SERVERKEY%2B%3D\nvpn_port=1194");
 
             Assert.Equal([VpnType.OpenVpn, VpnType.OpenVpnTun, VpnType.WireGuard, VpnType.IKEv2], VpnConnection.TunnelOrder(VpnType.Auto));
             Assert.Equal([VpnType.IKEv2], VpnConnection.TunnelOrder(VpnType.IKEv2));
@@ -69,7 +70,7 @@ namespace ALTEVEL.Tests.Core
             var wg = Assert.IsType<WgConnectRequest>(Assert.Single(client.Vpn.CreateTunnelRequests(VpnType.WireGuard, key, reply)));
             var conf = File.ReadAllText(wg.ConfigFilePath);
             Assert.Contains("PrivateKey = " + key.Keypair!.Private, conf);
-            Assert.Contains("PublicKey = SERVERKEY", conf);
+            Assert.Contains("PublicKey = SERVERKEY+=", conf);
             Assert.Contains("Endpoint = 10.0.0.1:51820", conf);
 
             var ovpn = client.Vpn.CreateTunnelRequests(VpnType.OpenVpn, key, reply);
@@ -95,11 +96,7 @@ namespace ALTEVEL.Tests.Core
             var history = Assert.Single(new HistoryService(client.Data).Histories);
             Assert.Equal(("2002", "Osaka office", "接続", "WireGuard"), (history.RasSeq, history.RasDesc, history.Event, history.Message));
         }
-    }
 
-    [Collection("CorePipes")]
-    public class LocalProcTests
-    {
         [Fact]
         public async Task WordSentWithLocalProcClientReachesCliProc()
         {

@@ -42,8 +42,8 @@ namespace ALTEVEL.Tests.Core
             Password = new PasswordSettingService(Setting, Notify);
             // The portal is never reached in these tests.
             Portal = new AocUserHttpClient(new AocSetting { BaseAddress = "https://localhost/" });
-            Policy = new ObservablePolicyStatus(new ClientPolicyController(Portal, Data));
-            DnsFilter = new DnsFilterSettingService(Data, new TestPlatform());
+            Policy = new ObservablePolicyStatus(new ClientPolicyController(Portal, Data, Setting));
+            DnsFilter = new DnsFilterSettingService(Data, new TestPlatform(), Notify);
             KeyService = new RasKeySettingService(Keys, Data, Notify, Vpn, Proc, Portal);
         }
 
@@ -68,21 +68,25 @@ namespace ALTEVEL.Tests.Core
             return new(RasConfig.ParseKConfigText(kconfig));
         }
 
-        public sealed class TestPlatform : IPlatformInfo
-        {
-            public string ClientVersion => "1.0";
-            public string PlatformName => "test";
-            public string OsName => "test";
-            public string OsVersion => "1";
-            public Task<string?> OpenUrlByEmbeddedBrowserAsync(string startUrl, string endUrl) => Task.FromResult<string?>(null);
-            public string? GetBrowserWarning() => null;
-        }
-
         public void Dispose()
         {
             Proc.Dispose();
             Data.Dispose();
         }
+    }
+
+    internal sealed class TestPlatform : IPlatformInfo
+    {
+        public string ClientVersion => "1.0.0";
+        public string PlatformName => "Test";
+        public string OsName => "Test";
+        public string OsVersion => "1";
+        /// <summary>
+        /// Stands for the embedded browser: the end address it reaches, given the start and end.
+        /// </summary>
+        public Func<string, string, string?> Browser { get; set; } = (_, _) => null;
+        public Task<string?> OpenUrlByEmbeddedBrowserAsync(string startUrl, string endUrl) => Task.FromResult(Browser(startUrl, endUrl));
+        public string? GetBrowserWarning() => null;
     }
 
     /// <summary>

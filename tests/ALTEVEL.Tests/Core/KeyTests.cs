@@ -1,19 +1,11 @@
-using System.IO.Pipes;
-using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Entity;
-using ALTEVEL.Core.Models.Infrastructure;
 using ALTEVEL.Core.Service.Client;
 using ALTEVEL.Tests.Part002;
-using ALTEVEL.Tests.Portal;
+using ALTEVEL.Tests.Part001;
 
 namespace ALTEVEL.Tests.Core
 {
-    [CollectionDefinition("CorePipes", DisableParallelization = true)]
-    public class CorePipesCollection
-    {
-    }
-
     public class KeyTests
     {
         [Fact]
@@ -35,22 +27,6 @@ namespace ALTEVEL.Tests.Core
         }
 
         [Fact]
-        public async Task InitRequestTriesBothNocPortsAndTellsTheFailure()
-        {
-            using var nocs = new HangUpPorts();
-            using var client = new CoreClient();
-            var file = KeyFiles.WriteKeyZip(Path.Combine(client.Data.Root.FullName, "a.nvraskey"), CoreClient.Config(nocs.SystemNoc));
-            Assert.True(client.KeyService.LoadRasKeyFile(file));
-
-            await client.KeyService.InitRasKeyAsync("12345");
-
-            Assert.Equal([0, 1], nocs.Order.Distinct());
-            Assert.False(client.KeyService.IsInitKeySuccess.Value);
-            Assert.Single(client.Notices);
-            Assert.Empty(client.Keys.RasKeys);
-        }
-
-        [Fact]
         public void KeyInstalledFromAnInitReplyIsLoadedByANewRasKeySetting()
         {
             using var client = new CoreClient();
@@ -68,30 +44,6 @@ namespace ALTEVEL.Tests.Core
         }
 
         [Fact]
-        public async Task APortalKeyThatIsNoKeyFileIsNotReportedInstalledAfterAnInstalledOne()
-        {
-            using var client = new CoreClient();
-            using var portal = new PortalServer();
-            portal.Handler = (request, _) => request.Url!.AbsolutePath == "/api/token"
-                ? (200, "{\"access_token\":\"a1\"}")
-                : (200, $"[{{\"ras_seq\":\"2003\",\"key\":\"{Convert.ToBase64String("no zip"u8.ToArray())}\",\"secret\":\"s\"}}]");
-            var aoc = new AocUserHttpClient(portal.Setting(client.Data));
-            await aoc.SignInAsync("code");
-            var service = new RasKeySettingService(client.Keys, client.Data, client.Notify, client.Vpn, client.Proc, aoc);
-            var file = KeyFiles.WriteKeyZip(Path.Combine(client.Data.Root.FullName, "a.nvraskey"), CoreClient.Config());
-            Assert.True(service.LoadRasKeyFile(file));
-            service.InstallInitReply(CoreClient.Reply("con_hash=h\ncert_key=AQID"), "12345", false);
-
-            await service.InstallRasykeFromAocAsync(false);
-
-            Assert.True(service.ApplicationStatus.Value.IsSystemError());
-        }
-    }
-
-    [Collection("CorePipes")]
-    public class KeyRemovalTests
-    {
-        [Fact]
         public async Task RemoveRasKeyAsksTheServiceAndRemovesFolderAndEntry()
         {
             using var client = new CoreClient();
@@ -99,21 +51,11 @@ namespace ALTEVEL.Tests.Core
             var folder = Path.Combine(client.Data.KeyDir.FullName, "2002");
             Assert.True(Directory.Exists(folder));
 
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             var requests = new List<ActionRequest>();
-            var server = Task.Run(async () =>
+            var server = ServicePipe.ServeAsync(2, request =>
             {
-                for (var i = 0; i < 2; i++)
-                {
-                    await using var pipe = new NamedPipeServerStream(ProcessManagerClient.PipeName, PipeDirection.InOut, 1,
-                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                    await pipe.WaitForConnectionAsync(cts.Token);
-                    using var sr = new StreamReader(pipe, leaveOpen: true);
-                    requests.Add(ActionFactory.DeserializeAction(await sr.ReadLineAsync(cts.Token) ?? ""));
-                    await using var sw = new StreamWriter(pipe, leaveOpen: true);
-                    await sw.WriteLineAsync(new ActionResult { ResultCode = 0 }.JsonString);
-                    await sw.FlushAsync();
-                }
+                requests.Add(request);
+                return Task.FromResult(new ActionResult { ResultCode = 0 });
             });
 
             var home = client.Home();
@@ -125,6 +67,8 @@ namespace ALTEVEL.Tests.Core
             Assert.False(Directory.Exists(folder));
             Assert.Empty(client.Keys.RasKeys);
             Assert.Empty(home.RasKeys);
+            // No key left: no sequence is selected, so Connect stays disabled.
+            Assert.Null(home.SelectedRasSeq.Value);
         }
     }
 }

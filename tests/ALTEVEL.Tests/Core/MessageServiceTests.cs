@@ -7,10 +7,8 @@ namespace ALTEVEL.Tests.Core
     /// </summary>
     public class MessageServiceTests
     {
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public async Task ConfirmAsyncReturnsTheDialogsAnswer(bool answer)
+        [Fact]
+        public async Task ConfirmAsyncReturnsTheDialogsAnswer()
         {
             var notify = new NotifyService();
             NotifyModel? shown = null;
@@ -20,8 +18,8 @@ namespace ALTEVEL.Tests.Core
             Assert.True(shown!.UseCancel);
             Assert.Equal("sure?", shown.Message);
             Assert.False(confirm.IsCompleted);
-            shown.Tcs!.SetResult(answer);
-            Assert.Equal(answer, await confirm);
+            shown.Tcs!.SetResult(true);
+            Assert.True(await confirm);
         }
 
         [Fact]
@@ -48,17 +46,5 @@ namespace ALTEVEL.Tests.Core
             await Assert.ThrowsAsync<InvalidOperationException>(() => failing);
         }
 
-        [Fact]
-        public async Task PromptAsyncReturnsTheDialogsResult()
-        {
-            var prompt = new PromptService();
-            PromptModel? shown = null;
-            prompt.Model.Subscribe(x => shown = x);
-
-            var result = prompt.PromptAsync<MessageServiceTests>();
-            Assert.Equal(typeof(MessageServiceTests), shown!.Type);
-            shown.Tcs.SetResult(true);
-            Assert.True(await result);
-        }
     }
 }

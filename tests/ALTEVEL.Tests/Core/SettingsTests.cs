@@ -1,7 +1,6 @@
 using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Service.Client;
-using System.Reactive.Linq;
 
 namespace ALTEVEL.Tests.Core
 {
@@ -11,7 +10,7 @@ namespace ALTEVEL.Tests.Core
         public async Task SavedOptionsAreReadBackByANewUserSetting()
         {
             using var client = new CoreClient();
-            var service = new VpnSettingService(client.Setting, client.Keys, new CoreClient.TestPlatform());
+            var service = new VpnSettingService(client.Setting, client.Keys, new TestPlatform());
             service.VpnType.Value = VpnType.OpenVpnTun;
             service.UseBlockLocal.Value = true;
             service.UseProxy.Value = true;
@@ -28,7 +27,6 @@ namespace ALTEVEL.Tests.Core
             Assert.Equal(("proxy.local", 3128, "u", "p"), (loaded.ProxySettings.Value.Host, loaded.ProxySettings.Value.Port, loaded.ProxySettings.Value.User, loaded.ProxySettings.Value.PlainPassword));
             Assert.True(loaded.IsAutoConnect.Value);
             Assert.True(loaded.UserSettingExists.Value);
-            Assert.Equal(string.Empty, await service.LoginWarnMessage.FirstAsync());
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using ALTEVEL.Core.Models;
+using ALTEVEL.Core.Properties;
+using ALTEVEL.Tests.Core;
 using ALTEVEL.Tests.Part002;
 
 namespace ALTEVEL.Tests.DnsFilter
@@ -11,7 +13,10 @@ namespace ALTEVEL.Tests.DnsFilter
         public async Task AKeyFileIsLoadedForItsSecretAndARefusedInitWritesNothing()
         {
             using var data = new TempDataPath();
-            var service = new DnsFilterSettingService(data, new TestPlatform());
+            var notify = new NotifyService();
+            var notices = new List<NotifyModel>();
+            notify.Model.Subscribe(notices.Add);
+            var service = new DnsFilterSettingService(data, new TestPlatform(), notify);
             // A NOC port nobody listens on.
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -28,6 +33,8 @@ namespace ALTEVEL.Tests.DnsFilter
             await service.InitDohKeyAsync(key, "123456");
             Assert.False(service.IsInitDohKeySuccess.Value);
             Assert.False(Directory.Exists(Path.Combine(data.TempPath, "dnsfilter")));
+            // The user is told why the secret dialog stays open.
+            Assert.StartsWith(Resources.err_dohkey_init_failed, Assert.Single(notices).Message);
 
             File.WriteAllText(file.FullName, "not a key");
             Assert.False(service.LoadDohKeyFile(file));

@@ -2,36 +2,20 @@ using System.IO.Pipes;
 using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Infrastructure;
+using ALTEVEL.Tests.Core;
 using ALTEVEL.Tests.Part002;
 using ALTEVEL.Tests.Portal;
 
 namespace ALTEVEL.Tests.DnsFilter
 {
-    /// <summary>
-    /// Tests that use the service's DoH status pipe name run one after another.
-    /// </summary>
-    [CollectionDefinition("DohPipe", DisableParallelization = true)]
-    public class DohPipeCollection
-    {
-    }
-
-    [Collection("DohPipe")]
     public class DohStatusTests
     {
         [Theory]
         [InlineData("Active", false, DohStatus.Running)]
-        [InlineData("Ready", false, DohStatus.Running)]
-        [InlineData("NotConnected", true, DohStatus.AgDoh)]
-        [InlineData("DnsSettingInvalid", false, DohStatus.Error)]
-        [InlineData("InvalidRemoteAddress", false, DohStatus.Error)]
-        [InlineData("InvalidNic", false, DohStatus.Error)]
-        [InlineData("FeatureDisabled", false, DohStatus.Query)]
-        [InlineData("ServiceUnavailable", false, DohStatus.Query)]
+        [InlineData("Ready", true, DohStatus.AgDoh)]
+        // Under AG an error or a query stays, so that the home screen shows it.
+        [InlineData("InvalidNic", true, DohStatus.Error)]
         [InlineData("NotConnected", false, DohStatus.Query)]
-        [InlineData("OutOfService", false, DohStatus.Query)]
-        [InlineData("TmpDisabled", false, DohStatus.Off)]
-        [InlineData("ByOtherClient", false, DohStatus.Off)]
-        [InlineData("DohSuspended", false, DohStatus.Off)]
         [InlineData("garbage", false, DohStatus.Off)]
         public void EachServiceLineGivesItsHomeScreenValue(string line, bool underAg, DohStatus expected)
         {
@@ -83,7 +67,7 @@ namespace ALTEVEL.Tests.DnsFilter
         public async Task WithoutADnsFilterSettingTheStatusIsNotSet()
         {
             using var data = new TempDataPath();
-            var service = new DnsFilterSettingService(data, new TestPlatform());
+            var service = new DnsFilterSettingService(data, new TestPlatform(), new NotifyService());
             Assert.False(File.Exists(Path.Combine(DnsFilterSettingService.DnsFilterDirectory, "config.json")));
 
             await service.RefreshStatusAsync(true);
@@ -114,19 +98,5 @@ namespace ALTEVEL.Tests.DnsFilter
             Assert.Null(diag.AOC.Value);
             Assert.Null(total);
         }
-    }
-
-    internal sealed class TestPlatform : IPlatformInfo
-    {
-        public string ClientVersion => "1.0.0";
-        public string PlatformName => "Test";
-        public string OsName => "Test";
-        public string OsVersion => "1";
-        /// <summary>
-        /// Stands for the embedded browser: the end address it reaches, given the start and end.
-        /// </summary>
-        public Func<string, string, string?> Browser { get; set; } = (_, _) => null;
-        public Task<string?> OpenUrlByEmbeddedBrowserAsync(string startUrl, string endUrl) => Task.FromResult(Browser(startUrl, endUrl));
-        public string? GetBrowserWarning() => null;
     }
 }

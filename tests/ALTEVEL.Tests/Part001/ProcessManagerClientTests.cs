@@ -11,23 +11,7 @@ namespace ALTEVEL.Tests.Part001
             // No server yet: the timeout ends the wait.
             Assert.Throws<TimeoutException>(() => ProcessManagerClient.Send("{}", 300));
 
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            // Serves two requests as ProcessManagerService does: one JSON line in, one result line out.
-            var server = Task.Run(async () =>
-            {
-                for (var i = 0; i < 2; i++)
-                {
-                    await using var pipe = new NamedPipeServerStream(ProcessManagerClient.PipeName, PipeDirection.InOut, 1,
-                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                    await pipe.WaitForConnectionAsync(cts.Token);
-                    using var sr = new StreamReader(pipe, leaveOpen: true);
-                    var request = ActionFactory.DeserializeAction(await sr.ReadLineAsync(cts.Token) ?? "");
-                    var result = await request.Exec();
-                    await using var sw = new StreamWriter(pipe, leaveOpen: true);
-                    await sw.WriteLineAsync(result.JsonString);
-                    await sw.FlushAsync();
-                }
-            });
+            var server = ServicePipe.ServeAsync(2, request => request.Exec().AsTask());
 
             var syncResult = new CommandRequest("echo", "sync").Request();
             var asyncResult = await CommandRequest.ExecAsAdminAsync("echo", "async");
@@ -35,6 +19,36 @@ namespace ALTEVEL.Tests.Part001
 
             Assert.Equal("sync", syncResult.Stdout!.Trim());
             Assert.Equal("async", asyncResult.Stdout!.Trim());
+        }
+    }
+
+    /// <summary>
+    /// The service's side of its pipe for a test.
+    /// </summary>
+    internal static class ServicePipe
+    {
+        /// <summary>
+        /// Serves count requests as ProcessManagerService does: one JSON line in, one result line
+        /// out, the result given by answer.
+        /// </summary>
+        public static Task ServeAsync(int count, Func<ActionRequest, Task<ActionResult>> answer)
+        {
+            return Task.Run(async () =>
+            {
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                var token = cts.Token;
+                for (var i = 0; i < count; i++)
+                {
+                    await using var pipe = new NamedPipeServerStream(ProcessManagerClient.PipeName, PipeDirection.InOut, 1,
+                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    await pipe.WaitForConnectionAsync(token);
+                    using var sr = new StreamReader(pipe, leaveOpen: true);
+                    var result = await answer(ActionFactory.DeserializeAction(await sr.ReadLineAsync(token) ?? ""));
+                    await using var sw = new StreamWriter(pipe, leaveOpen: true);
+                    await sw.WriteLineAsync(result.JsonString);
+                    await sw.FlushAsync();
+                }
+            });
         }
     }
 }

@@ -44,11 +44,11 @@ namespace ALTEVEL.Tests.Portal
             {
                 "/api/token" => (200, "{\"access_token\":\"a1\",\"refresh_token\":\"r1\"}"),
                 "/api/policy" when request.Headers["Authorization"] == "Bearer a1" && request.QueryString["ras_seq"] == "123" =>
-                    (200, $"{{\"use_force_vpn\":true,\"use_http_proxy\":true,\"http_proxy\":{{\"host\":\"proxy\"}},\"owner_password_hash\":\"{Sha256("owner")}\",\"excluded_global_ips\":[\"203.0.113.5\"],\"global_ip\":\"203.0.113.5\"}}"),
+                    (200, $"{{\"use_force_vpn\":true,\"use_block_local\":true,\"use_advanced_option\":true,\"use_http_proxy\":true,\"http_proxy\":{{\"host\":\"proxy\"}},\"owner_password_hash\":\"{Sha256("owner")}\",\"excluded_global_ips\":[\"203.0.113.5\"],\"global_ip\":\"203.0.113.5\"}}"),
                 _ => (404, ""),
             };
             await client.SignInAsync("code");
-            var controller = new ClientPolicyController(client, dataPath);
+            var controller = new ClientPolicyController(client, dataPath, new UserSetting(dataPath));
             var status = new ObservablePolicyStatus(controller);
             var announced = new List<PolicyResponse>();
             controller.OnUpdate += announced.Add;
@@ -60,8 +60,16 @@ namespace ALTEVEL.Tests.Portal
             Assert.True(status.IsExcludedGlobalIpFromForcedVpn.Value);
             Assert.Equal("proxy", controller.Policy.PolicyResponse.HttpProxy!.Host);
             Assert.Null(controller.Policy.PolicyResponse.HttpProxy.Port);
+            // The forced options are the settings a new start reads; the port the policy leaves
+            // stays the user's.
+            var setting = new UserSetting(dataPath);
+            Assert.True(setting.UseBlockLocal.Value);
+            Assert.True(setting.UseUserSetting.Value);
+            Assert.True(setting.UseProxy.Value);
+            Assert.Equal("proxy", setting.ProxySettings.Value.Host);
+            Assert.Equal(8080, setting.ProxySettings.Value.Port);
             // The saved policy is the one a new start finds.
-            Assert.True(new ClientPolicyController(client, dataPath).Policy.PolicyResponse.UseForceVpn);
+            Assert.True(new ClientPolicyController(client, dataPath, new UserSetting(dataPath)).Policy.PolicyResponse.UseForceVpn);
 
             Assert.False(controller.VerifyPassword("wrong"));
             Assert.False(controller.VerifyPassword(null));
@@ -71,7 +79,7 @@ namespace ALTEVEL.Tests.Portal
             Assert.False(announced[^1].UseForceVpn);
             Assert.False(status.UseForceVpn.Value);
             Assert.False(controller.VerifyPassword("owner"));
-            Assert.False(new ClientPolicyController(client, dataPath).Policy.PolicyResponse.UseForceVpn);
+            Assert.False(new ClientPolicyController(client, dataPath, new UserSetting(dataPath)).Policy.PolicyResponse.UseForceVpn);
         }
 
         [Fact]
@@ -86,7 +94,7 @@ namespace ALTEVEL.Tests.Portal
                 "/api/policy" => (401, ""),
                 _ => (404, ""),
             };
-            var controller = new ClientPolicyController(client, dataPath);
+            var controller = new ClientPolicyController(client, dataPath, new UserSetting(dataPath));
             var key = MakeKey(dataPath, "123");
 
             // Not signed in: no token to send.
