@@ -42,7 +42,7 @@ namespace ALTEVEL.Core.Models.Infrastructure
         /// </summary>
         public static async Task<NocResponse> PostAsync(string host, SystemNocSetting noc, string body)
         {
-            var secondaryFirst = noc.HasNocSecondaryPort && noc.SuccessPort == noc.SecondaryPort;
+            var secondaryFirst = noc.SuccessPort == noc.SecondaryPort;
             Exception? lastError = null;
             foreach (var secondary in !noc.HasNocSecondaryPort ? new[] { false } : new[] { secondaryFirst, !secondaryFirst })
             {
