@@ -105,7 +105,7 @@ namespace ALTEVEL.Win.Client.ViewModels
             // The selected server follows SelectedRasSeq, but a newly added item, or the new item
             // of a replace, also becomes the value. RaiseLatestValueOnSubscribe gives late
             // bindings the current item right away.
-            SelectedRasKey = SelectedRasSeq.Select(x => RasKeys.FirstOrDefault(y => y.RasSeq == x.Seq))
+            SelectedRasKey = SelectedRasSeq.Select(x => RasKeys.FirstOrDefault(y => y.RasSeq == x))
                 .Merge(RasKeys.ObserveAddChanged())
                 .Merge(RasKeys.ObserveReplaceChanged().Select(x => x.NewItem))
                 .ToReadOnlyReactivePropertySlim(mode: ReactivePropertyMode.RaiseLatestValueOnSubscribe).AddTo(Disposable);

@@ -96,7 +96,7 @@ namespace ALTEVEL.Win.Client.ViewModels
             {
                 // A null sequence formats as an empty string in the message and is removed as 0
                 // after confirmation.
-                var msg = string.Format(Resources.msg_confirm_delete_raskey, rasSeq.ToString());
+                var msg = string.Format(Resources.msg_confirm_delete_raskey, rasSeq?.ToString());
                 if(!(await notify.ConfirmAsync(msg)))
                 {
                     return;
