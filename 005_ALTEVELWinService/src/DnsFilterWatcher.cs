@@ -237,8 +237,13 @@ public static class DnsFilterWatcher
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static async Task WaitService()
     {
-        // This loop has no timeout. If the service never becomes active, the update awaits here
-        // indefinitely and DohMonitor.Status is not set to Active.
+        // A stopped proxy (e.g. after a version mismatch stopped it) is started first; a failed
+        // start ends the update here instead of waiting for a service that never becomes active.
+        if (!DNSCryptProxyController.IsServiceActive()
+            && await DNSCryptProxyController.StartService(GetDnscryptProxyExePath(), Path.Combine(dnsFilterDirectory, "dnscrypt-proxy.toml")).ConfigureAwait(false) != 0)
+        {
+            throw new InvalidOperationException("dnscrypt-proxy could not be started.");
+        }
         while (!DNSCryptProxyController.IsServiceActive())
         {
             await Task.Delay(1000).ConfigureAwait(false);
