@@ -41,11 +41,20 @@ namespace ALTEVEL.Win.Service
         {
             try
             {
-                await Process.GetProcessById(pid).WaitForExitAsync(ct);
+                try
+                {
+                    await Process.GetProcessById(pid).WaitForExitAsync(ct);
+                }
+                catch (ArgumentException)
+                {
+                    //Process.GetProcessById() throws if the process has already exited: the tunnel has no owner either.
+                }
                 Tunnel.Service.Remove(confFile, false);
             }
-            catch {
-                //Process.GetProcessById() can throw an exception if the process does not exist.
+            catch (OperationCanceledException) { }
+            catch (Exception e)
+            {
+                NLog.LogManager.GetCurrentClassLogger().Error(e, "Failed to remove the tunnel.");
             }
 
         }
