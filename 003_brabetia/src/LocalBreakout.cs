@@ -291,20 +291,20 @@ namespace brabetia
                     log("VPN Already connected.");
                     return false;
                 }
+
+                nwinfo.DetectNetworkInterfaces();
+                _findVPNInterface();
+                if (vpn_nic == null)
+                {
+                    log("vpnConnected: VPN NIC not found!");
+                    return false;
+                }
+
+                vpn_nic.printLog("VPN NIC status:");
             }
 
             // Runs outside the lock because _notifyVpnConnected takes the lock itself and may run
             // _detectDefaultRoute.
-            nwinfo.DetectNetworkInterfaces();
-            _findVPNInterface();
-            if (vpn_nic == null)
-            {
-                log("vpnConnected: VPN NIC not found!");
-                return false;
-            }
-
-            vpn_nic.printLog("VPN NIC status:");
-
             _notifyVpnConnected(false);
             return true;
         }
