@@ -626,7 +626,7 @@ namespace brabetia
                         NetworkingInfo.NIC nic = null;
                         foreach (var pair in nwinfoLocal.getInterfaces())
                         {
-                            if (pair.Value.index == row.InterfaceIndex)
+                            if (pair.Value.indexV6 == row.InterfaceIndex)
                             {
                                 nic = pair.Value;
                                 break;
