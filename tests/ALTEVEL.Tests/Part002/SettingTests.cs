@@ -2,6 +2,7 @@ using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Entity;
 using ALTEVEL.Core.Models.Infrastructure;
+using ALTEVEL.Win.Updater;
 
 namespace ALTEVEL.Tests.Part002
 {
@@ -15,6 +16,18 @@ namespace ALTEVEL.Tests.Part002
             Assert.Equal("1001", dict["ras_seq"]);
             Assert.Equal("a=b", dict["url"]);
             Assert.Equal(["ras_seq", "url"], dict.Keys.Order());
+        }
+
+        [Fact]
+        public void KConfigWithSectionsBracketsAndBytesSavesEachEntryOnce()
+        {
+            var config = new KConfig();
+            config.parse("url=http://[::1]/\nport=1\n[One]\na=1\n[two]\nb=2");
+            config.put("raw", new byte[] { 1 });
+
+            Assert.Equal(("http://[::1]/", "1"), (config["url"], config["port"]));
+            var lines = config.ConfigInfo().Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(["[One]", "[two]", "a=1", "b=2", "port=1", "raw", "url=http://[::1]/"], lines.Order(StringComparer.Ordinal));
         }
 
         [Theory]

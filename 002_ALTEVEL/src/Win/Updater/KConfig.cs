@@ -32,8 +32,7 @@ namespace ALTEVEL.Win.Updater
 				KConfig _config = this;
 				while ((_line = _sr.ReadLine()) != null)
 				{
-					// Blank lines are skipped here, but parse passes them to setLine, which stores
-					// an empty key.
+					// Blank lines are skipped here; setLine skips them too for parse.
 					if (_line == null) continue;
 					if (_line.Length <= 0) continue;
 					string _tmp1 = getSectionName(_line);
@@ -102,10 +101,7 @@ namespace ALTEVEL.Win.Updater
 						this.h_sections.Remove(_section_name);
 
 					this.h_sections.Add(_section_name, _new_config);
-					// The new section is also registered on the current config, which is the
-					// previous section if one was open, so later sections nest inside earlier ones
-					// here but not in Load.
-					_config.putSection(_section_name, _new_config);
+					// Registered once, under the name as written, as Load does; sections do not nest.
 					_config = _new_config;
 				}
 				else
@@ -123,7 +119,9 @@ namespace ALTEVEL.Win.Updater
 			if (line.IndexOf("#") == 0) return null;
 			int _s = line.IndexOf("[");
 			int _e = line.IndexOf("]");
-			if (_s >= 0 && _e >= _s)
+			// Only a line that starts with "[" (after spaces) is a header, so a value such as
+			// "url=http://[::1]/" stays a key=value line.
+			if (_s >= 0 && _e >= _s && line.TrimStart().StartsWith("["))
 			{
 				// The name is taken as written, without lower-casing, so getSection must use the
 				// same case, while putSection lower-cases its key.
@@ -144,6 +142,7 @@ namespace ALTEVEL.Win.Updater
 		{
 			string _tmp = line;
 			if (line.IndexOf("#") == 0) return false;
+			if (line.Trim().Length == 0) return false;
 			// Only the first "=" separates key from value; the remaining parts are rejoined, so
 			// "url=a=b" stores "a=b" under "url".
 			string[] _el = _tmp.Split('=');
@@ -253,9 +252,9 @@ namespace ALTEVEL.Win.Updater
 				object _obj = parameters[_key];
 				if (_obj is KConfig == false)
 				{
-					// Throws if a byte[] value was stored with put, since only KConfig values are
-					// skipped.
-					string _v = (string)_obj;
+					// A byte[] value stored with put has no text form: only its key is written, as
+					// DumpConfigList does.
+					string _v = _obj as string;
 					_sb.Append(_key);
 
 					if (string.IsNullOrEmpty(_v) == false)
