@@ -3,6 +3,8 @@ using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Entity;
 using ALTEVEL.Core.Models.Infrastructure;
 using ALTEVEL.Win.Updater;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace ALTEVEL.Tests.Part002
 {
@@ -28,6 +30,15 @@ namespace ALTEVEL.Tests.Part002
             Assert.Equal(("http://[::1]/", "1"), (config["url"], config["port"]));
             var lines = config.ConfigInfo().Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(["[One]", "[two]", "a=1", "b=2", "port=1", "raw", "url=http://[::1]/"], lines.Order(StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void BoolWrittenByKc2ConverterReadsBack()
+        {
+            var converter = (JsonConverter)Activator.CreateInstance(typeof(KConfig).Assembly.GetType("ALTEVEL.Win.Updater.Kc2JsonConverter")!)!;
+            var options = new JsonSerializerOptions { Converters = { converter } };
+            Assert.True(JsonSerializer.Deserialize<bool>(JsonSerializer.Serialize(true, options), options));
+            Assert.True(JsonSerializer.Deserialize<bool>("\"True\"", options));
         }
 
         [Theory]

@@ -19,15 +19,17 @@ namespace ALTEVEL.Win.Updater
 {
     /// <summary>
     /// Reads booleans that are stored as JSON strings such as "true"; bool.Parse also accepts
-    /// "True" and surrounding spaces but rejects "1" or "yes". Writing emits a real JSON boolean,
-    /// so a value read from a string is written back in a different form.
+    /// "True" and surrounding spaces but rejects "1" or "yes". A plain JSON boolean, which Write
+    /// emits, is read as it is, so a saved value loads again.
     /// </summary>
     internal class Kc2JsonConverter : JsonConverter<bool>
     {
         public override bool Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            // GetString throws InvalidOperationException when the token is a literal true or
-            // false, so a file holding a plain JSON boolean fails here and not in the catch below.
+            if (reader.TokenType is JsonTokenType.True or JsonTokenType.False)
+            {
+                return reader.GetBoolean();
+            }
             var str = reader.GetString();
             try
             {
