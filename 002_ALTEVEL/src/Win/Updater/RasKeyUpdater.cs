@@ -124,8 +124,6 @@ namespace ALTEVEL.Win.Updater
             }
             finally
             {
-                // Runs even after success, so the decrypted files never stay on disk.
-                Directory.Delete(tmpDir, true);
                 try
                 {
                     archive?.Dispose();
@@ -134,6 +132,9 @@ namespace ALTEVEL.Win.Updater
                 {
 
                 }
+                // Runs even after success, so the decrypted files never stay on disk. The archive
+                // is closed first, so a failed delete does not leave the key file open.
+                Directory.Delete(tmpDir, true);
             }
 
             return result;
