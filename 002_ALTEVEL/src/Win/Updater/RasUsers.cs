@@ -27,7 +27,9 @@ internal static class RasUsers
         // A set, so a SID and path found by both queries is only listed once. The same SID with
         // two different paths stays as two entries.
         var sids = new HashSet<(SecurityIdentifier sid, string path)>();
-        foreach(var user in new ManagementObjectSearcher("select * from Win32_UserAccount where domain='" + Environment.MachineName + "'").Get())
+        using var accountSearcher = new ManagementObjectSearcher("select * from Win32_UserAccount where domain='" + Environment.MachineName + "'");
+        using var accounts = accountSearcher.Get();
+        foreach(var user in accounts)
         {
             // Disabled accounts are skipped. Only accounts whose domain equals the machine name
             // are queried, so these are local accounts.
@@ -52,7 +54,9 @@ internal static class RasUsers
             }
         }
 
-        foreach (var userProfile in new ManagementObjectSearcher("select * from Win32_UserProfile").Get())
+        using var profileSearcher = new ManagementObjectSearcher("select * from Win32_UserProfile");
+        using var profiles = profileSearcher.Get();
+        foreach (var userProfile in profiles)
         {
             // Special profiles such as system service accounts are skipped.
             if (userProfile.GetPropertyValue("Special") is bool special && special) { continue; }
