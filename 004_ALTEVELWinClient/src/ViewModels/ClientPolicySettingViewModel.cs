@@ -47,9 +47,9 @@ namespace ALTEVEL.Win.Client.ViewModels {
 
         public ClientPolicySettingViewModel(VpnSettingService service, IRegionManager regionManager, NotifyService notify, PromptService prompt, LoadingService loading, LoginSession loginSession, IEventAggregator eventAggregator, AocUserHttpClient client, ClientPolicyController policyController, UserSetting setting, HomeService homeService, VpnConnection vpn) : base(regionManager, notify, prompt, loading, loginSession, eventAggregator, client) {
             VpnType = service.VpnType.ToReactiveProperty();
-            UseProxy = service.UseProxy.AddTo(Disposable);
-            UseBlockLocal = service.UseBlockLocal.AddTo(Disposable);
-            UseUserSetting = service.UseUserSetting.AddTo(Disposable);
+            UseProxy = service.UseProxy.ToReactiveProperty().AddTo(Disposable);
+            UseBlockLocal = service.UseBlockLocal.ToReactiveProperty().AddTo(Disposable);
+            UseUserSetting = service.UseUserSetting.ToReactiveProperty().AddTo(Disposable);
             UserSettingExists = service.UserSettingExists;
 
             // Seeded with the current host because Select emits only on later changes; without the
@@ -92,34 +92,37 @@ namespace ALTEVEL.Win.Client.ViewModels {
             ApplyCommand = new AsyncReactiveCommand().AddTo(Disposable);
             ApplyCommand.Subscribe(async () => {
                 // IsOptionApplying stays true from before the disconnect until the home view has
-                // been requested.
+                // been requested, and is cleared even when applying fails.
                 vpn.IsOptionApplying = true;
-                await loading.LoadAsync(async () => {
-                    // Cleared before the slow work starts, so the Apply button state no longer
-                    // reports pending changes while settings are being written and the tunnel
-                    // restarts.
-                    ResetDirty();
+                try {
+                    await loading.LoadAsync(async () => {
+                        // Cleared before the slow work starts, so the Apply button state no longer
+                        // reports pending changes while settings are being written and the tunnel
+                        // restarts.
+                        ResetDirty();
 
-                    // Disconnecting before the service values change keeps the live tunnel from
-                    // running under settings other than the ones it was opened with.
-                    if (homeService.Status.Value.ConnectingOrConnected()) {
-                        await homeService.DisconnectAsync();
-                    }
+                        // Disconnecting before the service values change keeps the live tunnel from
+                        // running under settings other than the ones it was opened with.
+                        if (homeService.Status.Value.ConnectingOrConnected()) {
+                            await homeService.DisconnectAsync();
+                        }
 
-                    service.VpnType.Value = VpnType.Value;
-                    service.UseBlockLocal.Value = UseBlockLocal.Value;
-                    service.UseProxy.Value = UseProxy.Value;
-                    service.UseUserSetting.Value = UseUserSetting.Value;
-                    // ConfigureAwait(false) lets the rest of this lambda run off the UI thread, so
-                    // anything after this line must not touch UI-bound state directly.
-                    await setting.SaveOptionSetting(true).ConfigureAwait(false);
-                    // Not awaited: the loading overlay closes once saving is done, and connection
-                    // progress is reported through homeService status instead.
-                    homeService.ConnectAsync();
-                }, ALTEVEL.Core.Properties.Resources.msg_config_applying);
-                await notify.NotifyAsync(ALTEVEL.Core.Properties.Resources.msg_config_applied);
-                RegionNavigationService.RequestNavigate("HomeView");
-                vpn.IsOptionApplying = false;
+                        service.VpnType.Value = VpnType.Value;
+                        service.UseBlockLocal.Value = UseBlockLocal.Value;
+                        service.UseProxy.Value = UseProxy.Value;
+                        service.UseUserSetting.Value = UseUserSetting.Value;
+                        // ConfigureAwait(false) lets the rest of this lambda run off the UI thread, so
+                        // anything after this line must not touch UI-bound state directly.
+                        await setting.SaveOptionSetting(true).ConfigureAwait(false);
+                        // Not awaited: the loading overlay closes once saving is done, and connection
+                        // progress is reported through homeService status instead.
+                        homeService.ConnectAsync();
+                    }, ALTEVEL.Core.Properties.Resources.msg_config_applying);
+                    await notify.NotifyAsync(ALTEVEL.Core.Properties.Resources.msg_config_applied);
+                    RegionNavigationService.RequestNavigate("HomeView");
+                } finally {
+                    vpn.IsOptionApplying = false;
+                }
             });
 
             Action<PolicyResponse> onReceive = response => {
