@@ -198,7 +198,7 @@ namespace ALTEVEL.Win.Client.ViewModels
                         break;
                     }
                     // After a successful refresh the loop runs the action again.
-                    // IsHandlingAuthError stays true on this path.
+                    // IsHandlingAuthError stays true on this path until the loop ends.
                     if (await client.RefreshTokenAsync())
                     {
                         hasTokenRefreshedOnce = true;
@@ -224,6 +224,7 @@ namespace ALTEVEL.Win.Client.ViewModels
                 }
             }
             while (retry);
+            IsHandlingAuthError.Value = false;
         }
 
         /// <summary>
