@@ -469,7 +469,7 @@ public class MainWindowViewModel : MainViewViewModel
         DialogVM.Value = vm;
         IsOpenDialog.Value = true;
         // A non-stacked dialog replaces everything, so any pending stacked dialogs are dropped. If
-        // one of them later reports IsOpen false, IndexOf finds nothing.
+        // one of them later reports IsOpen false, IndexOf finds nothing and StackDialog leaves it.
         dialogStack.Clear();
         Log.Debug($"openDialog target class->{vm}, hash->{vm.GetHashCode()}", "ShowDialog");
 
@@ -508,6 +508,12 @@ public class MainWindowViewModel : MainViewViewModel
             lock (dialogStack)
             {
                 var index = dialogStack.IndexOf(vm);
+                // A dialog that ShowDialog has already dropped is no longer in the list, and the
+                // dialog shown in its place stays.
+                if (index < 0)
+                {
+                    return true;
+                }
                 var discard = dialogStack[index];
                 var isTop = index == dialogStack.Count - 1;
 
