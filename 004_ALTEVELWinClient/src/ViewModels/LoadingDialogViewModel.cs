@@ -51,10 +51,10 @@ namespace ALTEVEL.Win.Client.ViewModels
         public async Task DoActionAsync()
         {
             await model.Action();
-            // There is no IsOpen check here, so if Cancel has already set the result, this second
-            // SetResult throws.
+            // If Cancel has already set the result, the dialog is closed and the result stays
+            // false.
             IsOpen.Value = false;
-            model.Tcs?.SetResult(true);
+            model.Tcs?.TrySetResult(true);
         }
     }
 }

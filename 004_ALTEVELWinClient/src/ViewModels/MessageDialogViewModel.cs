@@ -53,7 +53,7 @@ namespace ALTEVEL.Win.Client.ViewModels
                     return;
                 }
                 IsOpen.Value = false;
-                model.Tcs?.SetResult(true);
+                model.Tcs?.TrySetResult(true);
             });
 
             CancelCommand = new(() =>
@@ -63,8 +63,12 @@ namespace ALTEVEL.Win.Client.ViewModels
                     return;
                 }
                 IsOpen.Value = false;
-                model.Tcs?.SetResult(false);
+                model.Tcs?.TrySetResult(false);
             });
+
+            // The dialog is open before the token is registered, so that a token cancelled already
+            // closes it and cancels the task at once.
+            IsOpen.Value = true;
 
             // The task source is passed as state; a null Tcs fails the type check, so the token is
             // then ignored.
@@ -72,18 +76,17 @@ namespace ALTEVEL.Win.Client.ViewModels
             {
                 if (obj is TaskCompletionSource<bool> tcs)
                 {
-                    // If OK or Cancel has already closed the dialog, cancellation does nothing, so
-                    // the task is never completed twice.
+                    // If OK or Cancel has already closed the dialog, cancellation does nothing, and
+                    // a completion racing with it on another thread is ignored, so the task is
+                    // never completed twice.
                     if (IsOpen.Value is false)
                     {
                         return;
                     }
                     IsOpen.Value = false;
-                    tcs.SetCanceled(cancellationToken);
+                    tcs.TrySetCanceled(cancellationToken);
                 }
             }, model.Tcs);
-
-            IsOpen.Value = true;
         }
     }
 }
