@@ -106,18 +106,16 @@ namespace ALTEVEL.Win.Client.ViewModels
 
             LoginCommand = new DelegateCommand(async () =>
             {
-                await LoginAsync(() => {
-                    // ReloadCommand is executed but not awaited, so the status check below can see
-                    // the value from before the reload finishes.
-                    ReloadCommand.Execute("loading");
+                await LoginAsync(async () => {
+                    // The keys are reloaded as ReloadCommand's "loading" mode does, but awaited, so
+                    // the status check below sees the status the reload left.
+                    await loading.LoadAsync(() => DoUserActionAsync(() => service.InstallRasykeFromAocAsync(true)), displayTime: false);
                     if (ApplicationStatus.Value == RaskeyApplicationStatus.Applied)
                     {
-                        // Both commands are created further down. This is safe because the
+                        // The command is created further down. This is safe because the
                         // callback only runs after sign-in, once the constructor has finished.
                         AddFromAocCommand.Execute("apply");
                     }
-
-                    return System.Threading.Tasks.Task.CompletedTask;
                 });
             });
 
@@ -193,7 +191,7 @@ namespace ALTEVEL.Win.Client.ViewModels
                         ReloadCommand.Execute("no-loading");
                     }
                 }
-            });
+            }).AddTo(Disposable);
         }
 
         public override void OnNavigatedTo(NavigationContext navigationContext)
