@@ -36,13 +36,17 @@ namespace ALTEVEL.Win.Client.Models
                 Directory.CreateDirectory(zipPath);
 
                 var logFiles = EnumerateLogfiles([appLogPath, userLogPath, appPath]);
-                // Older-layout logs are added only when both old folders exist.
+                // Older-layout logs are added only when both old folders exist, into their own
+                // "log_oldver" folder, so they do not overwrite current logs of the same name.
                 if (Directory.Exists(oldLogPath) && Directory.Exists(oldAppLogPath))
                 {
                     var logOldVerPath = Path.Combine(zipPath, "log_oldver");
                     Directory.CreateDirectory(logOldVerPath);
-                    var oldLogFiles = EnumerateLogfiles([logOldVerPath, oldLogPath, oldAppLogPath]);
-                    logFiles = logFiles.Concat(oldLogFiles);
+                    var oldLogFiles = EnumerateLogfiles([oldLogPath, oldAppLogPath]);
+                    foreach (var oldLogFile in oldLogFiles)
+                    {
+                        oldLogFile.CopyTo(Path.Combine(logOldVerPath, oldLogFile.Name), true);
+                    }
                 }
 
                 foreach (var logFile in logFiles)
