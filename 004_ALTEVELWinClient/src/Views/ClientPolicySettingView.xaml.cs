@@ -14,15 +14,16 @@ namespace ALTEVEL.Win.Client.Views
         {
             InitializeComponent();
 
-            // Only names of generated XAML fields, such as UseProxy, are found; an unknown name or
-            // a non-element field is ignored without error.
+            // Only names of generated XAML fields, such as UseProxy, are found, and the scroll
+            // viewer brings that element into view; an unknown name or a non-element field is
+            // ignored without error.
             eventAggregator.GetEvent<ScrollToElementEvent>().Subscribe((elementName) =>
             {
                 var field = GetType().GetField(elementName, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 var control = field?.GetValue(this) as FrameworkElement;
                 if (control != null)
                 {
-                    scrollViewer.ScrollToBottom();
+                    control.BringIntoView();
                 }
             });
         }
