@@ -43,16 +43,20 @@ namespace ALTEVEL.Win.Client.ViewModels
             Driver = service.Driver;
             Total = service.Total.ToReadOnlyReactivePropertySlim();
 
-            // IsDiagnosing is set back to false only if DiagAsync completes; if it throws, the
-            // flag stays true.
+            // IsDiagnosing is set back to false when DiagAsync ends, also when it throws.
             DiagCommand.Subscribe(async () =>
             {
                 mainService.IsDiagnosing.Value = true;
                 ResetScroll.Value = true;
 
-                await service.DiagAsync();
-
-                mainService.IsDiagnosing.Value = false;
+                try
+                {
+                    await service.DiagAsync();
+                }
+                finally
+                {
+                    mainService.IsDiagnosing.Value = false;
+                }
             });
         }
 

@@ -115,8 +115,14 @@ public class ProxySettingViewModel : MainViewViewModel
     public override void OnNavigatedFrom(NavigationContext navigationContext)
     {
         base.OnNavigatedFrom(navigationContext);
-        // The next visit starts with an untouched form.
+        // The next visit starts with an untouched form that shows the saved settings, checked
+        // again as untouched.
+        ProxyHost.Value = ProxySettings.Value.Host;
+        ProxyPort.Value = ProxySettings.Value.Port.ToString();
+        ProxyUser.Value = ProxySettings.Value.User;
+        ProxyPassword.Value = ProxySettings.Value.PlainPassword;
         ResetDirty();
+        ReValidation();
         // The return navigation animates in reverse.
         navigationContext.Parameters.Add("Transition", TransitionType.Reverse);
     }
