@@ -82,14 +82,18 @@ namespace ALTEVEL.Win.Client.ViewModels
                     // view is showing.
                     RegionNavigationService.RequestNavigate("HomeView", navigationParameter);
 
-                    await loading.LoadAsync(async () =>
+                    try
                     {
-                        await service.ApplyDnsFilterAsync(newDohKeyPath);
-                    }, "", "", false);
-
-                    // The temp copy is deleted once applying is done; if applying throws, this
-                    // line is not reached and the copy remains.
-                    File.Delete(newDohKeyPath);
+                        await loading.LoadAsync(async () =>
+                        {
+                            await service.ApplyDnsFilterAsync(newDohKeyPath);
+                        }, "", "", false);
+                    }
+                    finally
+                    {
+                        // The temp copy is deleted once applying is done, also when applying throws.
+                        File.Delete(newDohKeyPath);
+                    }
 
                     // Status monitoring starts only when filtering reports Running after the
                     // apply.
