@@ -60,9 +60,6 @@ public class CommandRequest : ActionRequest
         var process = new Process();
         try
         {
-            var processes = Process.GetProcessesByName("openvpn");
-            foreach (var openVpnProcess in processes) Process.GetProcessById(openVpnProcess.Id).Kill();
-
             startInfo.FileName = Command;
 
             foreach (var arg in Args) startInfo.ArgumentList.Add(arg);
@@ -123,6 +120,7 @@ public class CommandRequest : ActionRequest
 
                 process.Start();
                 process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
             }
             else
             {
@@ -137,7 +135,7 @@ public class CommandRequest : ActionRequest
                 foreach (var input in InputData)
                 {
                     await Task.Delay(500); // 입력 사이의 지연
-                    await process.StandardInput.WriteAsync(input);
+                    await process.StandardInput.WriteLineAsync(input);
                     await process.StandardInput.FlushAsync();
                 }
             }
@@ -148,6 +146,9 @@ public class CommandRequest : ActionRequest
             var exit = true;
             if (!ReceiveDataAsync)
             {
+                // Both streams are read while the command runs, so output beyond the pipe buffer does not block it.
+                var stdout = process.StandardOutput.ReadToEndAsync();
+                var stderr = process.StandardError.ReadToEndAsync();
                 if (Timeout > 0)
                     using (var cts = new CancellationTokenSource())
                     {
@@ -169,8 +170,8 @@ public class CommandRequest : ActionRequest
                 await process.WaitForExitAsync();
                 result.ExitCode = process.ExitCode;
                 logger.Info($"CommandProcess exit. {exit} exitcode : {result.ExitCode} , timeout = {Timeout}");
-                result.Stdout = await process.StandardOutput.ReadToEndAsync();
-                result.Stderr = await process.StandardError.ReadToEndAsync();
+                result.Stdout = await stdout;
+                result.Stderr = await stderr;
             }
 
 

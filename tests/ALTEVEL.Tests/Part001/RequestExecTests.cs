@@ -16,6 +16,32 @@ namespace ALTEVEL.Tests.Part001
             Assert.Equal("hello", result.Stdout!.Trim());
             Assert.Equal("oops", result.Stderr!.Trim());
             Assert.Equal(3, result.ExitCode);
+
+            // Output beyond the pipe buffer and input read as a line.
+            var large = Assert.IsType<CommandResult>(await new CommandRequest("sh", "-c", "read a; echo $a; head -c 200000 /dev/zero") { InputData = ["in"] }.Exec());
+            Assert.Equal(0, large.ExitCode);
+            Assert.StartsWith("in\n", large.Stdout);
+            Assert.Equal(200003, large.Stdout!.Length);
+        }
+
+        [Fact]
+        public async Task CommandLeavesOpenVpnRunning()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var openVpn = Path.Combine(dir, "openvpn");
+            File.Copy("/bin/sleep", openVpn);
+            File.SetUnixFileMode(openVpn, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            using var running = Process.Start(openVpn, "30");
+            try
+            {
+                Assert.Equal(0, (await new CommandRequest("true").Exec()).ResultCode);
+                Assert.False(running.WaitForExit(500));
+            }
+            finally
+            {
+                running.Kill();
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
