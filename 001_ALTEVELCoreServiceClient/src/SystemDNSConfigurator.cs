@@ -95,67 +95,78 @@ public static class SystemDNSConfigurator
         // The adapter list is taken once, so changing DNS during the loop cannot alter the set
         // being walked.
         IEnumerable<NetworkInterface> validNetworks = GetActiveIPv4Networks().ToArray();
-        foreach (NetworkInterface network in validNetworks)
+        try
         {
-            var mac = network.GetPhysicalAddress();
-            var isOldDnsAlreadySaved = table.ContainsKey(mac);
-            void backupAndChangeDnsInfo(uint ifIndex, bool isIPv6)
+            foreach (NetworkInterface network in validNetworks)
             {
-                var flag = isIPv6 ? DnsInterfaceSettingFlags.DNS_SETTING_IPV6 : 0;
-                ConvertInterfaceIndexToGuid(ifIndex, out var guid);
-
-                // Backup happens only on the first change of an adapter; later calls reuse the
-                // stored servers.
-                if (isOldDnsAlreadySaved == false)
+                var mac = network.GetPhysicalAddress();
+                var isOldDnsAlreadySaved = table.ContainsKey(mac);
+                void backupAndChangeDnsInfo(uint ifIndex, bool isIPv6)
                 {
-                    var settings = new DNS_INTERFACE_SETTINGS
+                    var flag = isIPv6 ? DnsInterfaceSettingFlags.DNS_SETTING_IPV6 : 0;
+                    ConvertInterfaceIndexToGuid(ifIndex, out var guid);
+
+                    // Backup happens only on the first change of an adapter; later calls reuse the
+                    // stored servers.
+                    if (isOldDnsAlreadySaved == false)
+                    {
+                        var settings = new DNS_INTERFACE_SETTINGS
+                        {
+                            Version = 1,
+                            Flags = flag,
+                        };
+                        NativeMethods
+                            .GetInterfaceDnsSettings(guid, ref settings)
+                            .ThrowWin32ExceptionIfNotZero();
+                        // The IPv4 and IPv6 backups for one MAC are merged into one list by
+                        // AddOldDnsInfo.
+                        try
+                        {
+                            AddOldDnsInfo(table, mac, settings.NameServer);
+                        }
+                        finally
+                        {
+                            NativeMethods.FreeInterfaceDnsSettings(ref settings);
+                        }
+                    }
+                    // Only servers of the matching family are applied; with none, an empty NameServer
+                    // string is set for that family.
+                    var validDnsServers = dnsServers
+                        .Where(x => (int)x.AddressFamily == (isIPv6 ? GENERIC.AF_INET6 : GENERIC.AF_INET));
+                    var info = new DNS_INTERFACE_SETTINGS
                     {
                         Version = 1,
-                        Flags = flag,
+                        Flags = DnsInterfaceSettingFlags.DNS_SETTING_NAMESERVER | flag,
+                        NameServer = String.Join(',', validDnsServers)
                     };
-                    NativeMethods
-                        .GetInterfaceDnsSettings(guid, ref settings)
-                        .ThrowWin32ExceptionIfNotZero();
-                    // The IPv4 and IPv6 backups for one MAC are merged into one list by
-                    // AddOldDnsInfo.
-                    AddOldDnsInfo(table, mac, settings.NameServer);
-                    NativeMethods.FreeInterfaceDnsSettings(ref settings);
+
+                    NativeMethods.SetInterfaceDnsSettings(guid, info).ThrowWin32ExceptionIfNotZero();
                 }
-                // Only servers of the matching family are applied; with none, an empty NameServer
-                // string is set for that family.
-                var validDnsServers = dnsServers
-                    .Where(x => (int)x.AddressFamily == (isIPv6 ? GENERIC.AF_INET6 : GENERIC.AF_INET));
-                var info = new DNS_INTERFACE_SETTINGS
+
+                var ipProperties = network.GetIPProperties();
+                // IPv4 is always changed, and failures here throw out of the whole method.
+                backupAndChangeDnsInfo((uint)ipProperties.GetIPv4Properties().Index, false);
+
+                try
                 {
-                    Version = 1,
-                    Flags = DnsInterfaceSettingFlags.DNS_SETTING_NAMESERVER | flag,
-                    NameServer = String.Join(',', validDnsServers)
-                };
-
-                NativeMethods.SetInterfaceDnsSettings(guid, info).ThrowWin32ExceptionIfNotZero();
-            }
-
-            var ipProperties = network.GetIPProperties();
-            // IPv4 is always changed, and failures here throw out of the whole method before the
-            // table is saved.
-            backupAndChangeDnsInfo((uint)ipProperties.GetIPv4Properties().Index, false);
-
-            try
-            {
-                // IPv6 DNS is changed only when the adapter has an IPv6 gateway.
-                if (ipProperties.GatewayAddresses.Any(x => x.Address.AddressFamily == AddressFamily.InterNetworkV6))
-                {
-                    backupAndChangeDnsInfo((uint)ipProperties.GetIPv6Properties().Index, true);
+                    // IPv6 DNS is changed only when the adapter has an IPv6 gateway.
+                    if (ipProperties.GatewayAddresses.Any(x => x.Address.AddressFamily == AddressFamily.InterNetworkV6))
+                    {
+                        backupAndChangeDnsInfo((uint)ipProperties.GetIPv6Properties().Index, true);
+                    }
                 }
-            }
-            catch (NetworkInformationException e)
-            {
-                _logger.Warn(e.Message);
+                catch (NetworkInformationException e)
+                {
+                    _logger.Warn(e.Message);
+                }
             }
         }
-        // The table is saved only after every adapter succeeds, so an exception part way loses the
-        // backups taken in this call.
-        SaveOldDnsTable(table);
+        finally
+        {
+            // The table is saved even when an adapter fails part way, so the servers backed up
+            // before the failure are kept.
+            SaveOldDnsTable(table);
+        }
     }
     private static Dictionary<PhysicalAddress, IPAddress[]> LoadOldDnsTable()
     {
@@ -321,10 +332,10 @@ public static class SystemDNSConfigurator
         }
         else
         {
-            // Name servers may be separated by spaces or commas; an entry that fails to parse
-            // throws.
+            // Name servers may be separated by spaces, commas or both; an entry that fails to
+            // parse throws.
             ipList = nameServers
-                .Split(new char[] { ' ', ',' })
+                .Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(IPAddress.Parse)
                 .ToArray();
         }
@@ -353,8 +364,8 @@ internal sealed class IPAddressConverter : JsonConverter<IPAddress>
     }
     override public void Write(Utf8JsonWriter writer, IPAddress value, JsonSerializerOptions options)
     {
-        // 46 chars covers the longest IPv6 text form, including a scope id.
-        Span<char> span = stackalloc char[46];
+        // 65 chars (INET6_ADDRSTRLEN) covers the longest IPv6 text form, including a scope id.
+        Span<char> span = stackalloc char[65];
         value.TryFormat(span, out var length);
         span = span.Slice(0, length);
         writer.WriteStringValue(span);
