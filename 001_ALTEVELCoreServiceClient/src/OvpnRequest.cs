@@ -55,7 +55,7 @@ public class OvpnRequest(string ovpnExePath) : ActionRequest
     try
     {
       var processes = Process.GetProcessesByName("openvpn");
-      foreach (var openVpnProcess in processes) Process.GetProcessById(openVpnProcess.Id).Kill();
+      foreach (var openVpnProcess in processes) using (openVpnProcess) using (var running = Process.GetProcessById(openVpnProcess.Id)) running.Kill();
 
       startInfo.FileName = OvpnExePath;
 
@@ -125,11 +125,12 @@ public class OvpnRequest(string ovpnExePath) : ActionRequest
 
       process.Start();
       process.BeginOutputReadLine();
+      process.BeginErrorReadLine();
 
       if (Proxy != null && !string.IsNullOrEmpty(Proxy.User))
       {
         var userName1 = Proxy.User;
-        if (Proxy.Domain != null)
+        if (!string.IsNullOrEmpty(Proxy.Domain))
         {
           userName1 = Proxy.Domain + "\\" + Proxy.User;
         }
@@ -137,7 +138,7 @@ public class OvpnRequest(string ovpnExePath) : ActionRequest
         foreach (var input in inputs)
         {
           await Task.Delay(500).ConfigureAwait(false); // 입력 사이의 지연
-          await process.StandardInput.WriteAsync(input).ConfigureAwait(false);
+          await process.StandardInput.WriteLineAsync(input).ConfigureAwait(false);
           await process.StandardInput.FlushAsync().ConfigureAwait(false);
         }
       }

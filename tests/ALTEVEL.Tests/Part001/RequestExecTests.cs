@@ -57,6 +57,29 @@ namespace ALTEVEL.Tests.Part001
         }
 
         [Fact]
+        public async Task OvpnSendsProxyUserAndPasswordAsLines()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var exe = Path.Combine(dir, "vpn.sh");
+            var output = Path.Combine(dir, "out");
+            File.WriteAllText(exe, $"#!/bin/sh\nread -r u; read -r p; echo \"$u|$p\" > {output}.tmp; mv {output}.tmp {output}; sleep 30\n");
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            var proxy = new ProxyConfig { Host = "proxy", Port = 8080, User = "user", Domain = "", PlainPassword = "pw" };
+            var result = Assert.IsType<CommandResult>(await new OvpnRequest(exe) { Proxy = proxy }.Exec());
+            Assert.Equal(0, result.ResultCode);
+            try
+            {
+                for (var i = 0; i < 50 && !File.Exists(output); i++) await Task.Delay(100);
+                Assert.Equal("user|pw", File.ReadAllText(output).Trim());
+            }
+            finally
+            {
+                Process.GetProcessById(result.Pid).Kill(true);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public async Task KillEndsTheGivenProcess()
         {
             using var sleeper = Process.Start("sleep", "30");
