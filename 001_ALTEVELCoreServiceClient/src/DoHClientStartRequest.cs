@@ -49,7 +49,7 @@ public class DoHClientStartRequest : ActionRequest
         catch (Exception ex)
         {
             _logger.Error(ex, "Failed to copy files! that occurred so this function will return early and DoH service will not be installed & executed !!");
-            return new ActionResult { Message = "Failed to copy files." };
+            return new ActionResult { ResultCode = 1, Message = "Failed to copy files." };
         }
 
         _logger.Info("Files are copied.");

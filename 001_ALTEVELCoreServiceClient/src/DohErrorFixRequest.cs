@@ -43,6 +43,15 @@ public class DohErrorFixRequest : ActionRequest
                 using (ServiceController sc = new ServiceController("dnscrypt-proxy"))
                 {
                     sc.Start();
+                    try
+                    {
+                        // Waits for the start, within the 3 s that the client waits for the reply.
+                        sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(2));
+                    }
+                    catch (System.ServiceProcess.TimeoutException)
+                    {
+                        // Not running yet: the check below reports it as stopped.
+                    }
 
                     if (DNSCryptProxyController.IsServiceActive())
                     {
@@ -53,7 +62,7 @@ public class DohErrorFixRequest : ActionRequest
                     {
                         fixMessage = "DNSCrypt-Proxy service is stopped.";
                         _logger.Info(fixMessage);
-                        return ValueTask.FromResult((ActionResult)new ActionResult { Message = fixMessage });
+                        return ValueTask.FromResult((ActionResult)new ActionResult { ResultCode = 1, Message = fixMessage });
                     }
                 }
                 break;
