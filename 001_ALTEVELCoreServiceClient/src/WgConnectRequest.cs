@@ -95,8 +95,9 @@ public class WgConnectRequest(string configFilePath, int uiPid) : ActionRequest
     }
     public override Task<TResult> RequestAsync<TResult>()
     {
-        // The 10000 ms timeout has to cover the roughly 10 seconds Exec can spend polling.
-        return ProcessManagerClient.SendAsync<TResult>(JsonString, 10000);
+        // The timeout covers the roughly 10 seconds Exec can spend polling, plus the 3 seconds that
+        // other requests wait for the service to add the tunnel and reply.
+        return ProcessManagerClient.SendAsync<TResult>(JsonString, 13000);
     }
 }
 
