@@ -16,6 +16,32 @@ namespace ALTEVEL.Tests.Part001
             Assert.Equal("hello", result.Stdout!.Trim());
             Assert.Equal("oops", result.Stderr!.Trim());
             Assert.Equal(3, result.ExitCode);
+
+            // Output beyond the pipe buffer and input read as a line.
+            var large = Assert.IsType<CommandResult>(await new CommandRequest("sh", "-c", "read a; echo $a; head -c 200000 /dev/zero") { InputData = ["in"] }.Exec());
+            Assert.Equal(0, large.ExitCode);
+            Assert.StartsWith("in\n", large.Stdout);
+            Assert.Equal(200003, large.Stdout!.Length);
+        }
+
+        [Fact]
+        public async Task CommandLeavesOpenVpnRunning()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var openVpn = Path.Combine(dir, "openvpn");
+            File.Copy("/bin/sleep", openVpn);
+            File.SetUnixFileMode(openVpn, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            using var running = Process.Start(openVpn, "30");
+            try
+            {
+                Assert.Equal(0, (await new CommandRequest("true").Exec()).ResultCode);
+                Assert.False(running.WaitForExit(500));
+            }
+            finally
+            {
+                running.Kill();
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
@@ -28,6 +54,29 @@ namespace ALTEVEL.Tests.Part001
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), $"took {watch.Elapsed}");
             Assert.NotEqual(0, result.ExitCode);
             Assert.Throws<ArgumentException>(() => Process.GetProcessById(result.Pid));
+        }
+
+        [Fact]
+        public async Task OvpnSendsProxyUserAndPasswordAsLines()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var exe = Path.Combine(dir, "vpn.sh");
+            var output = Path.Combine(dir, "out");
+            File.WriteAllText(exe, $"#!/bin/sh\nread -r u; read -r p; echo \"$u|$p\" > {output}.tmp; mv {output}.tmp {output}; sleep 30\n");
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            var proxy = new ProxyConfig { Host = "proxy", Port = 8080, User = "user", Domain = "", PlainPassword = "pw" };
+            var result = Assert.IsType<CommandResult>(await new OvpnRequest(exe) { Proxy = proxy }.Exec());
+            Assert.Equal(0, result.ResultCode);
+            try
+            {
+                for (var i = 0; i < 50 && !File.Exists(output); i++) await Task.Delay(100);
+                Assert.Equal("user|pw", File.ReadAllText(output).Trim());
+            }
+            finally
+            {
+                Process.GetProcessById(result.Pid).Kill(true);
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
