@@ -104,12 +104,14 @@ namespace ALTEVEL.Win.Client.ViewModels
                 await service.RemoveRasKey(rasSeq ?? 0);
             }).AddTo(Disposable);
 
+            // The key reload behind the loading overlay: ReloadCommand's "loading" mode, and sign-in.
+            Task ReloadWithLoadingAsync() => loading.LoadAsync(() => DoUserActionAsync(() => service.InstallRasykeFromAocAsync(true)), displayTime: false);
+
             LoginCommand = new DelegateCommand(async () =>
             {
                 await LoginAsync(async () => {
-                    // The keys are reloaded as ReloadCommand's "loading" mode does, but awaited, so
-                    // the status check below sees the status the reload left.
-                    await loading.LoadAsync(() => DoUserActionAsync(() => service.InstallRasykeFromAocAsync(true)), displayTime: false);
+                    // Awaited, so the status check below sees the status the reload left.
+                    await ReloadWithLoadingAsync();
                     if (ApplicationStatus.Value == RaskeyApplicationStatus.Applied)
                     {
                         // The command is created further down. This is safe because the
@@ -163,11 +165,7 @@ namespace ALTEVEL.Win.Client.ViewModels
             ReloadCommand = new DelegateCommand<String>(async mode =>
             {
                 if (mode == "loading") {
-                    await loading.LoadAsync(async () => {
-                        await DoUserActionAsync(async () => {
-                            await service.InstallRasykeFromAocAsync(true);
-                        });
-                    }, displayTime: false);
+                    await ReloadWithLoadingAsync();
                 } else {
                     try
                     {
