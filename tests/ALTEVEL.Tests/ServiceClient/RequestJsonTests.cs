@@ -1,7 +1,7 @@
 using System.Text.Json;
 using ALTEVEL.Core.Service.Client;
 
-namespace ALTEVEL.Tests.Part001
+namespace ALTEVEL.Tests.ServiceClient
 {
     public class RequestJsonTests
     {

@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ALTEVEL.Core.Service.Client;
 
-namespace ALTEVEL.Tests.Part001
+namespace ALTEVEL.Tests.ServiceClient
 {
     public class RequestExecTests
     {
