@@ -4,7 +4,7 @@ using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Domain;
 using ALTEVEL.Core.Models.Domain.Entity;
 using ALTEVEL.Core.Models.Infrastructure;
-using ALTEVEL.Tests.Part002;
+using ALTEVEL.Tests.Updater;
 
 namespace ALTEVEL.Tests.Core
 {

@@ -1,7 +1,7 @@
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Entity;
 using ALTEVEL.Core.Service.Client;
-using ALTEVEL.Tests.Part002;
+using ALTEVEL.Tests.Updater;
 using ALTEVEL.Tests.ServiceClient;
 
 namespace ALTEVEL.Tests.Core

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Properties;
 using ALTEVEL.Tests.Core;
-using ALTEVEL.Tests.Part002;
+using ALTEVEL.Tests.Updater;
 
 namespace ALTEVEL.Tests.DnsFilter
 {

@@ -3,7 +3,7 @@ using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Infrastructure;
 using ALTEVEL.Tests.Core;
-using ALTEVEL.Tests.Part002;
+using ALTEVEL.Tests.Updater;
 using ALTEVEL.Tests.Portal;
 
 namespace ALTEVEL.Tests.DnsFilter

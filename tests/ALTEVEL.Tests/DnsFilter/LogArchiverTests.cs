@@ -1,5 +1,5 @@
 using ALTEVEL.Core.Models;
-using ALTEVEL.Tests.Part002;
+using ALTEVEL.Tests.Updater;
 
 namespace ALTEVEL.Tests.DnsFilter
 {

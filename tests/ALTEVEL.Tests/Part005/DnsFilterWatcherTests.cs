@@ -1,6 +1,6 @@
 using System.Text.Json;
 using ALTEVEL.Core.Models.Domain.Entity;
-using ALTEVEL.Tests.Part002;
+using ALTEVEL.Tests.Updater;
 using ALTEVEL.Win.Service;
 
 namespace ALTEVEL.Tests.Part005

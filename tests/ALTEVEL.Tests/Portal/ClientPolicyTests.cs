@@ -7,7 +7,7 @@ using ALTEVEL.Core.Models.Domain.Entity;
 using ALTEVEL.Core.Models.Entity;
 using ALTEVEL.Core.Models.Entity.Response;
 using ALTEVEL.Core.Models.Infrastructure;
-using ALTEVEL.Tests.Part002;
+using ALTEVEL.Tests.Updater;
 using ALTEVEL.Win.Updater;
 
 namespace ALTEVEL.Tests.Portal

@@ -2,7 +2,7 @@ using ALTEVEL.Core.Enums;
 using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Infrastructure;
 using ALTEVEL.Tests.Core;
-using ALTEVEL.Tests.Part002;
+using ALTEVEL.Tests.Updater;
 
 namespace ALTEVEL.Tests.Portal
 {

@@ -6,7 +6,7 @@ using ALTEVEL.Win.Updater;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace ALTEVEL.Tests.Part002
+namespace ALTEVEL.Tests.Updater
 {
     public class SettingTests
     {

@@ -1,7 +1,7 @@
 using System.IO.Compression;
 using ALTEVEL.Core.Models;
 
-namespace ALTEVEL.Tests.Part002
+namespace ALTEVEL.Tests.Updater
 {
     /// <summary>
     /// A data folder in the temp folder, deleted on Dispose.

@@ -4,7 +4,7 @@ using ALTEVEL.Core.Models;
 using ALTEVEL.Core.Models.Entity;
 using ALTEVEL.Win.Updater;
 
-namespace ALTEVEL.Tests.Part002
+namespace ALTEVEL.Tests.Updater
 {
     public class RasKeyTests
     {
