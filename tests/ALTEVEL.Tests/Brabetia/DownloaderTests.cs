@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using brabetia;
 
-namespace ALTEVEL.Tests.Part003
+namespace ALTEVEL.Tests.Brabetia
 {
     public class DownloaderTests
     {

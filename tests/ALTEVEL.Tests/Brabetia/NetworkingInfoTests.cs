@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using brabetia;
 using Diff = System.Collections.Generic.Dictionary<brabetia.NetworkingInfo.NicChange, System.Collections.Generic.List<brabetia.NetworkingInfo.NIC>>;
 
-namespace ALTEVEL.Tests.Part003
+namespace ALTEVEL.Tests.Brabetia
 {
     public class NetworkingInfoTests
     {
