@@ -3,7 +3,7 @@ using ALTEVEL.Core.Models.Domain.Entity;
 using ALTEVEL.Tests.Updater;
 using ALTEVEL.Win.Service;
 
-namespace ALTEVEL.Tests.Part005
+namespace ALTEVEL.Tests.Service
 {
     public class DnsFilterWatcherTests
     {
