@@ -15,10 +15,8 @@ namespace brabetia {
         /// </summary>
         [JsonConstructor]
         public LboItem(string[] ips, string[] domains) {
-            string[] localIps = ips;
-            string[] localDomains = domains;
-            IPs = localIps;
-            Domains = localDomains;
+            IPs = ips;
+            Domains = domains;
         }
     }
 }
