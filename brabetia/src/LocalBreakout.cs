@@ -400,7 +400,7 @@ namespace brabetia
         void _networkChangeCb(object context, Dictionary<NetworkingInfo.NicChange, List<NetworkingInfo.NIC>> diff)
         {
             var StatusCh = diff[NetworkingInfo.NicChange.StatusChange];
-            var AddChanged = diff[NetworkingInfo.NicChange.AddrChanged];
+            var AddrChanged = diff[NetworkingInfo.NicChange.AddrChanged];
             var GWCh = diff[NetworkingInfo.NicChange.GWChanged];
             var Appeared = diff[NetworkingInfo.NicChange.Appeared];
             var DisAppeared = diff[NetworkingInfo.NicChange.Disappeared];
@@ -475,7 +475,7 @@ namespace brabetia
                     {
                         // An address change with no addresses left counts as a disconnect; with
                         // addresses on an Up NIC it counts as a connect.
-                        nic = _findNicInList(nicIdTarget, AddChanged);
+                        nic = _findNicInList(nicIdTarget, AddrChanged);
                         if (nic != null)
                         {
                             if (nic.ips.Length == 0)
