@@ -47,7 +47,7 @@ namespace brabetia
                 ownLogger.log(String.Format("{0} {1} ({2}) {3}, index {4}/{5}, ips [{6}], gws [{7}], dns [{8}]",
                     prefix, name, id, status, index, indexV6,
                     String.Join(", ", ips.Select((ip, i) => ip + "/" + pflens[i])),
-                    String.Join(", ", (IEnumerable<IPAddress>)gws), String.Join(", ", (IEnumerable<IPAddress>)dnss)));
+                    String.Join(", ", gws), String.Join(", ", dnss)));
             }
         }
 
