@@ -263,7 +263,7 @@ namespace ALTEVEL.Win.Service
             }
 
             //VeronaのDNS Filterへの通信確認
-            var isDnsResolutionSucceeded = await CanResolveNameByDohAsync();
+            await CanResolveNameByDohAsync();
             // Without an established TCP 443 connection to an entry point, system DNS is restored
             // rather than pointed at the loopback relay.
             if (!IsConnectedToDohServer())
@@ -625,7 +625,7 @@ namespace ALTEVEL.Win.Service
                 return;
             }
 
-            var isDnsResolutionSucceeded = await CanResolveNameByDohAsync();
+            await CanResolveNameByDohAsync();
 
             // EntrypointとのTCP通信を確認する
             if (!IsConnectedToDohServer())
