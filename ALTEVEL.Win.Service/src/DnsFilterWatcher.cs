@@ -137,7 +137,7 @@ public static class DnsFilterWatcher
         try
         {
             var result = await DohKeyInitConnection.GetAsync(dohKey, dohKey.SystemNocAddress, dohKey.SystemNocPrimaryPort, dohSecret, data, _productUuid).ConfigureAwait(false);
-            string entrypointAddress = result.Data.TryGetValue("entrypoint_address", out var get) ? get : string.Empty;
+            string entrypointAddress = result.Data.TryGetValue("entrypoint_address", out var address) ? address : string.Empty;
             if (result.HasError)
             {
                 _dohlogger.Warn(result.NocMessage);
