@@ -127,7 +127,7 @@ namespace ALTEVEL.Win.Client
             container.RegisterSingleton<DiagService>();
             container.RegisterSingleton<HelpService>();
 
-            // Prism stand-ins and the tray icon
+            // Prism's event aggregator and region manager, and the tray icon
             container.RegisterSingleton<IEventAggregator, EventAggregator>();
             var regionManager = new RegionManager(new ViewFactory(container));
             container.RegisterInstance<IRegionManager>(regionManager);
