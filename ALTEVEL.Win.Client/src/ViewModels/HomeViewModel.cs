@@ -31,7 +31,7 @@ namespace ALTEVEL.Win.Client.ViewModels
         public ReadOnlyReactivePropertySlim<RasKeyItemViewModel> SelectedRasKey { get; }
         public ReadOnlyReactivePropertySlim<RasSequence> SelectedRasSeq { get; }
         public ReadOnlyReactivePropertySlim<string> DisplayStatus { get; }
-        public override ReadOnlyReactivePropertySlim<ConnectionStatus> Status => em;
+        public override ReadOnlyReactivePropertySlim<ConnectionStatus> Status => status;
         public ReadOnlyReactivePropertySlim<bool> IsDisconnecting { get; }
         public ReadOnlyReactivePropertySlim<bool> CanSelect { get; set; }
         public ReadOnlyReactivePropertySlim<bool> IsDisabledDnsFiltering { get; }
@@ -43,7 +43,7 @@ namespace ALTEVEL.Win.Client.ViewModels
         public ReadOnlyReactivePropertySlim<bool> ShouldShowUnderAgNotifyIcon { get; }
         public ReadOnlyReactivePropertySlim<bool> ShouldShowDnsFilteringErrorIcon { get; }
         public ReadOnlyReactivePropertySlim<string> DohErrorMessage { get; }
-        private readonly ReadOnlyReactivePropertySlim<ConnectionStatus> em;
+        private readonly ReadOnlyReactivePropertySlim<ConnectionStatus> status;
         public ReadOnlyReactivePropertySlim<bool> HasRaskey { get; }
         public ReadOnlyReactivePropertySlim<bool> ShouldShowSettingNotification { get; }
         public ReadOnlyReactivePropertySlim<bool> ShouldShowFixDnsFilteringErrorButton { get; } 
@@ -71,7 +71,7 @@ namespace ALTEVEL.Win.Client.ViewModels
             // Forced VPN counts as enabled only when the policy uses it and the global IP is not
             // excluded from it.
             IsForceVpnEnabled = UseForceVpn.CombineLatest(service.IsExcludedGlobalIpFromForcedVpn, (useForceVpn, isExcludeGip) => useForceVpn && !isExcludeGip).ToReadOnlyReactivePropertySlim().AddTo(Disposable);
-            ForceVpnPopUpMessage = IsForceVpnEnabled.Select(IsForceVpnEnabled => IsForceVpnEnabled ? Resources.msg_forcevpn_popup : Resources.msg_forcevpn_excluded_globalip).ToReadOnlyReactivePropertySlim().AddTo(Disposable);
+            ForceVpnPopUpMessage = IsForceVpnEnabled.Select(enabled => enabled ? Resources.msg_forcevpn_popup : Resources.msg_forcevpn_excluded_globalip).ToReadOnlyReactivePropertySlim().AddTo(Disposable);
 
             IsButtonEnabled = new ReactiveProperty<bool>().AddTo(Disposable);
             ButtonColor = new ReactiveProperty<Brush>().AddTo(Disposable);
@@ -126,7 +126,7 @@ namespace ALTEVEL.Win.Client.ViewModels
             FixDnsFilteringErrorCommand.Subscribe(async x => await loading.LoadAsync(() => service.FixDnsFilteringErrorAsync(x)));
             // Status is marshalled to the UI dispatcher because the bindings and commands below
             // react to it.
-            em = service.Status.ObserveOnUIDispatcher().ToReadOnlyReactivePropertySlim().AddTo(Disposable); 
+            status = service.Status.ObserveOnUIDispatcher().ToReadOnlyReactivePropertySlim().AddTo(Disposable); 
             // The fix button shows only for Error or Query, and never while Connected or Checking.
             ShouldShowFixDnsFilteringErrorButton = Status.CombineLatest(DnsFilteringStatus, (x, y) => x != ConnectionStatus.Connected && x != ConnectionStatus.Checking && (y is DohStatus.Error or DohStatus.Query)).ToReadOnlyReactivePropertySlim().AddTo(Disposable);
             
