@@ -433,7 +433,7 @@ public class MainWindowViewModel : MainViewViewModel
     /// </summary>
     async Task CloseAsync(bool confirm = true, bool shutdown = true)
     {
-        Task FinishDispose()
+        Task FinishClose()
         {
             if (shutdown)
             {
@@ -450,7 +450,7 @@ public class MainWindowViewModel : MainViewViewModel
         // confirmation is asked.
         if (!Status.Value.ConnectingOrConnected())
         {
-            await FinishDispose();
+            await FinishClose();
             return;
         }
 
@@ -461,7 +461,7 @@ public class MainWindowViewModel : MainViewViewModel
             if (!await notify.ConfirmAsync(msg)) return;
         }
         await service.DisconnectAsync();
-        await FinishDispose();
+        await FinishClose();
     }
 
     void ShowDialog(IDialogViewModel vm)
