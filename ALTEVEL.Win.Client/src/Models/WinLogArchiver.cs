@@ -27,7 +27,6 @@ namespace ALTEVEL.Win.Client.Models
             var tempPath = _data_path.TempPath;
             var oldLogPath = Path.Combine(userDataPath, "log");
             var appLogPath = Path.Combine(appDataPath, "logs");
-            var appPath = appDataPath;
             var oldAppLogPath = Path.Combine(appDataPath, "log");
 
             var zipPath = Path.Combine(tempPath, archiveName);
@@ -35,7 +34,7 @@ namespace ALTEVEL.Win.Client.Models
             {
                 Directory.CreateDirectory(zipPath);
 
-                var logFiles = EnumerateLogfiles([appLogPath, userLogPath, appPath]);
+                var logFiles = EnumerateLogfiles([appLogPath, userLogPath, appDataPath]);
                 // Older-layout logs are added only when both old folders exist, into their own
                 // "log_oldver" folder, so they do not overwrite current logs of the same name.
                 if (Directory.Exists(oldLogPath) && Directory.Exists(oldAppLogPath))

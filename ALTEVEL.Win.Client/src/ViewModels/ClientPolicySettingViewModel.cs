@@ -69,9 +69,8 @@ namespace ALTEVEL.Win.Client.ViewModels {
             VpnTypeAutoCommand = new AsyncReactiveCommand<bool?>().AddTo(Disposable);
             VpnTypeAutoCommand.Subscribe(async _ => VpnType.Value = ALTEVEL.Core.Enums.VpnType.Auto).AddTo(Disposable);
             NavigateCommand.Subscribe(x => {
-                var transitionType = ALTEVEL.Core.Enums.TransitionType.SlideHorizontalRightFromLeft;
                 NavigationParameters parameters = new() {
-                    {"Transition", transitionType}
+                    {"Transition", ALTEVEL.Core.Enums.TransitionType.SlideHorizontalRightFromLeft}
                 };
                 RegionNavigationService.RequestNavigate(x, parameters);
             });

@@ -81,10 +81,8 @@ namespace ALTEVEL.Win.Client.ViewModels
                 // as a key file.
                 if (fileDialog.ShowDialog() == true && service.LoadRasKeyFile(new System.IO.FileInfo(fileDialog.FileName)))
                 {
-                    // The prompt result is a bool despite its name. Only a confirmed secret leads
-                    // to the notice and navigation.
-                    var accountNo = await prompt.PromptAsync<RasKeySecretDialogViewModel>();
-                    if (accountNo)
+                    // Only a confirmed secret leads to the notice and navigation.
+                    if (await prompt.PromptAsync<RasKeySecretDialogViewModel>())
                     {
                         await notify.NotifyAsync(Resources.msg_addraskey_finished);
                         RegionNavigationService.RequestNavigate(nameof(HomeView), new NavigationParameters() { { "Transition", TransitionType.slideLeft } });
@@ -156,8 +154,7 @@ namespace ALTEVEL.Win.Client.ViewModels
                     }
 
                     await notify.NotifyAsync(Resources.msg_addraskey_finished);
-                    var navParam = new NavigationParameters() { { "Transition", TransitionType.slideLeft } };
-                    RegionNavigationService.RequestNavigate(nameof(HomeView), navParam);
+                    RegionNavigationService.RequestNavigate(nameof(HomeView), new NavigationParameters() { { "Transition", TransitionType.slideLeft } });
                 }
             });
             // "loading" shows the loading overlay. Any other value reloads silently and swallows
