@@ -35,7 +35,7 @@ public class ProxySettingViewModel : MainViewViewModel
         ProxyPort = new ReactiveProperty<string>(ProxySettings.Value.Port.ToString()).SetValidateNotifyError(x =>
             IsDirty.Value && string.IsNullOrEmpty(x)
                 ? Resources.msg_proxy_port_required
-                : int.TryParse(x, out int intValue) && intValue >= 0 && intValue <= 65535
+                : int.TryParse(x, out int intValue) && intValue >= System.Net.IPEndPoint.MinPort && intValue <= System.Net.IPEndPoint.MaxPort
                     ? null
                     : Resources.msg_port_scope);
         ProxyUser = new ReactivePropertySlim<string>(ProxySettings.Value.User);
