@@ -100,14 +100,14 @@ namespace ALTEVEL.Win.Client.Models
         {
             var eventFileName = eventtype + ".evtx";
             var saveLogPath = Path.Combine(zipPath, eventFileName);
-            var converntFormat = @"yyyy-MM-ddTHH:mm:ss";
+            var timeFormat = @"yyyy-MM-ddTHH:mm:ss";
             var today = DateTime.Today;
             // The window starts at local midnight on the first of the previous month, converted to
             // UTC for SystemTime. On any day in a month, that covers the whole previous month plus
             // this month so far.
             var thisMonthfirststart = new DateTime(today.Year, today.Month, 1);
             var lastMonthFirst = TimeZoneInfo.ConvertTimeToUtc(thisMonthfirststart.AddMonths(-1));
-            var day = lastMonthFirst.ToString(converntFormat);
+            var day = lastMonthFirst.ToString(timeFormat);
             var query = @"*[System[TimeCreated[@SystemTime>='" + day + @"']]]";
             return Utils.ProcessStart("wevtutil", ["epl", eventtype, saveLogPath, "/q:" + query]);
         }
