@@ -37,7 +37,7 @@ public partial class WinPlatformInfo : IPlatformInfo
         try
         {
             // Browser実装部分
-            return await new WebView2Browser(this.dataPath.TempPath.ToString(), this.ClientVersion).InvokeAsync(startUrl, endUrl);
+            return await new WebView2Browser(this.dataPath.TempPath, this.ClientVersion).InvokeAsync(startUrl, endUrl);
         }
         catch (Exception ex)
         {
