@@ -45,41 +45,41 @@ public static partial class Service
 
     public static void Remove(ReadOnlySpan<char> configFile, bool waitForStop)
     {
-        ReadOnlySpan<char> readOnlySpan = Path.GetFileNameWithoutExtension(configFile);
+        ReadOnlySpan<char> tunnelName = Path.GetFileNameWithoutExtension(configFile);
         // The extra char is left zero by stackalloc, so the name ends in a null terminator. For
         // "wg0.conf": 16 + 3 + 1 = 20 chars, "WireGuardTunnel$wg0\0".
-        Span<char> configName = stackalloc char[shortNameHead.Length + readOnlySpan.Length + 1];
-        shortNameHead.CopyTo(configName);
-        readOnlySpan.CopyTo(configName[shortNameHead.Length..]);
+        Span<char> shortName = stackalloc char[shortNameHead.Length + tunnelName.Length + 1];
+        shortNameHead.CopyTo(shortName);
+        tunnelName.CopyTo(shortName[shortNameHead.Length..]);
 
-        IntPtr intPtr = Win32.OpenSCManager(null, null, Win32.ScmAccessRights.AllAccess);
-        if (intPtr == IntPtr.Zero)
+        IntPtr scm = Win32.OpenSCManager(null, null, Win32.ScmAccessRights.AllAccess);
+        if (scm == IntPtr.Zero)
         {
             throw new Win32Exception(Marshal.GetLastWin32Error());
         }
         try
         {
-            IntPtr intPtr2 = Win32.OpenService(intPtr, in configName.GetPinnableReference(), Win32.ServiceAccessRights.AllAccess);
+            IntPtr service = Win32.OpenService(scm, in shortName.GetPinnableReference(), Win32.ServiceAccessRights.AllAccess);
             // No such service means there is nothing to remove, so the method returns without
             // error.
-            if (intPtr2 == IntPtr.Zero)
+            if (service == IntPtr.Zero)
             {
-                Win32.CloseServiceHandle(intPtr2);
+                Win32.CloseServiceHandle(service);
                 return;
             }
             try
             {
                 Win32.ServiceStatus serviceStatus = new();
                 // Deletion goes ahead whether or not this stop request succeeds.
-                Win32.ControlService(intPtr2, Win32.ServiceControl.Stop, serviceStatus);
+                Win32.ControlService(service, Win32.ServiceControl.Stop, serviceStatus);
                 // Polls once a second for up to 180 tries (about three minutes). It stops early
                 // once the service reports Stopped or the status query fails. It never waits when
                 // waitForStop is false.
-                for (int i = 0; waitForStop && i < 180 && Win32.QueryServiceStatus(intPtr2, serviceStatus) && serviceStatus.dwCurrentState != Win32.ServiceState.Stopped; i++)
+                for (int i = 0; waitForStop && i < 180 && Win32.QueryServiceStatus(service, serviceStatus) && serviceStatus.dwCurrentState != Win32.ServiceState.Stopped; i++)
                 {
                     Thread.Sleep(1000);
                 }
-                if (!Win32.DeleteService(intPtr2))
+                if (!Win32.DeleteService(service))
                 {
                     int lastWin32Error = Marshal.GetLastWin32Error();
                     // This one error code is tolerated; every other failure is thrown.
@@ -91,12 +91,12 @@ public static partial class Service
             }
             finally
             {
-                Win32.CloseServiceHandle(intPtr2);
+                Win32.CloseServiceHandle(service);
             }
         }
         finally
         {
-            Win32.CloseServiceHandle(intPtr);
+            Win32.CloseServiceHandle(scm);
         }
     }
 }
