@@ -129,12 +129,12 @@ public class OvpnRequest(string ovpnExePath) : ActionRequest
 
       if (Proxy != null && !string.IsNullOrEmpty(Proxy.User))
       {
-        var userName1 = Proxy.User;
+        var userName = Proxy.User;
         if (!string.IsNullOrEmpty(Proxy.Domain))
         {
-          userName1 = Proxy.Domain + "\\" + Proxy.User;
+          userName = Proxy.Domain + "\\" + Proxy.User;
         }
-        string[] inputs = [userName1, Proxy.PlainPassword];
+        string[] inputs = [userName, Proxy.PlainPassword];
         foreach (var input in inputs)
         {
           await Task.Delay(500).ConfigureAwait(false); // 입력 사이의 지연
