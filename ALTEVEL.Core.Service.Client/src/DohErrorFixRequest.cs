@@ -62,17 +62,17 @@ public class DohErrorFixRequest : ActionRequest
                     {
                         fixMessage = "DNSCrypt-Proxy service is stopped.";
                         _logger.Info(fixMessage);
-                        return ValueTask.FromResult((ActionResult)new ActionResult { ResultCode = 1, Message = fixMessage });
+                        return ValueTask.FromResult(new ActionResult { ResultCode = 1, Message = fixMessage });
                     }
                 }
                 break;
                 
 			default:
                 _logger.Info("Unexpected DoH error status. Skip ErrorFix action.");
-				return ValueTask.FromResult((ActionResult)new ActionResult { ResultCode = 99, Message = "Error" });
+				return ValueTask.FromResult(new ActionResult { ResultCode = 99, Message = "Error" });
         }
 
         _logger.Info("Done.");
-        return ValueTask.FromResult((ActionResult)new ActionResult { Message = "DNS error fixed." });
+        return ValueTask.FromResult(new ActionResult { Message = "DNS error fixed." });
     }
 }
