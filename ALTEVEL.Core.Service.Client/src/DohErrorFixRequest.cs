@@ -30,7 +30,7 @@ public class DohErrorFixRequest : ActionRequest
     {
         var tomlFileInfo = new FileInfo(Path.Combine(DestinationPath, "dnscrypt-proxy.toml"));
         var fixMessage = "";
-        DohErrorStatus dohErrorCode = Enum.TryParse(ErrorStatus, out DohErrorStatus errorCode) ? errorCode : 0;
+        DohErrorStatus dohErrorCode = Enum.TryParse(ErrorStatus, out DohErrorStatus errorCode) ? errorCode : DohErrorStatus.Unexpected;
 
         switch (dohErrorCode)
         {
