@@ -86,8 +86,7 @@ public class DoHClientStartRequest : ActionRequest
     private FileInfo CopyDoHFile(string fileName)
     {
         var sourceFile = new FileInfo(Path.Combine(SourcePath, fileName));
-        var result = sourceFile.CopyToDirectory(DestinationPath, true);
-        return result;
+        return sourceFile.CopyToDirectory(DestinationPath, true);
     }
 
     private void MoveDoHFile(string fileName)
