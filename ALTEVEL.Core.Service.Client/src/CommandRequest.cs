@@ -201,7 +201,7 @@ public class CommandRequest : ActionRequest
         var r = new CommandRequest(command, args);
         logger.Info("request:{0}", r);
         var result = await r.RequestAsync<CommandResult>();
-        if (result.ResultCode != 0) throw new Exception((result.Message));
+        if (result.ResultCode != 0) throw new Exception(result.Message);
         return result;
     }
 }
