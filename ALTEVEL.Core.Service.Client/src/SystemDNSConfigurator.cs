@@ -132,7 +132,7 @@ public static class SystemDNSConfigurator
                     // Only servers of the matching family are applied; with none, an empty NameServer
                     // string is set for that family.
                     var validDnsServers = dnsServers
-                        .Where(x => (int)x.AddressFamily == (isIPv6 ? GENERIC.AF_INET6 : GENERIC.AF_INET));
+                        .Where(x => x.AddressFamily == (isIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork));
                     var info = new DNS_INTERFACE_SETTINGS
                     {
                         Version = 1,
@@ -291,7 +291,7 @@ public static class SystemDNSConfigurator
                     var flag = isIPv6 ? DnsInterfaceSettingFlags.DNS_SETTING_IPV6 : 0;
                     ConvertInterfaceIndexToGuid(ifIndex, out var guid);
                     var validDnsServers = dnsServers
-                        .Where(x => (int)x.AddressFamily == (isIPv6 ? GENERIC.AF_INET6 : GENERIC.AF_INET));
+                        .Where(x => x.AddressFamily == (isIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork));
                     var settings = new DNS_INTERFACE_SETTINGS
                     {
                         Version = 1,
