@@ -188,8 +188,8 @@ namespace ALTEVEL.Win.Updater
             var dict = RasConfig.ParseKConfigText(str);
             var ras_seq = dict["ras_seq"];
             var noc_ver_splited = dict["client_noc_ver"].Split(',');
-            var systemNanager = new SystemNocSetting();
-            systemNanager.Parse(dict["system-noc"]);
+            var systemNoc = new SystemNocSetting();
+            systemNoc.Parse(dict["system-noc"]);
             var switch_term = dict["switch-term"].Split(',');
 
             var nocList = dict["switch-noc"].Split('\t').Select(NocListUri.Parse).ToArray();
@@ -206,7 +206,7 @@ namespace ALTEVEL.Win.Updater
                 ClientNocVerPath = noc_ver_splited[0],
                 ClientNocVerUser = noc_ver_splited[1],
                 ClientNocVerPass = noc_ver_splited[2],
-                SystemNoc = systemNanager,
+                SystemNoc = systemNoc,
                 NocListUris = nocList,
                 switch_term_retry = int.TryParse(switch_term[0], out var retry) ? retry : 1,
                 switch_term_interval = int.TryParse(switch_term[1], out var interval) ? interval : 60
