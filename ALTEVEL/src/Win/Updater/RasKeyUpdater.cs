@@ -411,11 +411,11 @@ namespace ALTEVEL.Win.Updater
                 }
             }
 
-            var test = JsonSerializer.Serialize(AocDomainSetting, new JsonSerializerOptions() { WriteIndented = true });
+            var json = JsonSerializer.Serialize(AocDomainSetting, new JsonSerializerOptions() { WriteIndented = true });
             var filename_json = fileid + ".AocDomainSetting";
             try
             {
-                File.WriteAllBytes(filename_json, Encoding.UTF8.GetBytes(test));
+                File.WriteAllBytes(filename_json, Encoding.UTF8.GetBytes(json));
             }
             catch (Exception)
             {
