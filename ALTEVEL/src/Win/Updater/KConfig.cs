@@ -35,8 +35,8 @@ namespace ALTEVEL.Win.Updater
 					// Blank lines are skipped here; setLine skips them too for parse.
 					if (_line == null) continue;
 					if (_line.Length <= 0) continue;
-					string _tmp1 = getSectionName(_line);
-					if (_tmp1 != null)
+					string _section_name = getSectionName(_line);
+					if (_section_name != null)
 					{
 						// Each section header starts a new config, so keys that follow go into
 						// that section and not into the top level.
@@ -46,9 +46,9 @@ namespace ALTEVEL.Win.Updater
 						// A repeated section name replaces the earlier entry in h_sections, while
 						// the earlier KConfig stays in sections; its keys are no longer reachable
 						// by name.
-						if (this.h_sections[_tmp1] != null)
-							this.h_sections.Remove(_tmp1);
-						this.h_sections.Add(_tmp1, _config);
+						if (this.h_sections[_section_name] != null)
+							this.h_sections.Remove(_section_name);
+						this.h_sections.Add(_section_name, _config);
 
 
 
@@ -154,15 +154,15 @@ namespace ALTEVEL.Win.Updater
 			}
 			else if (_el.Length >= 2)
 			{
-				string _tmp2 = "";
+				string _value = "";
 				for (int _j = 1; _j < _el.Length; _j++)
 				{
 					if (_j == 1)
-						_tmp2 = _el[_j];
+						_value = _el[_j];
 					else
-						_tmp2 = _tmp2 + "=" + _el[_j];
+						_value = _value + "=" + _el[_j];
 				}
-				config.put(_el[0].Trim().ToLower(), _tmp2.Trim());
+				config.put(_el[0].Trim().ToLower(), _value.Trim());
 			}
 			return true;
 		}
