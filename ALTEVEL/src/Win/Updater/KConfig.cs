@@ -140,12 +140,11 @@ namespace ALTEVEL.Win.Updater
 		/// <returns></returns>
 		private bool setLine(string line, KConfig config)
 		{
-			string _tmp = line;
 			if (line.IndexOf("#") == 0) return false;
 			if (line.Trim().Length == 0) return false;
 			// Only the first "=" separates key from value; the remaining parts are rejoined, so
 			// "url=a=b" stores "a=b" under "url".
-			string[] _el = _tmp.Split('=');
+			string[] _el = line.Split('=');
 			if (_el.Length == 1)
 			{
 				// A line with no "=" becomes a key with an empty value, which isSpecified treats
