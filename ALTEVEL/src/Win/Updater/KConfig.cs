@@ -279,16 +279,6 @@ namespace ALTEVEL.Win.Updater
 				}
 			}
 
-
-			var list = this.DumpConfigList();
-			if (list.Count > 0)
-				list.Aggregate((init, next) => init = init + "," + next);
-
-			var cnt = parameters.Keys.Count;
-			_ = h_sections.Keys.Cast<string>().Select(k => (h_sections[k] as KConfig).parameters.Count).
-				Concat(new int[] { 0 }).
-				Aggregate((a, b) => a = a + b);
-
 			return _sb.ToString();
 		}
 
